@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace DiscImageStudio.Core;
+
+/// <summary>
+/// Disc families a module can target.
+/// </summary>
+public enum OpticalDiscFamily
+{
+    CompactDisc,
+    Dvd,
+    BluRay
+}
