@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DiscImageStudio.BluRay;
 
 /// <summary>
@@ -74,7 +76,9 @@ public sealed record BluRayDiscParameters
     /// The sector count is widened to long before multiplying. A full layer is 12,219,392 × 2048 =
     /// 25,025,314,816 bytes, which would overflow 32-bit arithmetic.
     /// </summary>
+    [JsonIgnore]
     public long ContentLength => unchecked((long)TotalSectors) * BytesPerSector;
+    [JsonIgnore]
     public bool HasVariablePitch => PitchLinear != 0.0 || PitchQuadratic != 0.0 || PitchCubic != 0.0;
 
     public void Validate()
@@ -148,6 +152,7 @@ public sealed record BluRayDiscPreset(
     /// The manual entry has no geometry, so it reports a full single layer; IsCustom keeps it from
     /// counting as a user preset.
     /// </summary>
+    [JsonIgnore]
     public static BluRayDiscPreset Manual { get; } = new(
         Id: "__manual__",
         DisplayName: "自定义参数（未保存）",
@@ -155,6 +160,7 @@ public sealed record BluRayDiscPreset(
         InvertMapping: false,
         IsCustom: true);
 
+    [JsonIgnore]
     public static IReadOnlyList<BluRayDiscPreset> BuiltIn { get; } =
     [
         new("bd-r-sl-25gb", "BD-R 单层 25 GB", LayerCount: 1),
@@ -182,12 +188,15 @@ public sealed record BluRayDiscPreset(
     /// A preset without geometry gets whole layers. The checked context makes an oversized or
     /// negative layer count throw instead of wrapping.
     /// </summary>
+    [JsonIgnore]
     public uint TotalSectors => Geometry?.TotalSectors ?? checked(BluRayDiscParameters.SectorsPerLayer * (uint)LayerCount);
+    [JsonIgnore]
     public long ContentLength => TotalSectors * (long)BluRayDiscParameters.BytesPerSector;
     /// <summary>
     /// A user preset carries its own geometry, is not the manual placeholder, and has an id that
     /// matches no built-in one, ignoring case.
     /// </summary>
+    [JsonIgnore]
     public bool IsUserPreset => Geometry is not null && !IsCustom && BuiltIn.All(p => !p.Id.Equals(Id, StringComparison.OrdinalIgnoreCase));
 
     public BluRayDiscParameters CreateParameters() => Geometry ?? new BluRayDiscParameters(TotalSectors, LayerCount, 24.0, 58.0);

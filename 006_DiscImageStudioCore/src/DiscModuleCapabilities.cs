@@ -2,6 +2,7 @@ namespace DiscImageStudio.Core;
 
 /// <summary>
 /// Flags so a module can report several capabilities at once.
+/// Each capability is one bit, so a module's set is an OR of them and None is the empty set.
 /// </summary>
 [Flags]
 public enum DiscModuleCapabilities

@@ -7,7 +7,7 @@ namespace DiscImageStudio.Core;
 /// </summary>
 public enum OpticalDiscFamily
 {
-    CompactDisc,
+    Cd,
     Dvd,
     BluRay
 }

@@ -50,7 +50,7 @@ public sealed record ProjectDocument(
     public const string LegacyImageProcessingKey = "imageProcessing";
 
     /// <summary>
-    /// Unknown or null families fall back to CompactDisc. Validate rejects them through
+    /// Unknown or null families fall back to Cd. Validate rejects them through
     /// IsKnownFamily, so the fallback only shows on documents that were never validated.
     /// </summary>
     [JsonIgnore]
@@ -58,11 +58,11 @@ public sealed record ProjectDocument(
     {
         DvdFamily => OpticalDiscFamily.Dvd,
         BluRayFamily => OpticalDiscFamily.BluRay,
-        _ => OpticalDiscFamily.CompactDisc,
+        _ => OpticalDiscFamily.Cd,
     };
 
     [JsonIgnore]
-    public bool IsCd => Family == OpticalDiscFamily.CompactDisc;
+    public bool IsCd => Family == OpticalDiscFamily.Cd;
     [JsonIgnore]
     public bool IsDvd => Family == OpticalDiscFamily.Dvd;
     [JsonIgnore]
@@ -193,16 +193,16 @@ public static class ProjectJsonStore
         // Schema 1 may not declare Blu-ray, either through the family or through a bluRay block.
         if (document.SchemaVersion == LegacySchemaVersion && (document.IsBluRay || document.BluRay is not null))
         {
-            throw DiagnosticMessage.InvalidData("schemaVersion 1 只包含 CD/DVD 工程，不能声明蓝光字段。");
+            throw DiagnosticMessage.InvalidData($"schemaVersion 1 只包含 CD/DVD 工程，不能声明蓝光字段。");
         }
         // A bluRay block on a CD or DVD project is rejected, not ignored.
         if (!document.IsBluRay && document.BluRay is not null)
         {
-            throw DiagnosticMessage.InvalidData("bluRay 设置只用于蓝光工程。");
+            throw DiagnosticMessage.InvalidData($"bluRay 设置只用于蓝光工程。");
         }
         if (string.IsNullOrWhiteSpace(document.Name))
         {
-            throw DiagnosticMessage.InvalidData("工程名不能为空。");
+            throw DiagnosticMessage.InvalidData($"工程名不能为空。");
         }
         if (!IsKnownFamily(document.DiscFamily))
         {
@@ -213,11 +213,11 @@ public static class ProjectJsonStore
         // dereference them without checking.
         if (document.Geometry is null)
         {
-            throw DiagnosticMessage.InvalidData("geometry 不能为空。");
+            throw DiagnosticMessage.InvalidData($"geometry 不能为空。");
         }
         if (document.Outputs is null)
         {
-            throw DiagnosticMessage.InvalidData("outputs 不能为空。");
+            throw DiagnosticMessage.InvalidData($"outputs 不能为空。");
         }
         ValidateExtensionData(document);
         ValidateGeometry(document);
@@ -277,16 +277,16 @@ public static class ProjectJsonStore
         // Equal radii are rejected too, so the area between them is never empty.
         if (geometry.OuterRadiusMm <= geometry.InnerRadiusMm)
         {
-            throw DiagnosticMessage.InvalidData("outerRadiusMm 必须大于 innerRadiusMm。");
+            throw DiagnosticMessage.InvalidData($"outerRadiusMm 必须大于 innerRadiusMm。");
         }
         if (geometry.Sectors <= 0)
         {
-            throw DiagnosticMessage.InvalidData("sectors 必须大于 0。");
+            throw DiagnosticMessage.InvalidData($"sectors 必须大于 0。");
         }
         // DVD constraint: volume must end at an ECC-block (16-sector) boundary.
         if (document.IsDvd && geometry.Sectors % 16 != 0)
         {
-            throw DiagnosticMessage.InvalidData("DVD 的 sectors 必须是 16 的倍数。");
+            throw DiagnosticMessage.InvalidData($"DVD 的 sectors 必须是 16 的倍数。");
         }
         if (document.IsBluRay)
         {
@@ -304,7 +304,7 @@ public static class ProjectJsonStore
             // Clamp to the 12cm Blu-ray disc's physical data zone (max 60 mm).
             if (geometry.OuterRadiusMm > 60.0)
             {
-                throw DiagnosticMessage.InvalidData("蓝光外半径不能超过 60 mm。");
+                throw DiagnosticMessage.InvalidData($"蓝光外半径不能超过 60 mm。");
             }
         }
         try
@@ -324,14 +324,14 @@ public static class ProjectJsonStore
     {
         if (document.Layers is null)
         {
-            throw DiagnosticMessage.InvalidData("layers 不能为空。");
+            throw DiagnosticMessage.InvalidData($"layers 不能为空。");
         }
         var seenIds = new HashSet<string>(StringComparer.Ordinal);
         foreach (var layer in document.Layers)
         {
             if (layer is null)
             {
-                throw DiagnosticMessage.InvalidData("图层不能是 null。");
+                throw DiagnosticMessage.InvalidData($"图层不能是 null。");
             }
             // Ids are compared ordinally, so "a" and "A" count as different layers. A blank id is
             // rejected before it reaches the set.
@@ -363,7 +363,7 @@ public static class ProjectJsonStore
     {
         if (string.IsNullOrWhiteSpace(document.Outputs.OutputPath))
         {
-            throw DiagnosticMessage.InvalidData("outputs.outputPath 不能为空。");
+            throw DiagnosticMessage.InvalidData($"outputs.outputPath 不能为空。");
         }
     }
 
@@ -377,7 +377,7 @@ public static class ProjectJsonStore
         // bytes (524,288 × 3 / 4).
         if (thumbnailBase64.Length == 0 || thumbnailBase64.Length > MaxThumbnailBase64Chars)
         {
-            throw DiagnosticMessage.InvalidData("thumbnailPngBase64 长度超出允许范围。");
+            throw DiagnosticMessage.InvalidData($"thumbnailPngBase64 长度超出允许范围。");
         }
         try
         {
@@ -387,7 +387,7 @@ public static class ProjectJsonStore
         }
         catch (FormatException exception)
         {
-            throw DiagnosticMessage.InvalidData("thumbnailPngBase64 不是有效的 Base64。", exception);
+            throw DiagnosticMessage.InvalidData($"thumbnailPngBase64 不是有效的 Base64。", exception);
         }
     }
 

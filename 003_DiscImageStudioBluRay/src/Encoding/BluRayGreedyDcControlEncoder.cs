@@ -1,10 +1,5 @@
 namespace DiscImageStudio.BluRay.Encoding;
 
-public sealed record BluRayBalancedFrameResult(
-    BluRayRecordingFrameResult Frame,
-    byte[] DcControlBits,
-    long FinalDigitalSum);
-
 /// <summary>
 /// Chooses each DC-control bit of a frame in turn to minimise the absolute
 /// digital sum so far. The last decision also counts the start of the next frame.

@@ -1,0 +1,2 @@
+namespace DiscImageStudio.Tests;
+public class PlaceholderTests { [Fact] public void Builds() { } }
