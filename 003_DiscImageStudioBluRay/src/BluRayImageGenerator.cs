@@ -73,7 +73,7 @@ public sealed class BluRayImageGenerator
             request.OutputPath,
             request.InvertMapping,
             request.Tone,
-            DateTimeOffset.Now);
+            DateTimeOffset.UtcNow);
         // Metadata is saved only after GenerateFile has returned.
         metadata.Save(request.OutputPath);
         cancellationToken.ThrowIfCancellationRequested();

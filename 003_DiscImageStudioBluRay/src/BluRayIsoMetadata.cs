@@ -22,7 +22,7 @@ public sealed record BluRayIsoMetadata(
     double DrawingStartRadiusMm,
     double DrawingEndRadiusMm,
     string VolumeLabel,
-    string DataDirectory,
+    string? DataDirectory,
     DateTimeOffset? UdfTimestamp,
     DateTimeOffset GeneratedUtc,
     bool FilesAtOuterRing = false,
@@ -108,9 +108,10 @@ public sealed record BluRayIsoMetadata(
             throw new InvalidDataException("BD sidecar radii are outside the supported data zone.");
         if (DrawingStartSector >= DrawingEndSectorExclusive || DrawingEndSectorExclusive > TotalSectors)
             throw new InvalidDataException("BD sidecar drawing bounds are invalid.");
-        Tone.Validate("tone");
-        // The pitch check throws ArgumentException, which is rewrapped so the filter in TryLoad
-        // catches it.
+        // The tone and pitch checks throw ArgumentException, which is rewrapped so the filter in
+        // TryLoad catches it.
+        try { Tone.Validate("tone"); }
+        catch (ArgumentException ex) { throw new InvalidDataException("BD sidecar tone is invalid.", ex); }
         try { DvdTrackGeometry.ValidatePitchCoefficients(PitchLinear, PitchQuadratic, PitchCubic); }
         catch (ArgumentException ex) { throw new InvalidDataException("BD sidecar pitch coefficients are invalid.", ex); }
     }

@@ -3,6 +3,38 @@ namespace DiscImageStudio.BluRay.Encoding;
 /// <summary>GF(256) Reed-Solomon systematic encoder for the BD ECC code.</summary>
 public static class BluRayReedSolomon
 {
+    /// <summary>
+    /// Writes the parity of a systematic codeword: the remainder of message·x^p divided by the
+    /// generator, where p is 4 (address units) or 32 (LDC and BIS). Message symbol 0 is the
+    /// highest-degree coefficient, and the parity follows the message in the codeword.
+    /// </summary>
+    internal static void Encode(ReadOnlySpan<byte> message, Span<byte> parity)
+    {
+        byte[] generator = parity.Length switch
+        {
+            4 => Generator4,
+            32 => Generator32,
+            _ => throw new ArgumentException("BD parity is 4 or 32 bytes long.", nameof(parity)),
+        };
+        // A codeword over GF(256) holds at most 255 symbols.
+        if (message.Length + parity.Length > 255)
+            throw new ArgumentException("A GF(256) codeword holds at most 255 symbols.", nameof(message));
+
+        // Polynomial division as a shift register: parity[0] is the highest remainder term.
+        parity.Clear();
+        foreach (byte symbol in message)
+        {
+            byte feedback = (byte)(symbol ^ parity[0]);
+            parity[1..].CopyTo(parity);
+            parity[^1] = 0;
+            if (feedback == 0)
+                continue;
+            // generator[0] is the monic leading 1, whose product cancels the term shifted out.
+            for (int index = 0; index < parity.Length; index++)
+                parity[index] ^= Multiply(feedback, generator[index + 1]);
+        }
+    }
+
     private static byte Multiply(byte left, byte right)
     {
         if (left == 0 || right == 0)
