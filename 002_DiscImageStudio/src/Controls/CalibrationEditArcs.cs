@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using DiscImageStudio.Core.Calibration;
 using DiscImageStudio.Localization;
 
-public sealed record CalibrationTraceEdit(int Arm, int Index, double XMm, double YMm, bool Remove = false, int? InsertBeforeIndex = null);
-
 public sealed record CalibrationRingArc(int RingIndex, double RadiusMm, bool IsConfirmed, IReadOnlyList<CalibrationPoint>? Points = null)
 {
     /// <summary>

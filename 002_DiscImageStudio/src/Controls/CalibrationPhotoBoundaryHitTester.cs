@@ -7,4 +7,7 @@ namespace DiscImageStudio.Controls;
 /// </summary>
 public sealed record CalibrationPhotoBoundaryPoint(CalibrationPhotoBoundaryKind Boundary, int Index, double X, double Y);
 public sealed record CalibrationBoundaryEdit(CalibrationPhotoBoundaryKind Boundary, int Index, double X, double Y);
+/// <summary>
+/// One calibrated trace point in mechanical coordinates.
+/// </summary>
 public sealed record CalibrationTracePoint(int Arm, int Index, double XMm, double YMm);

@@ -11,5 +11,6 @@ namespace DiscImageStudio.ViewModels
         Export = 3,
         Burn = 4,
         Calibration = 5,
+        CalibrationBurn = 6,
     }
 }

@@ -1,0 +1,100 @@
+using System.Collections.ObjectModel;
+using System.Text;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+
+namespace DiscImageStudio.ViewModels;
+
+/// <summary>
+/// The main window's view model: the current workspace, the busy flag, the job log and the
+/// toasts. Every member is used from the UI thread.
+/// </summary>
+public partial class ShellViewModel : ObservableObject
+{
+    /// <summary>Matches ToastHost's exit animation, so a closed toast fades out before it is removed.</summary>
+    private static readonly TimeSpan ToastExitDelay = TimeSpan.FromMilliseconds(200);
+    private static readonly TimeSpan ToastLifetime = TimeSpan.FromSeconds(6);
+
+    private readonly StringBuilder _log = new();
+
+    public ShellViewModel()
+    {
+        NavigateCommand = new RelayCommand<Workspace>(NavigateTo);
+        ClearLogCommand = new RelayCommand(ClearLog);
+    }
+
+    [ObservableProperty]
+    private Workspace _currentWorkspace = Workspace.Home;
+
+    /// <summary>
+    /// Raised after IsBusy changes, for view models whose commands depend on it.
+    /// </summary>
+    public event Action? BusyChanged;
+
+    [ObservableProperty]
+    private bool _isBusy;
+
+    partial void OnIsBusyChanged(bool value) => BusyChanged?.Invoke();
+
+    [ObservableProperty]
+    private bool _isJobRunning;
+
+    [ObservableProperty]
+    private bool _jobHasResult;
+
+    [ObservableProperty]
+    private bool _isJobDockExpanded;
+
+    public IRelayCommand<Workspace> NavigateCommand { get; }
+
+    public IRelayCommand ClearLogCommand { get; }
+
+    public void NavigateTo(Workspace workspace) => CurrentWorkspace = workspace;
+
+    /// <summary>The whole log; JobDock reads it when it loads or expands.</summary>
+    public string LogText => _log.ToString();
+
+    /// <summary>Raised with each appended piece of text.</summary>
+    public event Action<string>? LogAppended;
+
+    public event Action? LogCleared;
+
+    /// <summary>The text is appended as given; callers end their lines themselves.</summary>
+    public void AppendLog(string text)
+    {
+        _log.Append(text);
+        LogAppended?.Invoke(text);
+    }
+
+    private void ClearLog()
+    {
+        _log.Clear();
+        LogCleared?.Invoke();
+    }
+
+    /// <summary>The toasts ToastHost shows, oldest first.</summary>
+    public ObservableCollection<ToastItem> Toasts { get; } = new();
+
+    /// <summary>
+    /// Shows a toast that closes itself after a few seconds unless the user closes it first. A
+    /// closed toast stays in the list until ToastHost's exit animation has played.
+    /// </summary>
+    public void ShowToast(string title, string message, ToastKind kind)
+    {
+        var toast = new ToastItem(title, message, kind);
+        toast.Closed += async (_, _) =>
+        {
+            await Task.Delay(ToastExitDelay);
+            Toasts.Remove(toast);
+        };
+        Toasts.Add(toast);
+        _ = CloseLaterAsync(toast);
+    }
+
+    private static async Task CloseLaterAsync(ToastItem toast)
+    {
+        await Task.Delay(ToastLifetime);
+        toast.Close();
+    }
+}
