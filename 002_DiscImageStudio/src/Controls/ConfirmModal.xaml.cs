@@ -24,7 +24,7 @@ public partial class ConfirmModal : System.Windows.Controls.UserControl
     public ConfirmModal()
     {
         InitializeComponent();
-        IsVisibleChanged += (_, args) =>
+        Root.IsVisibleChanged += (_, args) =>
         {
             // Focus is deferred to Input priority because the buttons are not focusable until
             // layout makes the overlay visible; Cancel gets it so Enter never confirms by default.
@@ -105,10 +105,10 @@ public partial class ConfirmModal : System.Windows.Controls.UserControl
     /// <param name="key">The pressed key.</param>
     public bool HandleKeyDown(Key key)
     {
-        if (_pending == null && _pendingThreeWay == null)
+        if (key != Key.Escape || (_pending == null && _pendingThreeWay == null))
             return false;
-        // Any key reaching here resolves as cancel while open, and returning true tells the caller
-        // the key was consumed; when idle the key is left unhandled.
+        // Escape resolves as cancel while open, and returning true tells the caller the key was
+        // consumed; other keys, and any key when idle, are left unhandled.
         Complete(_pendingThreeWay == null ? false : null); // Escape = cancel
         return true;
     }

@@ -51,6 +51,9 @@ public static class ExpanderAutoScroll
 
     private static void OnExpanded(object sender, RoutedEventArgs e)
     {
+        // Expanded bubbles, so an Expander nested inside this one raises it here too; only this
+        // one's own expansion scrolls.
+        if (!ReferenceEquals(e.OriginalSource, sender)) return;
         var expander = (Expander)sender;
         // Deferred to Loaded priority so the expanded content has been measured before positions
         // are read.

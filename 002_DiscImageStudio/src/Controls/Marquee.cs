@@ -42,5 +42,5 @@ internal static class Marquee
     /// <summary>
     /// A null animation removes the animation, so X goes back to its local value.
     /// </summary>
-    internal static void Stop(TranslateTransform target) => target?.BeginAnimation(TranslateTransform.XProperty, null);
+    internal static void Stop(TranslateTransform? target) => target?.BeginAnimation(TranslateTransform.XProperty, null);
 }

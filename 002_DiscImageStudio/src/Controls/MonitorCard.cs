@@ -100,20 +100,18 @@ public class MonitorCard : ContentControl
 
     private void UpdateHeader()
     {
-        // Until the template is applied these parts are null and the header is left unchanged.
-        if (_titleText is null || _subtitleText is null || _headerIcon is null)
-            return;
-
-        _titleText.Text = Title;
+        // Until the template is applied these parts are null; a part the template lacks only
+        // skips its own updates.
+        _titleText?.Text = Title;
         var icon = IconKind;
         // With no icon the old Kind is left in place; only its visibility changes.
         if (icon is not null)
-            _headerIcon.Kind = icon.Value;
-        _headerIcon.Visibility = icon is null ? Visibility.Collapsed : Visibility.Visible;
-        _titleText.Margin = icon is null ? new Thickness(0) : new Thickness(8, 0, 0, 0);
+            _headerIcon?.Kind = icon.Value;
+        _headerIcon?.Visibility = icon is null ? Visibility.Collapsed : Visibility.Visible;
+        _titleText?.Margin = icon is null ? new Thickness(0) : new Thickness(8, 0, 0, 0);
 
-        _subtitleText.Text = Subtitle;
-        _subtitleText.Visibility = string.IsNullOrWhiteSpace(Subtitle) ? Visibility.Collapsed : Visibility.Visible;
+        _subtitleText?.Text = Subtitle;
+        _subtitleText?.Visibility = string.IsNullOrWhiteSpace(Subtitle) ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private void UpdateActions()

@@ -23,6 +23,7 @@ public sealed class ProjectSaveTrail : FrameworkElement
 	private const double LapDurationMs = 1150;
 	private const double FadeInFraction = 0.07;
 	private const double FadeOutFraction = 0.18;
+	private const double SegmentCount = 30;
 	private const double PathSampleStep = 1.5;
 	private const double EaseX1 = 0.55;
 	private const double EaseY1 = 0.00;
@@ -37,8 +38,11 @@ public sealed class ProjectSaveTrail : FrameworkElement
 	private double _snapshotProgress;
 	private double _totalLength;
 	private Size _builtSize;
-	private Pen? _pen;
-	private Color _penColor;
+	private Pen[] _corePens = [];
+	private Pen[] _haloPens = [];
+	private Color _penCore;
+	private RadialGradientBrush? _glowBrush;
+	private SolidColorBrush? _headBrush;
 	private readonly Stopwatch _clock = new();
 	private readonly List<Point> _path = [];
 	private readonly List<double> _distances = [];
@@ -200,7 +204,9 @@ public sealed class ProjectSaveTrail : FrameworkElement
 		{
 			if (!_loop)
 			{
+				// The finished lap leaves no comet behind: the last frame's faint tail is dropped.
 				Stop();
+				_hasSnapshot = false;
 				InvalidateVisual();
 				return;
 			}
@@ -281,68 +287,147 @@ public sealed class ProjectSaveTrail : FrameworkElement
 			return;
 		}
 
-		EnsurePen();
-		drawingContext.PushOpacity(opacity);
-		foreach (var (start, end) in TrailSegments(progress, _totalLength, TrailLength, _loop))
+		var segments = TrailSegments(progress, _totalLength, TrailLength, _loop);
+		var length = 0.0;
+		foreach (var (start, end) in segments)
 		{
-			// Drops slivers under half a pixel, which would show only as round-cap dots.
-			if (end - start < 0.5)
-			{
-				continue;
-			}
-
-			drawingContext.DrawGeometry(null, _pen, BuildTrailGeometry(start, end));
+			length += end - start;
 		}
 
-		drawingContext.Pop();
-	}
-
-	private StreamGeometry BuildTrailGeometry(double tail, double head)
-	{
-		var geometry = new StreamGeometry();
-		using (var context = geometry.Open())
-		{
-			context.BeginFigure(PointAt(tail), isFilled: false, isClosed: false);
-			// _path[i] sits at arc length _distances[i]: walk the stored vertices that lie
-			// strictly inside the range, then finish on the interpolated head.
-			var index = _distances.BinarySearch(tail);
-			// An exact hit means the vertex is the tail itself, which already begins the figure,
-			// so the walk starts after it. A miss gives the complement of the next larger index.
-			var firstVertex = index >= 0 ? index + 1 : ~index;
-			for (var i = firstVertex; i < _distances.Count && _distances[i] < head; i++)
-			{
-				context.LineTo(_path[i], isStroked: true, isSmoothJoin: true);
-			}
-
-			context.LineTo(PointAt(head), isStroked: true, isSmoothJoin: true);
-		}
-
-		geometry.Freeze();
-		return geometry;
-	}
-
-	private void EnsurePen()
-	{
-		var color = ResolveColor();
-		var thickness = CoreThickness;
-		// The pen is frozen and reused. It is rebuilt only when the resolved colour or the
-		// thickness changes.
-		if (_pen is not null && _penColor == color && Math.Abs(_penThickness - thickness) < 0.001)
+		// A trail shorter than 1 DIP is not drawn.
+		if (length < 1)
 		{
 			return;
 		}
 
-		_penColor = color;
+		var core = ResolveColor();
+		var thickness = CoreThickness;
+		EnsureBrushes(core, thickness);
+
+		// One opacity layer covers halo, tail and head together. The Pop below must stay paired
+		// with it.
+		drawingContext.PushOpacity(opacity);
+
+		// The halo is drawn first so the core is painted over it.
+		DrawTail(drawingContext, segments, length, _haloPens);
+		DrawTail(drawingContext, segments, length, _corePens);
+
+		var point = PointAt(segments[^1].End);
+		var glowRadius = Math.Max(7, thickness * 4.5);
+
+		drawingContext.DrawEllipse(_glowBrush!, null, point, glowRadius, glowRadius);
+		drawingContext.DrawEllipse(_headBrush!, null, point, thickness * 1.15, thickness * 1.15);
+		drawingContext.Pop();
+	}
+
+	/// <summary>
+	/// Splits the trail into equal pieces, one per pen, with pen 0 at the tail. The pieces run over
+	/// the ranges in order, so a trail wrapped across the seam keeps one continuous ramp.
+	/// </summary>
+	private void DrawTail(
+		DrawingContext drawingContext,
+		(double Start, double End)[] segments,
+		double length,
+		Pen[] pens)
+	{
+		int count = pens.Length;
+
+		for (int index = 0; index < count; index++)
+		{
+			// For example, a 60 DIP trail and 30 pens give 2 DIP pieces.
+			double a = DistanceAlong(segments, length * index / count);
+			double b = DistanceAlong(segments, length * (index + 1) / count);
+
+			drawingContext.DrawLine(pens[index], PointAt(a), PointAt(b));
+		}
+	}
+
+	/// <summary>The perimeter position <paramref name="offset"/> along the trail from its tail.</summary>
+	private static double DistanceAlong((double Start, double End)[] segments, double offset)
+	{
+		foreach (var (start, end) in segments)
+		{
+			if (offset <= end - start)
+			{
+				return start + offset;
+			}
+
+			offset -= end - start;
+		}
+
+		return segments[^1].End;
+	}
+
+	private void EnsureBrushes(Color core, double thickness)
+	{
+		// Pens are rebuilt only when the color or thickness changes. Thickness is compared with a
+		// tolerance to absorb floating-point noise.
+		if (_corePens.Length == (int)SegmentCount &&
+			_penCore == core &&
+			Math.Abs(_penThickness - thickness) < 0.001)
+		{
+			return;
+		}
+
+		_penCore = core;
 		_penThickness = thickness;
-		var brush = new SolidColorBrush(color);
+
+		int segments = (int)SegmentCount;
+		_corePens = new Pen[segments];
+		_haloPens = new Pen[segments];
+
+		for (int index = 0; index < segments; index++)
+		{
+			double linear = (index + 1.0) / segments;
+			// Quadratic ramp from tail to head, so the tail fades out fast. Piece 1 of 30 gets
+			// (1/30)² ≈ 0.001 of the alpha, piece 15 gets 0.25 and piece 30 gets 1.
+			double alpha = linear * linear;
+
+			_corePens[index] = CreatePen(
+				Color.FromArgb((byte)Math.Round(core.A * alpha), core.R, core.G, core.B),
+				thickness);
+
+			// The halo is 3.2 times wider than the core. Its alpha peaks at 46 of 255, independent
+			// of the stroke's own alpha.
+			_haloPens[index] = CreatePen(
+				Color.FromArgb((byte)Math.Round(46 * alpha), core.R, core.G, core.B),
+				thickness * 3.2);
+		}
+
+		RadialGradientBrush glow = new()
+		{
+			GradientOrigin = new Point(0.5, 0.5),
+			Center = new Point(0.5, 0.5),
+			RadiusX = 0.5,
+			RadiusY = 0.5,
+		};
+
+		glow.GradientStops.Add(new GradientStop(Color.FromArgb(120, core.R, core.G, core.B), 0));
+		glow.GradientStops.Add(new GradientStop(Color.FromArgb(42, core.R, core.G, core.B), EaseX1));
+		glow.GradientStops.Add(new GradientStop(Color.FromArgb(0, core.R, core.G, core.B), 1));
+		// Frozen brushes and pens are cached across frames without change tracking.
+		glow.Freeze();
+
+		_glowBrush = glow;
+
+		SolidColorBrush head = new(Color.FromArgb(255, core.R, core.G, core.B));
+		head.Freeze();
+		_headBrush = head;
+	}
+
+	private static Pen CreatePen(Color color, double thickness)
+	{
+		SolidColorBrush brush = new(color);
 		brush.Freeze();
-		_pen = new Pen(brush, thickness)
+
+		Pen pen = new(brush, thickness)
 		{
 			StartLineCap = PenLineCap.Round,
 			EndLineCap = PenLineCap.Round,
-			LineJoin = PenLineJoin.Round,
 		};
-		_pen.Freeze();
+
+		pen.Freeze();
+		return pen;
 	}
 
 	/// <summary>
@@ -429,7 +514,7 @@ public sealed class ProjectSaveTrail : FrameworkElement
 		for (var i = 1; i < _path.Count; i++)
 		{
 			// AddPoint never stores two points closer than 0.01 px. This keeps the distances
-			// strictly increasing, which both BinarySearch calls rely on.
+			// strictly increasing, which the BinarySearch in PointAt relies on.
 			distance += (PointAtRaw(i) - PointAtRaw(i - 1)).Length;
 			_distances.Add(distance);
 		}
