@@ -31,14 +31,7 @@ public sealed class AppSettingsStore
     internal static string DataDirectory { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DiscImageStudio");
 
-    private readonly string _path;
-
-    public AppSettingsStore()
-        : this(Path.Combine(DataDirectory, "settings.json"))
-    {
-    }
-
-    internal AppSettingsStore(string path) => _path = path;
+    private readonly string _path = Path.Combine(DataDirectory, "settings.json");
 
     /// <summary>
     /// A missing, unreadable or broken file gives the defaults, so a bad file never stops the

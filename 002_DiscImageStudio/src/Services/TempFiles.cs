@@ -13,8 +13,6 @@ public static class TempFiles
 
     private static string _cacheDirectory = DefaultCacheDirectory;
 
-    public static string CacheDirectory => _cacheDirectory;
-
     /// <summary>
     /// A blank value selects the default folder. A folder that cannot be created returns false and
     /// leaves the current folder in use.

@@ -20,100 +20,221 @@ public partial class DiscParametersState : ObservableObject
 {
     // ---------------- DVD geometry ----------------
 
-    [ObservableProperty] private string _dvdInnerRadius = "24.0";
-    [ObservableProperty] private string _dvdOuterRadius = "58.0";
-    [ObservableProperty] private string _dvdTotalSectors = "2295104";
-    [ObservableProperty] private string _dvdPitchLinear = "0";
-    [ObservableProperty] private string _dvdPitchQuadratic = "0";
-    [ObservableProperty] private string _dvdPitchCubic = "0";
+    [ObservableProperty]
+    private string _dvdInnerRadius = "24.0";
 
-    [ObservableProperty] private string _dvdActualInnerRadius = "24.0";
-    [ObservableProperty] private string _dvdActualOuterRadius = "58.0";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(DvdActualPitchSummary))] private string _dvdActualPitchLinear = "0";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(DvdActualPitchSummary))] private string _dvdActualPitchQuadratic = "0";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(DvdActualPitchSummary))] private string _dvdActualPitchCubic = "0";
+    [ObservableProperty]
+    private string _dvdOuterRadius = "58.0";
+
+    [ObservableProperty]
+    private string _dvdTotalSectors = "2295104";
+
+    [ObservableProperty]
+    private string _dvdPitchLinear = "0";
+
+    [ObservableProperty]
+    private string _dvdPitchQuadratic = "0";
+
+    [ObservableProperty]
+    private string _dvdPitchCubic = "0";
+
+    [ObservableProperty]
+    private string _dvdActualInnerRadius = "24.0";
+
+    [ObservableProperty]
+    private string _dvdActualOuterRadius = "58.0";
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(DvdActualPitchSummary))]
+    private string _dvdActualPitchLinear = "0";
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(DvdActualPitchSummary))]
+    private string _dvdActualPitchQuadratic = "0";
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(DvdActualPitchSummary))]
+    private string _dvdActualPitchCubic = "0";
 
     // ---------------- Blu-ray geometry ----------------
 
-    [ObservableProperty] private string _bdInnerRadius = "24.0";
-    [ObservableProperty] private string _bdOuterRadius = "58.0";
-    [ObservableProperty] private string _bdTotalSectors = "12219392";
-    [ObservableProperty] private string _bdPitchLinear = "0";
-    [ObservableProperty] private string _bdPitchQuadratic = "0";
-    [ObservableProperty] private string _bdPitchCubic = "0";
+    [ObservableProperty]
+    private string _bdInnerRadius = "24.0";
 
-    [ObservableProperty] private string _bdActualInnerRadius = "24.0";
-    [ObservableProperty] private string _bdActualOuterRadius = "58.0";
-    [ObservableProperty] private string _bdActualPitchLinear = "0";
-    [ObservableProperty] private string _bdActualPitchQuadratic = "0";
-    [ObservableProperty] private string _bdActualPitchCubic = "0";
+    [ObservableProperty]
+    private string _bdOuterRadius = "58.0";
+
+    [ObservableProperty]
+    private string _bdTotalSectors = "12219392";
+
+    [ObservableProperty]
+    private string _bdPitchLinear = "0";
+
+    [ObservableProperty]
+    private string _bdPitchQuadratic = "0";
+
+    [ObservableProperty]
+    private string _bdPitchCubic = "0";
+
+    [ObservableProperty]
+    private string _bdActualInnerRadius = "24.0";
+
+    [ObservableProperty]
+    private string _bdActualOuterRadius = "58.0";
+
+    [ObservableProperty]
+    private string _bdActualPitchLinear = "0";
+
+    [ObservableProperty]
+    private string _bdActualPitchQuadratic = "0";
+
+    [ObservableProperty]
+    private string _bdActualPitchCubic = "0";
 
     // ---------------- CD geometry ----------------
 
-    [ObservableProperty] private string _cdInnerRadius = "24.5";
-    [ObservableProperty] private string _cdOuterRadius = "56.8";
-    [ObservableProperty] private string _cdSectors = "359849";
-    [ObservableProperty] private string _cdPitchLinear = "0";
-    [ObservableProperty] private string _cdPitchQuadratic = "0";
-    [ObservableProperty] private string _cdPitchCubic = "0";
+    [ObservableProperty]
+    private string _cdInnerRadius = "24.5";
 
-    [ObservableProperty] private string _cdActualInnerRadius = "24.5";
-    [ObservableProperty] private string _cdActualOuterRadius = "56.8";
-    [ObservableProperty] private string _cdActualPitchLinear = "0";
-    [ObservableProperty] private string _cdActualPitchQuadratic = "0";
-    [ObservableProperty] private string _cdActualPitchCubic = "0";
+    [ObservableProperty]
+    private string _cdOuterRadius = "56.8";
+
+    [ObservableProperty]
+    private string _cdSectors = "359849";
+
+    [ObservableProperty]
+    private string _cdPitchLinear = "0";
+
+    [ObservableProperty]
+    private string _cdPitchQuadratic = "0";
+
+    [ObservableProperty]
+    private string _cdPitchCubic = "0";
+
+    [ObservableProperty]
+    private string _cdActualInnerRadius = "24.5";
+
+    [ObservableProperty]
+    private string _cdActualOuterRadius = "56.8";
+
+    [ObservableProperty]
+    private string _cdActualPitchLinear = "0";
+
+    [ObservableProperty]
+    private string _cdActualPitchQuadratic = "0";
+
+    [ObservableProperty]
+    private string _cdActualPitchCubic = "0";
 
     // ---------------- Outputs ----------------
 
-    [ObservableProperty] private string _dvdOutputPath = string.Empty;
-    [ObservableProperty] private string _bdOutputPath = string.Empty;
-    [ObservableProperty] private string _cdOutputPath = string.Empty;
+    [ObservableProperty]
+    private string _dvdOutputPath = string.Empty;
 
-    [ObservableProperty] private string? _dvdDataDirectory;
-    [ObservableProperty] private string? _bdDataDirectory;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasCdFiles))] private string? _cdDataDirectory;
+    [ObservableProperty]
+    private string _bdOutputPath = string.Empty;
 
-    [ObservableProperty] private string _dvdVolumeLabel = "DVD_IMAGE";
-    [ObservableProperty] private string _bdVolumeLabel = "BD_IMAGE";
-    [ObservableProperty] private string _cdVolumeLabel = "CD_IMAGE";
+    [ObservableProperty]
+    private string _cdOutputPath = string.Empty;
 
-    [ObservableProperty] private bool _dvdFilesAtOuterRing;
-    [ObservableProperty] private bool _bdFilesAtOuterRing;
-    [ObservableProperty] private bool _cdFilesAtOuterRing;
+    [ObservableProperty]
+    private string? _dvdDataDirectory;
 
-    [ObservableProperty] private bool _cdWriteCue;
-    [ObservableProperty] private bool _cdInterleave;
+    [ObservableProperty]
+    private string? _bdDataDirectory;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasCdFiles))]
+    private string? _cdDataDirectory;
+
+    [ObservableProperty]
+    private string _dvdVolumeLabel = "DVD_IMAGE";
+
+    [ObservableProperty]
+    private string _bdVolumeLabel = "BD_IMAGE";
+
+    [ObservableProperty]
+    private string _cdVolumeLabel = "CD_IMAGE";
+
+    [ObservableProperty]
+    private bool _dvdFilesAtOuterRing;
+
+    [ObservableProperty]
+    private bool _bdFilesAtOuterRing;
+
+    [ObservableProperty]
+    private bool _cdFilesAtOuterRing;
+
+    [ObservableProperty]
+    private bool _cdWriteCue;
+
+    [ObservableProperty]
+    private bool _cdInterleave;
 
     // The source picture for generation, per family.
-    [ObservableProperty] private string _dvdImagePath = string.Empty;
-    [ObservableProperty] private string _bdImagePath = string.Empty;
-    [ObservableProperty] private string _cdImagePath = string.Empty;
+    [ObservableProperty]
+    private string _dvdImagePath = string.Empty;
+
+    [ObservableProperty]
+    private string _bdImagePath = string.Empty;
+
+    [ObservableProperty]
+    private string _cdImagePath = string.Empty;
 
     // ---------------- Blu-ray specifics ----------------
 
-    [ObservableProperty] private bool _bdInvertMapping;
-    [ObservableProperty] private string _bdDrawingStartSector = "0";
-    [ObservableProperty] private string _bdDrawingEndSectorExclusive = "0";
+    [ObservableProperty]
+    private bool _bdInvertMapping;
+
+    [ObservableProperty]
+    private string _bdDrawingStartSector = "0";
+
+    [ObservableProperty]
+    private string _bdDrawingEndSectorExclusive = "0";
 
     // ---------------- Preview inputs ----------------
 
-    [ObservableProperty] private string _dvdIsoPath = string.Empty;
-    [ObservableProperty] private string _bdIsoPath = string.Empty;
-    [ObservableProperty] private string _cdTrackPath = string.Empty;
+    [ObservableProperty]
+    private string _dvdIsoPath = string.Empty;
 
-    [ObservableProperty] private string _dvdPreviewSize = "2048";
-    [ObservableProperty] private string _bdPreviewSize = "2048";
-    [ObservableProperty] private string _cdPreviewSize = "2048";
+    [ObservableProperty]
+    private string _bdIsoPath = string.Empty;
 
-    [ObservableProperty] private string _dvdSamplesPerSector = "1";
-    [ObservableProperty] private string _cdSamplesPerSector = "1";
+    [ObservableProperty]
+    private string _cdTrackPath = string.Empty;
+
+    [ObservableProperty]
+    private string _dvdPreviewSize = "2048";
+
+    [ObservableProperty]
+    private string _bdPreviewSize = "2048";
+
+    [ObservableProperty]
+    private string _cdPreviewSize = "2048";
+
+    [ObservableProperty]
+    private string _dvdSamplesPerSector = "1";
+
+    [ObservableProperty]
+    private string _cdSamplesPerSector = "1";
 
     // ---------------- Tone ----------------
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Tone))] private double _toneDitherStrength = ToneProfile.Photo.DitherStrength;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Tone))] private int _toneLevels = ToneProfile.Photo.Levels;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Tone))] private double _toneBrightness = ToneProfile.Photo.Brightness;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Tone))] private bool _toneSrgbLinearization = ToneProfile.Photo.SrgbLinearization;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Tone))]
+    private double _toneDitherStrength = ToneProfile.Photo.DitherStrength;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Tone))]
+    private int _toneLevels = ToneProfile.Photo.Levels;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Tone))]
+    private double _toneBrightness = ToneProfile.Photo.Brightness;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Tone))]
+    private bool _toneSrgbLinearization = ToneProfile.Photo.SrgbLinearization;
 
     /// <summary>The tone fields as a profile; not normalized, callers normalize as they need.</summary>
     public ToneProfile Tone => new(ToneDitherStrength, ToneLevels, ToneBrightness, ToneSrgbLinearization);
@@ -175,20 +296,15 @@ public partial class DiscParametersState : ObservableObject
 
     private static readonly JsonSerializerOptions PresetJsonOptions = new() { WriteIndented = true };
 
-    private readonly string _userPresetsPath;
-
-    public DiscParametersState()
-        : this(Path.Combine(AppSettingsStore.DataDirectory, "presets.json"))
-    {
-    }
+    /// <summary>User presets are kept beside the settings.</summary>
+    private readonly string _userPresetsPath = Path.Combine(AppSettingsStore.DataDirectory, "presets.json");
 
     /// <summary>
     /// A missing or unreadable preset file leaves only the built-in presets at start; adding or
     /// removing a preset reads the file again and refuses to overwrite one it cannot read.
     /// </summary>
-    internal DiscParametersState(string userPresetsPath)
+    public DiscParametersState()
     {
-        _userPresetsPath = userPresetsPath;
         UserPresetFile file;
         try
         {
@@ -212,8 +328,9 @@ public partial class DiscParametersState : ObservableObject
 
     /// <summary>
     /// Saves the geometry as a user preset of the family (id "user-…") and returns its name.
-    /// Invalid values throw ArgumentException or OverflowException; a preset file that cannot be
-    /// read throws InvalidDataException, and one that cannot be written InvalidOperationException.
+    /// Invalid values throw ArgumentException or OverflowException; a preset file that does not
+    /// parse throws InvalidDataException, and one that cannot be read or written
+    /// InvalidOperationException.
     /// </summary>
     public string AddUserPreset(OpticalDiscFamily family, string name, double innerMm, double outerMm, long sectors,
         double pitchLinear, double pitchQuadratic, double pitchCubic, bool invertMapping)
@@ -224,27 +341,28 @@ public partial class DiscParametersState : ObservableObject
         DvdTrackGeometry.ValidatePitchCoefficients(pitchLinear, pitchQuadratic, pitchCubic);
         string id = "user-" + Guid.NewGuid().ToString("N");
 
-        UserPresetFile file = ReadUserPresets();
-        switch (family)
-        {
-            case OpticalDiscFamily.Dvd:
-                file.Dvd.Add(new DvdDiscPreset(id, displayName, string.Empty, checked((uint)sectors), innerMm, outerMm,
-                    PitchLinear: pitchLinear, PitchQuadratic: pitchQuadratic, PitchCubic: pitchCubic));
-                break;
-            case OpticalDiscFamily.BluRay:
-                var geometry = new BluRayDiscParameters(checked((uint)sectors), 1, innerMm, outerMm, 0.0,
-                    pitchLinear, pitchQuadratic, pitchCubic);
-                geometry.Validate();
-                file.BluRay.Add(new BluRayDiscPreset(id, displayName, 1, geometry, invertMapping));
-                break;
-            default:
-                file.Cd.Add(new CdDiscPreset(id, displayName, string.Empty, sectors, innerMm, outerMm,
-                    PitchLinear: pitchLinear, PitchQuadratic: pitchQuadratic, PitchCubic: pitchCubic));
-                break;
-        }
-
+        UserPresetFile file;
         try
         {
+            file = ReadUserPresets();
+            switch (family)
+            {
+                case OpticalDiscFamily.Dvd:
+                    file.Dvd.Add(new DvdDiscPreset(id, displayName, string.Empty, checked((uint)sectors), innerMm, outerMm,
+                        PitchLinear: pitchLinear, PitchQuadratic: pitchQuadratic, PitchCubic: pitchCubic));
+                    break;
+                case OpticalDiscFamily.BluRay:
+                    var geometry = new BluRayDiscParameters(checked((uint)sectors), 1, innerMm, outerMm, 0.0,
+                        pitchLinear, pitchQuadratic, pitchCubic);
+                    geometry.Validate();
+                    file.BluRay.Add(new BluRayDiscPreset(id, displayName, 1, geometry, invertMapping));
+                    break;
+                default:
+                    file.Cd.Add(new CdDiscPreset(id, displayName, string.Empty, sectors, innerMm, outerMm,
+                        PitchLinear: pitchLinear, PitchQuadratic: pitchQuadratic, PitchCubic: pitchCubic));
+                    break;
+            }
+
             WriteUserPresets(file);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
