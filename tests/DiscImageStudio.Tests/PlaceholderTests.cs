@@ -1,2 +1,0 @@
-namespace DiscImageStudio.Tests;
-public class PlaceholderTests { [Fact] public void Builds() { } }
