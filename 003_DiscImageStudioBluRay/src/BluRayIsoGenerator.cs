@@ -111,7 +111,7 @@ public sealed class BluRayIsoPlan
 }
 
 /// <summary>
-/// Builds a UDF 2.50 image and emits it as one continuous spiral.
+/// Builds a UDF 2.01 image and emits it as one continuous spiral.
 /// </summary>
 public static class BluRayIsoGenerator
 {
@@ -140,7 +140,7 @@ public static class BluRayIsoGenerator
     }
 
     /// <summary>
-    /// Prepares a deterministic UDF 2.50 plan before writing any sector data.
+    /// Prepares a deterministic UDF 2.01 plan before writing any sector data.
     /// Supplying a timestamp makes UDF IDs and metadata reproducible.
     /// </summary>
     public static BluRayIsoPlan Prepare(BluRayDiscParameters disc, string? dataDirectory = null,
