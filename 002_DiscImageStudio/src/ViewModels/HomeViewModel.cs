@@ -146,6 +146,7 @@ public class HomeViewModel : ObservableObject
             OnPropertyChanged(nameof(IsProjectOpen));
             OnPropertyChanged(nameof(IsProjectOpenVisibility));
             OnPropertyChanged(nameof(CurrentProjectName));
+            ContinueProjectCommand.NotifyCanExecuteChanged();
         }
     }
 

@@ -29,7 +29,7 @@ public partial class ProjectDialogViewModel : ObservableObject
     public IReadOnlyList<string> TemplateCategories { get; } = new[] { L.T("最近"), "CD", "DVD", L.T("蓝光") };
 
     public ProjectDialogViewModel(DiscParametersState state, ProjectDialogRequest request)
-        : this(state, request, new RecentTemplateStore())
+        : this(state, request, new RecentTemplateStore(), request.ProjectDirectory ?? string.Empty)
     {
     }
 
@@ -61,7 +61,8 @@ public partial class ProjectDialogViewModel : ObservableObject
 
         if (_editMode)
         {
-            Name = L.T("工程设置");
+            // Edit mode keeps the project's own name and folder (the directory is passed above).
+            Name = request.ProjectName ?? string.Empty;
         }
         else
         {
@@ -80,12 +81,11 @@ public partial class ProjectDialogViewModel : ObservableObject
 
             if (preselected is not null)
             {
-                // The category is set before the template: the category handler keeps the current
-                // selection only if it is visible there, otherwise it picks the first visible
-                // tile.
+                // The template is set before the category, so it is the first one applied and
+                // names the project; the category handler then keeps it, as it is visible there.
+                SelectedTemplate = preselected;
                 TemplateCategoryIndex = CategoryForFamily(preselected.Family);
                 Family = preselected.Family;
-                SelectedTemplate = preselected;
             }
             else
             {
@@ -156,10 +156,10 @@ public partial class ProjectDialogViewModel : ObservableObject
     /// 解析不了就退回该盘型的默认值，这样换模板的一瞬间不会闪回零。
     /// </summary>
     public double InnerRadiusValue =>
-        TryParseMm(InnerRadiusText) ?? (IsBluRay || IsDvd ? 24d : 24.5);
+        ParameterParser.TryParseMm(InnerRadiusText) ?? (IsBluRay || IsDvd ? 24d : 24.5);
 
     public double OuterRadiusValue =>
-        TryParseMm(OuterRadiusText) ?? (IsBluRay || IsDvd ? 58d : 56.8);
+        ParameterParser.TryParseMm(OuterRadiusText) ?? (IsBluRay || IsDvd ? 58d : 56.8);
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsCd), nameof(IsDvd), nameof(IsBluRay), nameof(FamilyIndex),
@@ -491,8 +491,7 @@ public partial class ProjectDialogViewModel : ObservableObject
         _templateInvertMapping = Family == OpticalDiscFamily.BluRay && _state.BdInvertMapping;
 
         // A null PresetId means a blank tile, or no selection at all, and both load the family
-        // defaults. The CD defaults leave the pitch fields as they are, since ParseGeometry only
-        // reads pitch for DVD.
+        // defaults, constant pitch included.
         if (tile?.PresetId is null)
         {
             switch (Family)
@@ -520,6 +519,9 @@ public partial class ProjectDialogViewModel : ObservableObject
                     InnerRadiusText = "24.5";
                     OuterRadiusText = "56.8";
                     SectorsText = "359849";
+                    PitchLinearText = "0";
+                    PitchQuadraticText = "0";
+                    PitchCubicText = "0";
                     break;
             }
 
@@ -553,11 +555,9 @@ public partial class ProjectDialogViewModel : ObservableObject
                 InnerRadiusText = parameters.InnerRadiusMm.ToString("R", CultureInfo.InvariantCulture);
                 OuterRadiusText = parameters.OuterRadiusMm.ToString("R", CultureInfo.InvariantCulture);
                 SectorsText = parameters.TotalSectors.ToString(CultureInfo.InvariantCulture);
-                // Blu-ray presets carry no pitch coefficients; the fields are zeroed so text left
-                // over from a DVD preset is not saved with the project.
-                PitchLinearText = "0";
-                PitchQuadraticText = "0";
-                PitchCubicText = "0";
+                PitchLinearText = parameters.PitchLinear.ToString("R", CultureInfo.InvariantCulture);
+                PitchQuadraticText = parameters.PitchQuadratic.ToString("R", CultureInfo.InvariantCulture);
+                PitchCubicText = parameters.PitchCubic.ToString("R", CultureInfo.InvariantCulture);
                 _templateInvertMapping = preset.InvertMapping;
             }
 
@@ -570,6 +570,9 @@ public partial class ProjectDialogViewModel : ObservableObject
             InnerRadiusText = cd.InnerRadiusMm.ToString("R", CultureInfo.InvariantCulture);
             OuterRadiusText = cd.OuterRadiusMm.ToString("R", CultureInfo.InvariantCulture);
             SectorsText = cd.Sectors.ToString(CultureInfo.InvariantCulture);
+            PitchLinearText = cd.PitchLinear.ToString("R", CultureInfo.InvariantCulture);
+            PitchQuadraticText = cd.PitchQuadratic.ToString("R", CultureInfo.InvariantCulture);
+            PitchCubicText = cd.PitchCubic.ToString("R", CultureInfo.InvariantCulture);
         }
     }
 
@@ -639,8 +642,8 @@ public partial class ProjectDialogViewModel : ObservableObject
     /// <summary>解析并校验当前几何输入（和 OK 同一套规则）；失败抛 ArgumentException / FormatException。</summary>
     private (double innerRadius, double outerRadius, long sectors, double pitchLinear, double pitchQuadratic, double pitchCubic) ParseGeometry()
     {
-        var innerRadius = ParseField(InnerRadiusText, L.T("内半径"));
-        var outerRadius = ParseField(OuterRadiusText, L.T("外半径"));
+        var innerRadius = ParameterParser.ParsePositiveDouble(InnerRadiusText, L.T("内半径"));
+        var outerRadius = ParameterParser.ParsePositiveDouble(OuterRadiusText, L.T("外半径"));
 
         // Sectors accept only an invariant-culture integer; a value that does not fit in a long
         // throws OverflowException, which Confirm and SaveAsPreset both catch.
@@ -685,18 +688,12 @@ public partial class ProjectDialogViewModel : ObservableObject
             throw new ArgumentException(L.T("外半径必须大于内半径。"));
         }
 
-        var pitchLinear = 0d;
-        var pitchQuadratic = 0d;
-        var pitchCubic = 0d;
-        // Pitch coefficients are only read and validated for DVD; every other family returns zero,
-        // whatever the text fields hold.
-        if (IsDvd)
-        {
-            pitchLinear = ParseNumber(PitchLinearText, L.T("相对一次项"));
-            pitchQuadratic = ParseNumber(PitchQuadraticText, L.T("相对二次项"));
-            pitchCubic = ParseNumber(PitchCubicText, L.T("相对三次项"));
-            DvdTrackGeometry.ValidatePitchCoefficients(pitchLinear, pitchQuadratic, pitchCubic);
-        }
+        // Pitch coefficients are read and validated for every family, since projects and presets
+        // keep them for CD, DVD and Blu-ray alike.
+        var pitchLinear = ParameterParser.ParseDouble(PitchLinearText, L.T("相对一次项"));
+        var pitchQuadratic = ParameterParser.ParseDouble(PitchQuadraticText, L.T("相对二次项"));
+        var pitchCubic = ParameterParser.ParseDouble(PitchCubicText, L.T("相对三次项"));
+        DvdTrackGeometry.ValidatePitchCoefficients(pitchLinear, pitchQuadratic, pitchCubic);
         return (innerRadius, outerRadius, sectors, pitchLinear, pitchQuadratic, pitchCubic);
     }
 
@@ -835,33 +832,6 @@ public partial class ProjectDialogViewModel : ObservableObject
             SavedPresetMessage = string.Empty;
             ErrorMessage = L.F($"无法删除预设：{ex.Message}");
         }
-    }
-
-    /// <summary>
-    /// 半径文本 → mm 数；只认大于零的有限数。
-    /// </summary>
-    private static double? TryParseMm(string raw)
-        => (double.TryParse(raw.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
-            || double.TryParse(raw.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out value))
-           && double.IsFinite(value) && value > 0d
-            ? value
-            : null;
-
-    private static double ParseField(string raw, string field) => TryParseMm(raw) ?? throw new FormatException(L.F($"{field}不是有效数字。"));
-
-    /// <summary>
-    /// Unlike TryParseMm this accepts zero and negative values, because pitch coefficients can be
-    /// signed; NaN and infinity are still rejected.
-    /// </summary>
-    private static double ParseNumber(string raw, string field)
-    {
-        if (double.TryParse(raw.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
-            || double.TryParse(raw.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out value))
-        {
-            return double.IsFinite(value) ? value : throw new FormatException(L.F($"{field}不是有效数字。"));
-        }
-
-        throw new FormatException(L.F($"{field}不是有效数字。"));
     }
 
     private static string SanitizeFileName(string name)

@@ -9,7 +9,7 @@ using DiscImageStudio.Localization;
 /// One tile shown on the user-facing <b>Create From Template</b> surface: a preset's id, title, detail,
 /// disc family and optional contributor, plus the presentation helpers the tile binds to.
 /// </summary>
-public sealed record ProjectTemplateTile(string PresetId, string Title, string Detail, OpticalDiscFamily Family, string Contributor = null)
+public sealed record ProjectTemplateTile(string? PresetId, string Title, string Detail, OpticalDiscFamily Family, string? Contributor = null)
 {
     /// <summary>The family's short chip-row label (DVD / BD / CD).</summary>
     public string FamilyLabel => this.Family switch
