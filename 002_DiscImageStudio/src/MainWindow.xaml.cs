@@ -6,26 +6,32 @@ using System.Windows.Input;
 using DiscImageStudio.Localization;
 using DiscImageStudio.Services;
 using DiscImageStudio.ViewModels;
+using DiscImageStudio.Views;
+using Microsoft.Win32;
 
 namespace DiscImageStudio;
 
 /// <summary>
 /// The composition root: creates the shared state and the shell, shows the workspace the shell
-/// navigates to, and owns the theme and language settings.
+/// navigates to, owns the theme and language settings and shows the file dialogs the view models
+/// ask for.
 /// </summary>
-public partial class MainWindow : Window
+public partial class MainWindow : Window, IShellDialogs
 {
     private readonly AppSettings _settings;
     private readonly AppSettingsStore _settingsStore;
     private readonly DiscParametersState _state;
     private readonly ShellViewModel _shell;
+    // Each page is created when first shown and kept, so it keeps its state between visits.
+    private DesignView? _designView;
 
     public MainWindow(AppSettings settings, AppSettingsStore settingsStore)
     {
         _settings = settings;
         _settingsStore = settingsStore;
         _state = new DiscParametersState();
-        _shell = new ShellViewModel();
+        _shell = new ShellViewModel(_state, Dispatcher);
+        _shell.Dialogs = this;
 
         InitializeComponent();
         DataContext = _shell;
@@ -64,6 +70,7 @@ public partial class MainWindow : Window
     {
         WorkspaceHost.Content = workspace switch
         {
+            Workspace.Design => _designView ??= new DesignView(_shell.Design),
             // Burn and Calibration stay empty.
             _ => null,
         };
@@ -96,6 +103,25 @@ public partial class MainWindow : Window
         {
             _shell.ShowToast(L.T("设置未能保存"), ex.Message, ToastKind.Warning);
         }
+    }
+
+    public string[]? PickImages()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = L.T("导入图片"),
+            Filter = L.T("图片") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff|" + L.T("所有文件") + "|*.*",
+            Multiselect = true,
+        };
+        return dialog.ShowDialog(this) == true ? dialog.FileNames : null;
+    }
+
+    public string? PickFolder(string title, string? initialDirectory)
+    {
+        var dialog = new OpenFolderDialog { Title = title };
+        if (!string.IsNullOrWhiteSpace(initialDirectory) && Directory.Exists(initialDirectory))
+            dialog.InitialDirectory = initialDirectory;
+        return dialog.ShowDialog(this) == true ? dialog.FolderName : null;
     }
 
     private void About_Click(object sender, RoutedEventArgs e)

@@ -102,34 +102,7 @@ public partial class DesignLayerViewModel : ObservableObject
 
         // The thumbnail is decoded only on the first successful load, so reloading the same layer
         // keeps the earlier one instead of decoding the file again.
-        Thumbnail ??= DecodeThumbnail();
+        Thumbnail ??= DesignComposer.DecodeThumbnail(ImagePath);
         return true;
-    }
-
-    /// <summary>
-    /// A 96px-wide decode of the same file for the layer list.
-    /// </summary>
-    private BitmapSource? DecodeThumbnail()
-    {
-        try
-        {
-            using FileStream stream = new(ImagePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var decoded = new BitmapImage();
-            decoded.BeginInit();
-            // OnLoad reads the whole stream before EndInit returns, so the bitmap stays valid
-            // after the using block closes the file.
-            decoded.CacheOption = BitmapCacheOption.OnLoad;
-            decoded.DecodePixelWidth = 96;
-            decoded.StreamSource = stream;
-            decoded.EndInit();
-            // Frozen so the thumbnail can be used from threads other than the one that decoded it.
-            decoded.Freeze();
-            return decoded;
-        }
-        catch (Exception)
-        {
-            // A thumbnail is decoration only; a failed decode must never gate adding the layer.
-            return null;
-        }
     }
 }

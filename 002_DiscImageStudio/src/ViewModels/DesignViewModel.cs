@@ -547,6 +547,9 @@ public partial class DesignViewModel : ObservableObject
         {
             return _lastExportPath;
         }
+        // The revision is read with the items, before the render: an edit made while it runs bumps
+        // the revision, so this output is not taken as current and the next call renders again.
+        var revision = _compositeRevision;
         var items = BuildRenderItems();
         var tempName = Family switch
         {
@@ -560,7 +563,7 @@ public partial class DesignViewModel : ObservableObject
             DesignComposer.Render(items, CanvasOuterRadiusMm, 8192, outputPath);
             return 0;
         });
-        _exportRenderedRevision = _compositeRevision;
+        _exportRenderedRevision = revision;
         _lastExportPath = outputPath;
         return outputPath;
     }

@@ -1,14 +1,16 @@
 using System.Collections.ObjectModel;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using DiscImageStudio.Localization;
 
 namespace DiscImageStudio.ViewModels;
 
 /// <summary>
-/// The main window's view model: the current workspace, the busy flag, the job log and the
-/// toasts. Every member is used from the UI thread.
+/// The main window's view model: the current workspace, the busy flag, the job log, the toasts
+/// and the pages' view models. Every member is used from the UI thread.
 /// </summary>
 public partial class ShellViewModel : ObservableObject
 {
@@ -18,11 +20,22 @@ public partial class ShellViewModel : ObservableObject
 
     private readonly StringBuilder _log = new();
 
-    public ShellViewModel()
+    public ShellViewModel(DiscParametersState state, Dispatcher dispatcher)
     {
         NavigateCommand = new RelayCommand<Workspace>(NavigateTo);
         ClearLogCommand = new RelayCommand(ClearLog);
+        Export = new ExportViewModel(this, state);
+        Design = new DesignViewModel(this, state, dispatcher);
+        // The shell lives as long as the app, so the static event never outlives it.
+        L.LanguageChanged += (_, _) => Design.Relocalize();
     }
+
+    /// <summary>The file dialogs; the main window sets itself here.</summary>
+    public IShellDialogs? Dialogs { get; set; }
+
+    public DesignViewModel Design { get; }
+
+    public ExportViewModel Export { get; }
 
     [ObservableProperty]
     private Workspace _currentWorkspace = Workspace.Home;

@@ -1,0 +1,11 @@
+namespace DiscImageStudio.ViewModels;
+
+/// <summary>The file dialogs the view models ask the main window for.</summary>
+public interface IShellDialogs
+{
+    /// <summary>Image files to import, or null when the user cancels.</summary>
+    string[]? PickImages();
+
+    /// <summary>A folder, starting in <paramref name="initialDirectory"/> when it exists; null when the user cancels.</summary>
+    string? PickFolder(string title, string? initialDirectory);
+}
