@@ -17,7 +17,7 @@ namespace DiscImageStudio.ViewModels;
 /// </summary>
 public sealed partial class ToneViewModel : ObservableObject
 {
-    /// <summary>Pixel width of the preview; the card shows it at most 200 px wide.</summary>
+    /// <summary>Pixel width of the preview image; the rail shows it about 200 px wide, wider only when stacked.</summary>
     private const int PreviewSize = 400;
 
     private readonly ShellViewModel _shell;
