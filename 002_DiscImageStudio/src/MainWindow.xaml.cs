@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using DiscImageStudio.Core;
 using DiscImageStudio.Localization;
 using DiscImageStudio.Services;
 using DiscImageStudio.ViewModels;
@@ -13,8 +14,8 @@ namespace DiscImageStudio;
 
 /// <summary>
 /// The composition root: creates the shared state and the shell, shows the workspace the shell
-/// navigates to, owns the theme and language settings and shows the file dialogs the view models
-/// ask for.
+/// navigates to, owns the theme and language settings and shows the file dialogs, the project
+/// dialog and the confirmations the view models ask for.
 /// </summary>
 public partial class MainWindow : Window, IShellDialogs
 {
@@ -24,13 +25,15 @@ public partial class MainWindow : Window, IShellDialogs
     private readonly ShellViewModel _shell;
     // Each page is created when first shown and kept, so it keeps its state between visits.
     private DesignView? _designView;
+    // Set once the user has answered for the unsaved changes, so the second Close goes through.
+    private bool _closeConfirmed;
 
     public MainWindow(AppSettings settings, AppSettingsStore settingsStore)
     {
         _settings = settings;
         _settingsStore = settingsStore;
         _state = new DiscParametersState();
-        _shell = new ShellViewModel(_state, Dispatcher);
+        _shell = new ShellViewModel(_state, Dispatcher, new RecentProjectStore());
         _shell.Dialogs = this;
 
         InitializeComponent();
@@ -54,6 +57,22 @@ public partial class MainWindow : Window, IShellDialogs
                 e.Handled = true;
         };
         SourceInitialized += (_, _) => WindowCorners.Apply(this);
+        Closing += MainWindow_Closing;
+    }
+
+    /// <summary>
+    /// Unsaved changes hold the window open until the user saves, discards or stays; the answer
+    /// comes after Closing has returned, so the window is closed again then.
+    /// </summary>
+    private async void MainWindow_Closing(object? sender, CancelEventArgs e)
+    {
+        if (_closeConfirmed || !_shell.HasUnsavedChanges)
+            return;
+        e.Cancel = true;
+        if (!await _shell.ConfirmLeaveProjectAsync())
+            return;
+        _closeConfirmed = true;
+        Close();
     }
 
     private void Shell_PropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -123,6 +142,25 @@ public partial class MainWindow : Window, IShellDialogs
             dialog.InitialDirectory = initialDirectory;
         return dialog.ShowDialog(this) == true ? dialog.FolderName : null;
     }
+
+    public string? PickProjectFile()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = L.T("打开工程"),
+            Filter = L.T(ProjectJsonStore.FileFilter),
+        };
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
+    }
+
+    public ProjectDialogResult? ShowProjectDialog(ProjectDialogViewModel viewModel)
+        => ProjectDialogWindow.Show(this, viewModel);
+
+    /// <summary>A confirmation already open (the user closing the window meanwhile) counts as staying.</summary>
+    public Task<bool?> ConfirmLeaveAsync(string projectName)
+        => Confirm.IsOpen
+            ? Task.FromResult<bool?>(null)
+            : Confirm.ShowThreeWayAsync(L.T("保存更改？"), L.F($"“{projectName}”有未保存的更改。"), L.T("保存"), L.T("不保存"));
 
     private void About_Click(object sender, RoutedEventArgs e)
         => new AboutWindow(new AboutViewModel()) { Owner = this }.ShowDialog();

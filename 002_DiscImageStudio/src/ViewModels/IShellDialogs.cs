@@ -8,4 +8,16 @@ public interface IShellDialogs
 
     /// <summary>A folder, starting in <paramref name="initialDirectory"/> when it exists; null when the user cancels.</summary>
     string? PickFolder(string title, string? initialDirectory);
+
+    /// <summary>A project file to open, or null when the user cancels.</summary>
+    string? PickProjectFile();
+
+    /// <summary>Shows the project dialog over the main window; null when the user cancels.</summary>
+    ProjectDialogResult? ShowProjectDialog(ProjectDialogViewModel viewModel);
+
+    /// <summary>
+    /// Asks what to do with the unsaved changes of <paramref name="projectName"/>: true saves,
+    /// false discards, null stays.
+    /// </summary>
+    Task<bool?> ConfirmLeaveAsync(string projectName);
 }
