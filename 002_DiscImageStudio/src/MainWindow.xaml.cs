@@ -24,6 +24,7 @@ public partial class MainWindow : Window, IShellDialogs
     private readonly DiscParametersState _state;
     private readonly ShellViewModel _shell;
     // Each page is created when first shown and kept, so it keeps its state between visits.
+    private HomeView? _homeView;
     private DesignView? _designView;
     // Set once the user has answered for the unsaved changes, so the second Close goes through.
     private bool _closeConfirmed;
@@ -89,6 +90,7 @@ public partial class MainWindow : Window, IShellDialogs
     {
         WorkspaceHost.Content = workspace switch
         {
+            Workspace.Home => _homeView ??= new HomeView(_shell.Home),
             Workspace.Design => _designView ??= new DesignView(_shell.Design),
             // Burn and Calibration stay empty.
             _ => null,

@@ -41,12 +41,16 @@ public partial class ShellViewModel : ObservableObject
         Export = new ExportViewModel(this, state);
         Design = new DesignViewModel(this, state, dispatcher);
         Design.DesignEdited += () => HasUnsavedChanges = IsProjectOpen;
+        Home = new HomeViewModel(this, state, recentStore);
         // The shell lives as long as the app, so the static event never outlives it.
         L.LanguageChanged += (_, _) => Design.Relocalize();
+        L.LanguageChanged += (_, _) => Home.Relocalize();
     }
 
     /// <summary>The file dialogs; the main window sets itself here.</summary>
     public IShellDialogs? Dialogs { get; set; }
+
+    public HomeViewModel Home { get; }
 
     public DesignViewModel Design { get; }
 
@@ -377,6 +381,7 @@ public partial class ShellViewModel : ObservableObject
         CurrentProject = document;
         HasUnsavedChanges = false;
         _recentStore.Add(new RecentProjectEntry(path, document.Name, document.Family, document.ThumbnailPngBase64));
+        Home.RefreshRecentProjects();
     }
 
     /// <summary>What reading, checking or writing a project can throw.</summary>
