@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using DiscImageStudio.BluRay;
 using DiscImageStudio.Localization;
 using DiscImageStudio.Services;
 using DiscImageStudio.ViewModels;
@@ -24,13 +25,17 @@ public partial class MainWindow : Window, IShellDialogs
     private readonly ShellViewModel _shell;
     // Each page is created when first shown and kept, so it keeps its state between visits.
     private DesignView? _designView;
+    private LivePreviewView? _previewView;
+    private ExportView? _exportView;
 
     public MainWindow(AppSettings settings, AppSettingsStore settingsStore)
     {
         _settings = settings;
         _settingsStore = settingsStore;
         _state = new DiscParametersState();
-        _shell = new ShellViewModel(_state, Dispatcher);
+        // The module applies the tone itself, so its loader reads the picture without one.
+        var bluRayModule = new BluRayDiscModule((path, token) => BluRayImageLoader.Load(path, null, token));
+        _shell = new ShellViewModel(_state, Dispatcher, bluRayModule);
         _shell.Dialogs = this;
 
         InitializeComponent();
@@ -63,14 +68,16 @@ public partial class MainWindow : Window, IShellDialogs
     }
 
     /// <summary>
-    /// The Home, Design, Preview and Export views join here with the issues that bring them; Burn
-    /// and Calibration have no view in these sources, so they show an empty area.
+    /// The Home view joins here with the issue that brings it; Burn and Calibration have no view
+    /// in these sources, so they show an empty area.
     /// </summary>
     private void ShowWorkspace(Workspace workspace)
     {
         WorkspaceHost.Content = workspace switch
         {
             Workspace.Design => _designView ??= new DesignView(_shell.Design),
+            Workspace.Preview => _previewView ??= new LivePreviewView(_shell.Preview),
+            Workspace.Export => _exportView ??= new ExportView(_shell.Export),
             // Burn and Calibration stay empty.
             _ => null,
         };
@@ -122,6 +129,32 @@ public partial class MainWindow : Window, IShellDialogs
         if (!string.IsNullOrWhiteSpace(initialDirectory) && Directory.Exists(initialDirectory))
             dialog.InitialDirectory = initialDirectory;
         return dialog.ShowDialog(this) == true ? dialog.FolderName : null;
+    }
+
+    public string? PickFile(string title, string filter, string? currentPath)
+    {
+        var dialog = new OpenFileDialog { Title = title, Filter = filter };
+        StartBeside(dialog, currentPath);
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
+    }
+
+    public string? PickSaveFile(string title, string filter, string? currentPath)
+    {
+        var dialog = new SaveFileDialog { Title = title, Filter = filter };
+        StartBeside(dialog, currentPath);
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
+    }
+
+    /// <summary>Proposes the current file's name and opens in its folder when that exists.</summary>
+    private static void StartBeside(FileDialog dialog, string? currentPath)
+    {
+        if (string.IsNullOrWhiteSpace(currentPath))
+            return;
+        string path = currentPath.Trim();
+        dialog.FileName = Path.GetFileName(path);
+        string? directory = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(directory) && Directory.Exists(directory))
+            dialog.InitialDirectory = directory;
     }
 
     private void About_Click(object sender, RoutedEventArgs e)

@@ -8,4 +8,10 @@ public interface IShellDialogs
 
     /// <summary>A folder, starting in <paramref name="initialDirectory"/> when it exists; null when the user cancels.</summary>
     string? PickFolder(string title, string? initialDirectory);
+
+    /// <summary>An existing file, starting beside <paramref name="currentPath"/>; null when the user cancels.</summary>
+    string? PickFile(string title, string filter, string? currentPath);
+
+    /// <summary>A file to write, proposing <paramref name="currentPath"/>; null when the user cancels.</summary>
+    string? PickSaveFile(string title, string filter, string? currentPath);
 }

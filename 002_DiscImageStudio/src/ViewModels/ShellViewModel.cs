@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using DiscImageStudio.Core;
 using DiscImageStudio.Localization;
 
 namespace DiscImageStudio.ViewModels;
@@ -20,14 +21,26 @@ public partial class ShellViewModel : ObservableObject
 
     private readonly StringBuilder _log = new();
 
-    public ShellViewModel(DiscParametersState state, Dispatcher dispatcher)
+    /// <param name="bluRayModule">The program's Blu-ray engine, which the Export page runs.</param>
+    public ShellViewModel(DiscParametersState state, Dispatcher dispatcher, IOpticalDiscModule bluRayModule)
     {
         NavigateCommand = new RelayCommand<Workspace>(NavigateTo);
         ClearLogCommand = new RelayCommand(ClearLog);
-        Export = new ExportViewModel(this, state);
+        string IsoFilter() => L.T("ISO 镜像") + "|*.iso|" + L.T("所有文件") + "|*.*";
+        BrowseBluRayIsoCommand = new RelayCommand(() => BrowseArtifact(L.T("选择蓝光 ISO"), IsoFilter(), state.BdIsoPath, path => state.BdIsoPath = path));
+        BrowseDvdIsoCommand = new RelayCommand(() => BrowseArtifact(L.T("选择 DVD ISO"), IsoFilter(), state.DvdIsoPath, path => state.DvdIsoPath = path));
+        BrowseCdTrackCommand = new RelayCommand(() => BrowseArtifact(L.T("选择 CD 音轨或 ISO"),
+            L.T("CD 音轨或 ISO") + "|*.wav;*.raw;*.iso|" + L.T("所有文件") + "|*.*", state.CdTrackPath, path => state.CdTrackPath = path));
+        // Design's members read Export only once bound, and Export follows Design's family.
         Design = new DesignViewModel(this, state, dispatcher);
+        Export = new ExportViewModel(this, state, bluRayModule);
+        Preview = new LivePreviewViewModel(this, state, Design);
         // The shell lives as long as the app, so the static event never outlives it.
-        L.LanguageChanged += (_, _) => Design.Relocalize();
+        L.LanguageChanged += (_, _) =>
+        {
+            Design.Relocalize();
+            Preview.Relocalize();
+        };
     }
 
     /// <summary>The file dialogs; the main window sets itself here.</summary>
@@ -36,6 +49,17 @@ public partial class ShellViewModel : ObservableObject
     public DesignViewModel Design { get; }
 
     public ExportViewModel Export { get; }
+
+    public LivePreviewViewModel Preview { get; }
+
+    /// <summary>Choose the generated artifact each family's preview reads.</summary>
+    public IRelayCommand BrowseBluRayIsoCommand { get; }
+
+    public IRelayCommand BrowseDvdIsoCommand { get; }
+
+    public IRelayCommand BrowseCdTrackCommand { get; }
+
+    public IRelayCommand EditProjectCommand { get; } = new RelayCommand(() => { }); // placeholder: issue D supplies the real command
 
     [ObservableProperty]
     private Workspace _currentWorkspace = Workspace.Home;
@@ -64,6 +88,13 @@ public partial class ShellViewModel : ObservableObject
     public IRelayCommand ClearLogCommand { get; }
 
     public void NavigateTo(Workspace workspace) => CurrentWorkspace = workspace;
+
+    private void BrowseArtifact(string title, string filter, string current, Action<string> choose)
+    {
+        string? picked = Dialogs?.PickFile(title, filter, current);
+        if (picked is not null)
+            choose(picked);
+    }
 
     /// <summary>The whole log; JobDock reads it when it loads or expands.</summary>
     public string LogText => _log.ToString();
