@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using DiscImageStudio.BluRay;
 using DiscImageStudio.Core;
 using DiscImageStudio.Localization;
 using DiscImageStudio.Services;
@@ -28,13 +29,17 @@ public partial class MainWindow : Window, IShellDialogs
     private DesignView? _designView;
     // Set once the user has answered for the unsaved changes, so the second Close goes through.
     private bool _closeConfirmed;
+    private LivePreviewView? _previewView;
+    private ExportView? _exportView;
 
     public MainWindow(AppSettings settings, AppSettingsStore settingsStore)
     {
         _settings = settings;
         _settingsStore = settingsStore;
         _state = new DiscParametersState();
-        _shell = new ShellViewModel(_state, Dispatcher, new RecentProjectStore());
+        // The module applies the tone itself, so its loader reads the picture without one.
+        var bluRayModule = new BluRayDiscModule((path, token) => BluRayImageLoader.Load(path, null, token));
+        _shell = new ShellViewModel(_state, Dispatcher, new RecentProjectStore(), bluRayModule);
         _shell.Dialogs = this;
 
         InitializeComponent();
@@ -83,8 +88,8 @@ public partial class MainWindow : Window, IShellDialogs
     }
 
     /// <summary>
-    /// The Home, Design, Preview and Export views join here with the issues that bring them; Burn
-    /// and Calibration have no view in these sources, so they show an empty area.
+    /// Each page's view is created the first time it is shown; Burn and Calibration have no view
+    /// in these sources, so they show an empty area.
     /// </summary>
     private void ShowWorkspace(Workspace workspace)
     {
@@ -92,6 +97,8 @@ public partial class MainWindow : Window, IShellDialogs
         {
             Workspace.Home => _homeView ??= new HomeView(_shell.Home),
             Workspace.Design => _designView ??= new DesignView(_shell.Design),
+            Workspace.Preview => _previewView ??= new LivePreviewView(_shell.Preview),
+            Workspace.Export => _exportView ??= new ExportView(_shell.Export),
             // Burn and Calibration stay empty.
             _ => null,
         };
@@ -163,6 +170,32 @@ public partial class MainWindow : Window, IShellDialogs
         => Confirm.IsOpen
             ? Task.FromResult<bool?>(null)
             : Confirm.ShowThreeWayAsync(L.T("保存更改？"), L.F($"“{projectName}”有未保存的更改。"), L.T("保存"), L.T("不保存"));
+
+    public string? PickFile(string title, string filter, string? currentPath)
+    {
+        var dialog = new OpenFileDialog { Title = title, Filter = filter };
+        StartBeside(dialog, currentPath);
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
+    }
+
+    public string? PickSaveFile(string title, string filter, string? currentPath)
+    {
+        var dialog = new SaveFileDialog { Title = title, Filter = filter };
+        StartBeside(dialog, currentPath);
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
+    }
+
+    /// <summary>Proposes the current file's name and opens in its folder when that exists.</summary>
+    private static void StartBeside(FileDialog dialog, string? currentPath)
+    {
+        if (string.IsNullOrWhiteSpace(currentPath))
+            return;
+        string path = currentPath.Trim();
+        dialog.FileName = Path.GetFileName(path);
+        string? directory = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(directory) && Directory.Exists(directory))
+            dialog.InitialDirectory = directory;
+    }
 
     private void About_Click(object sender, RoutedEventArgs e)
         => new AboutWindow(new AboutViewModel()) { Owner = this }.ShowDialog();

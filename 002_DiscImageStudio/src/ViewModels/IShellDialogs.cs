@@ -20,4 +20,10 @@ public interface IShellDialogs
     /// false discards, null stays.
     /// </summary>
     Task<bool?> ConfirmLeaveAsync(string projectName);
+
+    /// <summary>An existing file, starting beside <paramref name="currentPath"/>; null when the user cancels.</summary>
+    string? PickFile(string title, string filter, string? currentPath);
+
+    /// <summary>A file to write, proposing <paramref name="currentPath"/>; null when the user cancels.</summary>
+    string? PickSaveFile(string title, string filter, string? currentPath);
 }

@@ -28,7 +28,8 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Where the open project is saved; null while no project is open.</summary>
     private string? _currentProjectPath;
 
-    public ShellViewModel(DiscParametersState state, Dispatcher dispatcher, RecentProjectStore recentStore)
+    /// <param name="bluRayModule">The program's Blu-ray engine, which the Export page runs.</param>
+    public ShellViewModel(DiscParametersState state, Dispatcher dispatcher, RecentProjectStore recentStore, IOpticalDiscModule bluRayModule)
     {
         _state = state;
         _recentStore = recentStore;
@@ -38,13 +39,24 @@ public partial class ShellViewModel : ObservableObject
         OpenProjectCommand = new AsyncRelayCommand(OpenProjectAsync);
         SaveProjectCommand = new AsyncRelayCommand(SaveProjectAsync, () => IsProjectOpen);
         EditProjectCommand = new RelayCommand(EditProject, () => IsProjectOpen);
-        Export = new ExportViewModel(this, state);
+        string IsoFilter() => L.T("ISO 镜像") + "|*.iso|" + L.T("所有文件") + "|*.*";
+        BrowseBluRayIsoCommand = new RelayCommand(() => BrowseArtifact(L.T("选择蓝光 ISO"), IsoFilter(), state.BdIsoPath, path => state.BdIsoPath = path));
+        BrowseDvdIsoCommand = new RelayCommand(() => BrowseArtifact(L.T("选择 DVD ISO"), IsoFilter(), state.DvdIsoPath, path => state.DvdIsoPath = path));
+        BrowseCdTrackCommand = new RelayCommand(() => BrowseArtifact(L.T("选择 CD 音轨或 ISO"),
+            L.T("CD 音轨或 ISO") + "|*.wav;*.raw;*.iso|" + L.T("所有文件") + "|*.*", state.CdTrackPath, path => state.CdTrackPath = path));
+        // Design's members read Export only once bound, and Export follows Design's family.
         Design = new DesignViewModel(this, state, dispatcher);
+        Export = new ExportViewModel(this, state, bluRayModule);
+        Preview = new LivePreviewViewModel(this, state, Design);
         Design.DesignEdited += () => HasUnsavedChanges = IsProjectOpen;
         Home = new HomeViewModel(this, state, recentStore);
         // The shell lives as long as the app, so the static event never outlives it.
-        L.LanguageChanged += (_, _) => Design.Relocalize();
-        L.LanguageChanged += (_, _) => Home.Relocalize();
+        L.LanguageChanged += (_, _) =>
+        {
+            Design.Relocalize();
+            Home.Relocalize();
+            Preview.Relocalize();
+        };
     }
 
     /// <summary>The file dialogs; the main window sets itself here.</summary>
@@ -55,6 +67,15 @@ public partial class ShellViewModel : ObservableObject
     public DesignViewModel Design { get; }
 
     public ExportViewModel Export { get; }
+
+    public LivePreviewViewModel Preview { get; }
+
+    /// <summary>Choose the generated artifact each family's preview reads.</summary>
+    public IRelayCommand BrowseBluRayIsoCommand { get; }
+
+    public IRelayCommand BrowseDvdIsoCommand { get; }
+
+    public IRelayCommand BrowseCdTrackCommand { get; }
 
     [ObservableProperty]
     private Workspace _currentWorkspace = Workspace.Home;
@@ -83,6 +104,13 @@ public partial class ShellViewModel : ObservableObject
     public IRelayCommand ClearLogCommand { get; }
 
     public void NavigateTo(Workspace workspace) => CurrentWorkspace = workspace;
+
+    private void BrowseArtifact(string title, string filter, string current, Action<string> choose)
+    {
+        string? picked = Dialogs?.PickFile(title, filter, current);
+        if (picked is not null)
+            choose(picked);
+    }
 
     /// <summary>The whole log; JobDock reads it when it loads or expands.</summary>
     public string LogText => _log.ToString();
