@@ -13,30 +13,15 @@ namespace DiscImageStudio.Services;
 public static class DesignComposer
 {
     /// <summary>The full image, frozen so it can be drawn on any thread; null when the file cannot be decoded.</summary>
-    public static BitmapSource? DecodeFrozenImage(string path)
-    {
-        try
-        {
-            using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var decoded = new BitmapImage();
-            decoded.BeginInit();
-            decoded.CacheOption = BitmapCacheOption.OnLoad;
-            decoded.StreamSource = stream;
-            decoded.EndInit();
-            decoded.Freeze();
-            return decoded;
-        }
-        catch (Exception)
-        {
-            // The caller reports the file as unreadable; the reason is not shown.
-            return null;
-        }
-    }
+    public static BitmapSource? DecodeFrozenImage(string path) => Decode(path, decodePixelWidth: 0);
 
     /// <summary>
     /// A 96px-wide decode of the same file for the layer list.
     /// </summary>
-    public static BitmapSource? DecodeThumbnail(string path)
+    public static BitmapSource? DecodeThumbnail(string path) => Decode(path, decodePixelWidth: 96);
+
+    /// <summary>A width of 0 decodes the image at its own size.</summary>
+    private static BitmapSource? Decode(string path, int decodePixelWidth)
     {
         try
         {
@@ -46,16 +31,17 @@ public static class DesignComposer
             // OnLoad reads the whole stream before EndInit returns, so the bitmap stays valid
             // after the using block closes the file.
             decoded.CacheOption = BitmapCacheOption.OnLoad;
-            decoded.DecodePixelWidth = 96;
+            decoded.DecodePixelWidth = decodePixelWidth;
             decoded.StreamSource = stream;
             decoded.EndInit();
-            // Frozen so the thumbnail can be used from threads other than the one that decoded it.
+            // Frozen so the bitmap can be used from threads other than the one that decoded it.
             decoded.Freeze();
             return decoded;
         }
         catch (Exception)
         {
-            // A thumbnail is decoration only; a failed decode must never gate adding the layer.
+            // A thumbnail is decoration only, and a missing full image is reported by the caller,
+            // so a failed decode never throws here.
             return null;
         }
     }
