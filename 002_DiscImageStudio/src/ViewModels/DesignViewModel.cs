@@ -590,7 +590,7 @@ public partial class DesignViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            _shell.AppendLog(JobDiagnostics.FormatLog($"生成可选工程缩略图：{outputPath}", ex, blankLine: true));
+            _shell.AppendLog(JobDiagnostics.FormatLog(L.F($"生成可选工程缩略图：{outputPath}"), ex, blankLine: true));
             return null; // The thumbnail is optional project metadata.
         }
     }
