@@ -71,6 +71,12 @@ public partial class DesignViewModel : ObservableObject
             }
         });
         Layers.CollectionChanged += Layers_CollectionChanged;
+        // The commands depend on IsBusy, so they are re-queried whenever it changes.
+        _shell.BusyChanged += () =>
+        {
+            ImportImagesCommand.NotifyCanExecuteChanged();
+            NotifySelectionCommands();
+        };
         Tone = new ToneViewModel(shell, state, this);
     }
 
@@ -308,6 +314,8 @@ public partial class DesignViewModel : ObservableObject
         }
 
         CanvasChanged?.Invoke();
+        // The composite spans the outer radius, so a new radius needs a new render.
+        ScheduleComposite();
     }
 
     public void SetDiscFamily(OpticalDiscFamily family)

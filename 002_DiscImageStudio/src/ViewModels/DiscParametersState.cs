@@ -396,9 +396,10 @@ public partial class DiscParametersState : ObservableObject
 
     private void ShowPresets(UserPresetFile file)
     {
-        CdPresets = file.Cd.ToArray();
-        DvdPresets = file.Dvd.ToArray();
-        BluRayPresets = [.. BluRayDiscPreset.BuiltIn, .. file.BluRay];
+        // User presets come first, newest first, so Home's few tiles per family show the latest.
+        CdPresets = Enumerable.Reverse(file.Cd).ToArray();
+        DvdPresets = Enumerable.Reverse(file.Dvd).ToArray();
+        BluRayPresets = [.. Enumerable.Reverse(file.BluRay), .. BluRayDiscPreset.BuiltIn];
         OnPropertyChanged(nameof(CdPresets));
         OnPropertyChanged(nameof(DvdPresets));
         OnPropertyChanged(nameof(BluRayPresets));

@@ -262,10 +262,13 @@ public partial class ExportViewModel : ObservableObject
             "--tone-levels=" + tone.Levels.ToString(CultureInfo.InvariantCulture),
             "--tone-brightness=" + Text(tone.Brightness),
             "--tone-gamma=" + Flag(tone.SrgbLinearization),
-            "--file-position=" + (_state.BdFilesAtOuterRing ? "outer" : "inner"),
         };
+        // The file placement only means something with files; outer without them is refused.
         if (!string.IsNullOrWhiteSpace(_state.BdDataDirectory))
+        {
             arguments.Add("--data-dir=" + _state.BdDataDirectory.Trim());
+            arguments.Add("--file-position=" + (_state.BdFilesAtOuterRing ? "outer" : "inner"));
+        }
         if (!string.IsNullOrWhiteSpace(_state.BdVolumeLabel))
             arguments.Add("--volume-label=" + _state.BdVolumeLabel.Trim());
         return arguments;

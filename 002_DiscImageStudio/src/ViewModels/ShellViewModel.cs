@@ -372,6 +372,13 @@ public partial class ShellViewModel : ObservableObject
         };
         if (Dialogs.ShowProjectDialog(dialog) is not { } result)
             return;
+        // A new name or folder moves the project; like a new project, it never takes over another file.
+        if (!string.Equals(Path.GetFullPath(result.SavePath), Path.GetFullPath(_currentProjectPath), StringComparison.OrdinalIgnoreCase)
+            && File.Exists(result.SavePath))
+        {
+            ShowToast(L.T("无法修改工程"), L.F($"工程文件已存在：\n{result.SavePath}"), ToastKind.Warning);
+            return;
+        }
 
         string inner = ProjectSession.Format(result.InnerRadiusMm);
         string outer = ProjectSession.Format(result.OuterRadiusMm);
