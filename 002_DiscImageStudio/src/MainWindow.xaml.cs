@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using DiscImageStudio.BluRay;
-using DiscImageStudio.Core;
 using DiscImageStudio.Localization;
 using DiscImageStudio.Services;
 using DiscImageStudio.ViewModels;
@@ -150,16 +149,6 @@ public partial class MainWindow : Window, IShellDialogs
         if (!string.IsNullOrWhiteSpace(initialDirectory) && Directory.Exists(initialDirectory))
             dialog.InitialDirectory = initialDirectory;
         return dialog.ShowDialog(this) == true ? dialog.FolderName : null;
-    }
-
-    public string? PickProjectFile()
-    {
-        var dialog = new OpenFileDialog
-        {
-            Title = L.T("打开工程"),
-            Filter = L.T(ProjectJsonStore.FileFilter),
-        };
-        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
     }
 
     public ProjectDialogResult? ShowProjectDialog(ProjectDialogViewModel viewModel)

@@ -206,8 +206,7 @@ public sealed class ProjectSaveTrail : FrameworkElement
 			{
 				// The finished lap leaves no comet behind: the last frame's faint tail is dropped.
 				Stop();
-				_hasSnapshot = false;
-				InvalidateVisual();
+				ClearSnapshot();
 				return;
 			}
 

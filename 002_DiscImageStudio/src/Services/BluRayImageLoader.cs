@@ -25,13 +25,20 @@ public static class BluRayImageLoader
         {
             if ((i & 0xffff) == 0)
                 token.ThrowIfCancellationRequested();
-            int p = i * 4;
-            // GrayscaleDither.ProcessPixels weighs pixels this way but diffuses them over a few
-            // levels; this keeps every grey value.
-            double luminance = (2126 * bgra[p + 2] + 7152 * bgra[p + 1] + 722 * bgra[p]) / 10_000.0;
-            gray[i] = (byte)Math.Round(255.0 - (255.0 - luminance) * bgra[p + 3] / 255.0);
+            gray[i] = Gray(bgra, i);
         }
         var raster = new BluRayGray8Raster(source.Width, source.Height, gray);
         return tone is { } profile ? BluRayToneMapping.Apply(raster, profile, token) : raster;
+    }
+
+    /// <summary>
+    /// Rec. 709 luminance of one BGRA pixel over white. GrayscaleDither.ProcessPixels weighs
+    /// pixels this way but diffuses them over a few levels; this keeps every grey value.
+    /// </summary>
+    internal static byte Gray(byte[] bgra, int pixel)
+    {
+        int p = pixel * 4;
+        double luminance = (2126 * bgra[p + 2] + 7152 * bgra[p + 1] + 722 * bgra[p]) / 10_000.0;
+        return (byte)Math.Round(255.0 - (255.0 - luminance) * bgra[p + 3] / 255.0);
     }
 }

@@ -481,7 +481,7 @@ public partial class DesignViewModel : ObservableObject
         _compositeTimer.Start();
     }
 
-    private List<DesignLayerRenderItem> BuildRenderItems()
+    internal List<DesignLayerRenderItem> BuildRenderItems()
     {
         var items = new List<DesignLayerRenderItem>();
         foreach (var layer in Layers)

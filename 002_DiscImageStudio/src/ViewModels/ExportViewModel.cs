@@ -196,9 +196,7 @@ public partial class ExportViewModel : ObservableObject
         _shell.IsJobDockExpanded = true;
         try
         {
-            string output = _state.BdOutputPath.Trim();
-            if (output.Length == 0)
-                throw new ArgumentException(L.F($"请填写{L.T("蓝光 ISO 输出位置")}。"));
+            string output = ProjectSession.RequireOutput(_state.BdOutputPath, L.T("蓝光 ISO 输出位置"));
             List<string> arguments = BuildArguments(output);
             _shell.AppendLog(L.F($"[{DateTime.Now:HH:mm:ss}] 正在合成导出图像…\n"));
             string composite = await _shell.Design.EnsureExportCompositeAsync();
@@ -245,7 +243,7 @@ public partial class ExportViewModel : ObservableObject
     /// </summary>
     private List<string> BuildArguments(string output)
     {
-        static string Text(double value) => value.ToString("R", CultureInfo.InvariantCulture);
+        static string Text(double value) => ParameterNumberText.ForInput(value);
         static string Flag(bool value) => value ? "true" : "false";
         ToneProfile tone = _state.Tone.Normalized();
         var arguments = new List<string>
@@ -279,29 +277,12 @@ public partial class ExportViewModel : ObservableObject
 
     private void BrowseData()
     {
-        OpticalDiscFamily family = _shell.Design.Family;
-        string? current = family switch
-        {
-            OpticalDiscFamily.Dvd => _state.DvdDataDirectory,
-            OpticalDiscFamily.BluRay => _state.BdDataDirectory,
-            _ => _state.CdDataDirectory,
-        };
-        string? picked = _shell.Dialogs?.PickFolder(L.T("选择要写入光盘的文件夹"), current);
+        string? picked = _shell.Dialogs?.PickFolder(L.T("选择要写入光盘的文件夹"), DataDirectory);
         if (picked is null)
             return;
-        switch (family)
-        {
-            case OpticalDiscFamily.Dvd:
-                _state.DvdDataDirectory = picked;
-                break;
-            case OpticalDiscFamily.BluRay:
-                _state.BdDataDirectory = picked;
-                break;
-            default:
-                _state.CdDataDirectory = picked;
-                // With files the CD output becomes an ISO, without cue sheet or interleave.
-                _state.NormalizeCdOutputFormat();
-                break;
-        }
+        DataDirectory = picked;
+        // With files the CD output becomes an ISO, without cue sheet or interleave.
+        if (_shell.Design.IsCd)
+            _state.NormalizeCdOutputFormat();
     }
 }

@@ -9,9 +9,6 @@ public interface IShellDialogs
     /// <summary>A folder, starting in <paramref name="initialDirectory"/> when it exists; null when the user cancels.</summary>
     string? PickFolder(string title, string? initialDirectory);
 
-    /// <summary>A project file to open, or null when the user cancels.</summary>
-    string? PickProjectFile();
-
     /// <summary>Shows the project dialog over the main window; null when the user cancels.</summary>
     ProjectDialogResult? ShowProjectDialog(ProjectDialogViewModel viewModel);
 

@@ -262,40 +262,4 @@ public sealed partial class LivePreviewViewModel : ObservableObject
     /// <summary>The renderer checks the range (64 to 8192 pixels).</summary>
     private int PreviewSize()
         => checked((int)ParameterParser.ParsePositiveLong(_state.BdPreviewSize, L.T("预览尺寸")));
-
-    /// <summary>
-    /// One render at a time; requests made meanwhile are gathered into one more run, which reads
-    /// the latest inputs. Used from the UI thread only.
-    /// </summary>
-    private sealed class CoalescedRender(Func<Task> render)
-    {
-        private bool _running;
-        private bool _pending;
-
-        /// <summary>Set when a request waits for the page to be shown.</summary>
-        public bool Stale { get; set; }
-
-        public async Task RequestAsync()
-        {
-            if (_running)
-            {
-                _pending = true;
-                return;
-            }
-            _running = true;
-            try
-            {
-                do
-                {
-                    _pending = false;
-                    await render();
-                }
-                while (_pending);
-            }
-            finally
-            {
-                _running = false;
-            }
-        }
-    }
 }

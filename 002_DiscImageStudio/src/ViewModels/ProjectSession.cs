@@ -204,7 +204,7 @@ internal static class ProjectSession
     /// Surrounding whitespace is stripped, so "  out.iso " is returned as "out.iso". An empty or
     /// whitespace-only value throws ArgumentException naming the field.
     /// </summary>
-    private static string RequireOutput(string raw, string field)
+    internal static string RequireOutput(string raw, string field)
     {
         string trimmed = raw.Trim();
         if (trimmed.Length == 0)

@@ -280,7 +280,7 @@ public partial class ShellViewModel : ObservableObject
 
     private async Task OpenProjectAsync()
     {
-        string? path = Dialogs?.PickProjectFile();
+        string? path = Dialogs?.PickFile(L.T("打开工程"), L.T(ProjectJsonStore.FileFilter), null);
         if (path is not null)
             await OpenProjectFromAsync(path);
     }

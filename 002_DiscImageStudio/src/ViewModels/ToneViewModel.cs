@@ -24,8 +24,7 @@ public sealed partial class ToneViewModel : ObservableObject
     private readonly DiscParametersState _state;
     private readonly DesignViewModel _design;
     private string? _compositePath;
-    private bool _previewRunning;
-    private bool _previewPending;
+    private readonly CoalescedRender _preview;
 
     /// <summary>The composite dithered with the current tone; null while there is no composite.</summary>
     [ObservableProperty]
@@ -36,12 +35,13 @@ public sealed partial class ToneViewModel : ObservableObject
         _shell = shell;
         _state = state;
         _design = design;
+        _preview = new CoalescedRender(RenderPreviewAsync);
         state.PropertyChanged += State_PropertyChanged;
         design.PropertyChanged += Design_PropertyChanged;
         design.CompositeRendered += path =>
         {
             _compositePath = path;
-            _ = RefreshPreviewAsync();
+            _ = _preview.RequestAsync();
         };
     }
 
@@ -119,7 +119,7 @@ public sealed partial class ToneViewModel : ObservableObject
                 break;
             // Raised after each tone field.
             case nameof(DiscParametersState.Tone):
-                _ = RefreshPreviewAsync();
+                _ = _preview.RequestAsync();
                 break;
         }
     }
@@ -134,39 +134,21 @@ public sealed partial class ToneViewModel : ObservableObject
     }
 
     /// <summary>
-    /// One preview renders at a time; changes made meanwhile are gathered into one more render
-    /// of the latest composite and tone.
+    /// Renders the latest composite with the latest tone; <see cref="CoalescedRender"/> runs one at
+    /// a time and gathers changes made meanwhile into one more render.
     /// </summary>
-    private async Task RefreshPreviewAsync()
+    private async Task RenderPreviewAsync()
     {
-        if (_previewRunning)
-        {
-            _previewPending = true;
-            return;
-        }
-        _previewRunning = true;
+        string? path = _compositePath;
+        ToneProfile tone = _state.Tone.Normalized();
         try
         {
-            do
-            {
-                _previewPending = false;
-                string? path = _compositePath;
-                ToneProfile tone = _state.Tone.Normalized();
-                try
-                {
-                    PreviewImage = path is null ? null : await StaWorker.RunAsync(() => RenderPreview(path, tone));
-                }
-                catch (Exception ex)
-                {
-                    // A failed preview leaves the last one in place; the export is not affected.
-                    _shell.AppendLog(JobDiagnostics.FormatLog(L.T("色调预览失败"), ex));
-                }
-            }
-            while (_previewPending);
+            PreviewImage = path is null ? null : await StaWorker.RunAsync(() => RenderPreview(path, tone));
         }
-        finally
+        catch (Exception ex)
         {
-            _previewRunning = false;
+            // A failed preview leaves the last one in place; the export is not affected.
+            _shell.AppendLog(JobDiagnostics.FormatLog(L.T("色调预览失败"), ex));
         }
     }
 
@@ -198,29 +180,21 @@ public sealed partial class ToneViewModel : ObservableObject
         {
             for (int i = 0; i < count; i++)
             {
-                byte adjusted = tone.AdjustedGray(Luminance(pixels, i));
+                byte adjusted = tone.AdjustedGray(BluRayImageLoader.Gray(pixels, i));
                 pixels[4 * i] = pixels[4 * i + 1] = pixels[4 * i + 2] = adjusted;
                 pixels[4 * i + 3] = 255;
             }
-            gray = GrayscaleDither.ProcessPixels(pixels, width, height, FourLevelDither.Levels);
+            gray = FourLevelDither.ProcessPixels(pixels, width, height);
         }
         else
         {
             gray = new byte[count];
             for (int i = 0; i < count; i++)
-                gray[i] = tone.UseWhite(Luminance(pixels, i), i) ? (byte)255 : (byte)0;
+                gray[i] = tone.UseWhite(BluRayImageLoader.Gray(pixels, i), i) ? (byte)255 : (byte)0;
         }
 
         var preview = BitmapSource.Create(width, height, 96, 96, PixelFormats.Gray8, null, gray, width);
         preview.Freeze();
         return preview;
-    }
-
-    /// <summary>Rec. 709 luminance over white, as the imaging library weighs it.</summary>
-    private static byte Luminance(byte[] bgra, int pixel)
-    {
-        int p = 4 * pixel;
-        double luminance = (2126 * bgra[p + 2] + 7152 * bgra[p + 1] + 722 * bgra[p]) / 10_000.0;
-        return (byte)Math.Round(255.0 - (255.0 - luminance) * bgra[p + 3] / 255.0);
     }
 }
