@@ -267,7 +267,7 @@ public partial class ProjectDialogViewModel : ObservableObject
         {
             templates.Add(new ProjectTemplateTile(preset.Id, preset.DisplayName,
                 L.F($"{preset.Sectors:N0} 扇区 · {preset.InnerRadiusMm:0.#}–{preset.OuterRadiusMm:0.#} mm"),
-                OpticalDiscFamily.Cd));
+                OpticalDiscFamily.Cd, preset.Contributor));
         }
 
         templates.Add(BlankTileFor(OpticalDiscFamily.Dvd));
@@ -275,7 +275,7 @@ public partial class ProjectDialogViewModel : ObservableObject
         {
             templates.Add(new ProjectTemplateTile(preset.Id, preset.DisplayName,
                 L.F($"{preset.TotalSectors:N0} 扇区 · {preset.InnerRadiusMm:0.#}–{preset.OuterRadiusMm:0.#} mm"),
-                OpticalDiscFamily.Dvd));
+                OpticalDiscFamily.Dvd, preset.Contributor));
         }
 
         templates.Add(BlankTileFor(OpticalDiscFamily.BluRay));
@@ -287,7 +287,8 @@ public partial class ProjectDialogViewModel : ObservableObject
                 preset.DisplayName,
                 L.F($"{parameters.TotalSectors:N0} 扇区 · {parameters.InnerRadiusMm:0.#}–{parameters.OuterRadiusMm:0.#} mm")
                 + (preset.InvertMapping ? L.T(" · 反转 3T/6T") : string.Empty),
-                OpticalDiscFamily.BluRay));
+                OpticalDiscFamily.BluRay,
+                preset.Contributor));
         }
 
         AllTemplates = templates;

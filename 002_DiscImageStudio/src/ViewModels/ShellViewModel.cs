@@ -21,6 +21,23 @@ public partial class ShellViewModel : ObservableObject
     private static readonly TimeSpan ToastExitDelay = TimeSpan.FromMilliseconds(200);
     private static readonly TimeSpan ToastLifetime = TimeSpan.FromSeconds(6);
 
+    /// <summary>The state properties that <see cref="ProjectSession"/>'s Capture methods write into the project file.</summary>
+    private static readonly HashSet<string> SavedStateProperties =
+    [
+        nameof(DiscParametersState.DvdInnerRadius), nameof(DiscParametersState.DvdOuterRadius), nameof(DiscParametersState.DvdTotalSectors),
+        nameof(DiscParametersState.DvdPitchLinear), nameof(DiscParametersState.DvdPitchQuadratic), nameof(DiscParametersState.DvdPitchCubic),
+        nameof(DiscParametersState.BdInnerRadius), nameof(DiscParametersState.BdOuterRadius), nameof(DiscParametersState.BdTotalSectors),
+        nameof(DiscParametersState.BdPitchLinear), nameof(DiscParametersState.BdPitchQuadratic), nameof(DiscParametersState.BdPitchCubic),
+        nameof(DiscParametersState.CdInnerRadius), nameof(DiscParametersState.CdOuterRadius), nameof(DiscParametersState.CdSectors),
+        nameof(DiscParametersState.CdPitchLinear), nameof(DiscParametersState.CdPitchQuadratic), nameof(DiscParametersState.CdPitchCubic),
+        nameof(DiscParametersState.DvdOutputPath), nameof(DiscParametersState.BdOutputPath), nameof(DiscParametersState.CdOutputPath),
+        nameof(DiscParametersState.DvdDataDirectory), nameof(DiscParametersState.BdDataDirectory), nameof(DiscParametersState.CdDataDirectory),
+        nameof(DiscParametersState.DvdVolumeLabel), nameof(DiscParametersState.BdVolumeLabel), nameof(DiscParametersState.CdVolumeLabel),
+        nameof(DiscParametersState.DvdFilesAtOuterRing), nameof(DiscParametersState.BdFilesAtOuterRing), nameof(DiscParametersState.CdFilesAtOuterRing),
+        nameof(DiscParametersState.CdWriteCue), nameof(DiscParametersState.CdInterleave),
+        nameof(DiscParametersState.Tone), nameof(DiscParametersState.BdInvertMapping),
+    ];
+
     private readonly StringBuilder _log = new();
     private readonly DiscParametersState _state;
     private readonly RecentProjectStore _recentStore;
@@ -49,6 +66,11 @@ public partial class ShellViewModel : ObservableObject
         Export = new ExportViewModel(this, state, bluRayModule);
         Preview = new LivePreviewViewModel(this, state, Design);
         Design.DesignEdited += () => HasUnsavedChanges = IsProjectOpen;
+        state.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is { } name && SavedStateProperties.Contains(name))
+                HasUnsavedChanges = IsProjectOpen;
+        };
         Home = new HomeViewModel(this, state, recentStore);
         // The shell lives as long as the app, so the static event never outlives it.
         L.LanguageChanged += (_, _) =>
