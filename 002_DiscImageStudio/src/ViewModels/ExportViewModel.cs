@@ -246,15 +246,16 @@ public partial class ExportViewModel : ObservableObject
         static string Text(double value) => ParameterNumberText.ForInput(value);
         static string Flag(bool value) => value ? "true" : "false";
         ToneProfile tone = _state.Tone.Normalized();
+        ProjectGeometry geometry = ProjectSession.CaptureGeometry(OpticalDiscFamily.BluRay, _state);
         var arguments = new List<string>
         {
             "--output=" + output,
-            "--total-sectors=" + ParameterParser.ParsePositiveLong(_state.BdTotalSectors, L.T("蓝光总扇区数")).ToString(CultureInfo.InvariantCulture),
-            "--r0=" + Text(ParameterParser.ParsePositiveDouble(_state.BdInnerRadius, L.T("蓝光内半径"))),
-            "--r1=" + Text(ParameterParser.ParsePositiveDouble(_state.BdOuterRadius, L.T("蓝光外半径"))),
-            "--pitch-linear=" + Text(ParameterParser.ParseDouble(_state.BdPitchLinear, L.T("相对一次项"))),
-            "--pitch-quadratic=" + Text(ParameterParser.ParseDouble(_state.BdPitchQuadratic, L.T("相对二次项"))),
-            "--pitch-cubic=" + Text(ParameterParser.ParseDouble(_state.BdPitchCubic, L.T("相对三次项"))),
+            "--total-sectors=" + geometry.Sectors.ToString(CultureInfo.InvariantCulture),
+            "--r0=" + Text(geometry.InnerRadiusMm),
+            "--r1=" + Text(geometry.OuterRadiusMm),
+            "--pitch-linear=" + Text(geometry.PitchLinear),
+            "--pitch-quadratic=" + Text(geometry.PitchQuadratic),
+            "--pitch-cubic=" + Text(geometry.PitchCubic),
             "--invert=" + Flag(_state.BdInvertMapping),
             "--tone-dither=" + Text(tone.DitherStrength),
             "--tone-levels=" + tone.Levels.ToString(CultureInfo.InvariantCulture),

@@ -191,14 +191,9 @@ public sealed partial class LivePreviewViewModel : ObservableObject
         }
         try
         {
-            var disc = new BluRayDiscParameters(
-                checked((uint)ParameterParser.ParsePositiveLong(_state.BdTotalSectors, L.T("蓝光总扇区数"))), 1,
-                ParameterParser.ParsePositiveDouble(_state.BdInnerRadius, L.T("蓝光内半径")),
-                ParameterParser.ParsePositiveDouble(_state.BdOuterRadius, L.T("蓝光外半径")),
-                0.0,
-                ParameterParser.ParseDouble(_state.BdPitchLinear, L.T("相对一次项")),
-                ParameterParser.ParseDouble(_state.BdPitchQuadratic, L.T("相对二次项")),
-                ParameterParser.ParseDouble(_state.BdPitchCubic, L.T("相对三次项")));
+            ProjectGeometry geometry = ProjectSession.CaptureGeometry(OpticalDiscFamily.BluRay, _state);
+            var disc = new BluRayDiscParameters(checked((uint)geometry.Sectors), 1, geometry.InnerRadiusMm, geometry.OuterRadiusMm,
+                0.0, geometry.PitchLinear, geometry.PitchQuadratic, geometry.PitchCubic);
             int size = PreviewSize();
             bool invert = _state.BdInvertMapping;
             ToneProfile tone = _state.Tone.Normalized();

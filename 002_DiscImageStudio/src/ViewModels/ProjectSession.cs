@@ -109,11 +109,11 @@ internal static class ProjectSession
     }
 
     /// <summary>The per-family geometry fields as a <see cref="ProjectGeometry"/>, without re-rendering.</summary>
-    public static ProjectGeometry CaptureGeometry(ProjectDocument current, DiscParametersState state)
+    public static ProjectGeometry CaptureGeometry(OpticalDiscFamily family, DiscParametersState state)
     {
         // Radii and sector count must parse as positive values. Pitch terms use the plain double
         // parser. Any family that isn't DVD or BD reads the CD fields.
-        switch (current.Family)
+        switch (family)
         {
             case OpticalDiscFamily.Dvd:
                 return new ProjectGeometry(

@@ -348,7 +348,7 @@ public partial class ShellViewModel : ObservableObject
         {
             var document = current with
             {
-                Geometry = ProjectSession.CaptureGeometry(current, _state),
+                Geometry = ProjectSession.CaptureGeometry(current.Family, _state),
                 Outputs = ProjectSession.CaptureOutputs(current, _state),
                 Tone = ProjectSession.CaptureTone(current, _state),
                 BluRay = ProjectSession.CaptureBluRay(current, _state),
