@@ -155,6 +155,7 @@ internal sealed class DynamicBluRaySequentialSession : IBluRaySequentialSession
         // throws.
         _acquired = false;
         _configured = false;
+        Interlocked.Exchange(ref _cancelRequested, 0);
         _cleanup.Release();
     }
 

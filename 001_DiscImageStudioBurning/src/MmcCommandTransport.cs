@@ -94,7 +94,7 @@ internal sealed class MmcCommandException : IOException
 
 internal sealed class BluRayMmcCommands
 {
-    internal const int CommandHasSenseData = 0x00AA0000;
+    internal const int CommandHasSenseData = 0x00AA0200;
     private IMmcCommandTransport _commands;
 
     public BluRayMmcCommands(IMmcCommandTransport transport)
