@@ -99,7 +99,7 @@ public sealed record BluRayIsoMetadata(
             value.Validate();
             return value;
         }
-        catch (Exception exception) when (exception is JsonException or IOException or NotSupportedException or InvalidDataException)
+        catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException or NotSupportedException or InvalidDataException)
         {
             return null;
         }

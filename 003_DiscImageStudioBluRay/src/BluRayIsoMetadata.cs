@@ -91,7 +91,7 @@ public sealed record BluRayIsoMetadata(
             parsed.Validate();
             return parsed;
         }
-        catch (Exception ex) when (ex is JsonException or IOException or NotSupportedException or InvalidDataException)
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException or NotSupportedException or InvalidDataException)
         {
             return null;
         }

@@ -66,15 +66,15 @@ public sealed record ProjectDocument
 
     /// <summary>The strongly typed optical family.</summary>
     [JsonIgnore]
-    public OpticalDiscFamily Family => DiscFamily switch
+    public OpticalDiscFamily Family => DiscFamily?.ToLowerInvariant() switch
     {
         DvdFamily => OpticalDiscFamily.Dvd,
         BluRayFamily => OpticalDiscFamily.BluRay,
-        _ => OpticalDiscFamily.CompactDisc,
+        _ => OpticalDiscFamily.Cd,
     };
 
     [JsonIgnore]
-    public bool IsCd => Family == OpticalDiscFamily.CompactDisc;
+    public bool IsCd => Family == OpticalDiscFamily.Cd;
 
     [JsonIgnore]
     public bool IsDvd => Family == OpticalDiscFamily.Dvd;

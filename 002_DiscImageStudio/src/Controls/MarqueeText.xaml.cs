@@ -32,6 +32,8 @@ public partial class MarqueeText : UserControl
         // Widths change after layout, so both size changes re-measure the overflow.
         Viewport.SizeChanged += (_, _) => RefreshScroll();
         LabelText.SizeChanged += (_, _) => RefreshScroll();
+        // A reload with an unchanged size fires no size change, so loading restarts the scroll.
+        Loaded += (_, _) => RefreshScroll();
         Unloaded += (_, _) => Marquee.Stop(LabelTranslate);
     }
 

@@ -179,11 +179,11 @@ public sealed class ProjectSaveTrail : FrameworkElement
     {
         double progress = _clock.Elapsed.TotalMilliseconds / LapDurationMs;
 
-        // After one full lap the per-frame handler is removed, and no further snapshots are taken.
+        // After one full lap the per-frame handler is removed and the last snapshot is dropped.
         if (progress >= 1)
         {
             Stop();
-            InvalidateVisual();
+            ClearSnapshot();
             return;
         }
 

@@ -151,6 +151,8 @@ public sealed class ProjectSaveTrail : FrameworkElement
 
 	public void Stop()
 	{
+		// A Play still waiting for the first layout is called off too.
+		_playPending = false;
 		_loop = false;
 		if (_rendering)
 		{

@@ -110,6 +110,8 @@ public class RecentProjectCard : Button
 			card.StopLocationMarquee();
 			card.EndLoadTrail();
 		};
+		// The unloaded trail was stopped, so a reload while still loading starts it again.
+		Loaded += (sender, _) => ((RecentProjectCard)sender).ApplyLoadingState();
 	}
 
 	public override void OnApplyTemplate()

@@ -542,6 +542,7 @@ public partial class DesignViewModel : ObservableObject
             return _lastExportPath;
         }
 
+        long revision = _compositeRevision;
         List<DesignLayerRenderItem> items = BuildRenderItems();
         Directory.CreateDirectory(TempFiles.LivePreviewDirectory);
         string compositePath = TempFiles.LivePreviewDirectory;
@@ -557,9 +558,9 @@ public partial class DesignViewModel : ObservableObject
             return 0;
         });
 
-        // The revision is read after the await, so an edit during the render marks this output as
-        // current even though its items were captured before that edit.
-        _exportRenderedRevision = _compositeRevision;
+        // The revision was read with the items, so an edit during the render leaves this output
+        // stale and the next call renders again.
+        _exportRenderedRevision = revision;
         _lastExportPath = outputPath;
         return outputPath;
     }

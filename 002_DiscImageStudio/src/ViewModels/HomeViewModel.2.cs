@@ -119,6 +119,7 @@ public class HomeViewModel : ObservableObject
             OnPropertyChanged(nameof(IsProjectOpen));
             OnPropertyChanged(nameof(IsProjectOpenVisibility));
             OnPropertyChanged(nameof(CurrentProjectName));
+            ContinueProjectCommand.NotifyCanExecuteChanged();
         }
     }
 

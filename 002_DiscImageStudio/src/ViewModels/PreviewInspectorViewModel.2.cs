@@ -50,7 +50,7 @@ public class PreviewInspectorViewModel : ObservableObject
 
     public DiscParametersState State => _state;
 
-    public bool IsCd => _family == OpticalDiscFamily.CompactDisc;
+    public bool IsCd => _family == OpticalDiscFamily.Cd;
     /// <summary>True when the CD artifact is not an ISO image (an audio
     /// track such as WAV or RAW). ISO inputs stay as the data session.</summary>
     public bool IsCdAudioArtifact => IsCd

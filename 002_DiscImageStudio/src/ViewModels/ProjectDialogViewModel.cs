@@ -774,6 +774,7 @@ public partial class ProjectDialogViewModel : ObservableObject
         }
 
         var selectedId = SelectedTemplate?.PresetId;
+        var selectedFamily = SelectedTemplate?.Family;
         var wasInUse = string.Equals(selectedId, presetId, StringComparison.Ordinal);
         var appliedId = _appliedTemplate?.PresetId;
         // True only when the applied tile is a blank/default tile (non-null with no preset id);
@@ -808,10 +809,10 @@ public partial class ProjectDialogViewModel : ObservableObject
                 else
                 {
                     // Outside edit mode, deleting the selected preset falls back to the first
-                    // visible tile; otherwise the old selection is found again by id, because the
-                    // rebuild replaced every instance.
+                    // visible tile; otherwise the old selection is found again by id and family (a
+                    // blank tile has no id), because the rebuild replaced every instance.
                     SelectedTemplate = wasInUse ? VisibleTemplates.FirstOrDefault() :
-                        selectedId is null ? null : VisibleTemplates.FirstOrDefault(t => t.PresetId == selectedId);
+                        selectedFamily is null ? null : VisibleTemplates.FirstOrDefault(t => t.PresetId == selectedId && t.Family == selectedFamily);
                 }
             }
             finally

@@ -314,8 +314,10 @@ namespace DiscImageStudio.Views
             for (var i = 0; i < drag.Rows.Length; i++)
             {
                 var row = drag.Rows[i];
+                // An unrealized row lies outside the viewport; one above it still counts as passed.
                 if (row == null)
                 {
+                    slot = i + 1;
                     continue;
                 }
                 // TransformToAncestor includes the row's RenderTransform, so the current preview

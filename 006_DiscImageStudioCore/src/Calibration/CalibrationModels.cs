@@ -74,7 +74,7 @@ public sealed record CalibrationParameters(
     {
         // The track must be longer than the radial span, and 2·L/(R²−r²) must be finite. This
         // keeps the density term derived from these values usable. For example, a CD with 330000
-        // sectors at 1.2 gives 330000/75·1.2 = 5280 mm.
+        // sectors at 1200 mm/s gives 330000/75·1200 = 5 280 000 mm.
         if (!Enum.IsDefined(Kind) || Sectors <= 0 || !double.IsFinite(InnerRadiusMm)
             || !double.IsFinite(OuterRadiusMm) || InnerRadiusMm <= 0 || OuterRadiusMm <= InnerRadiusMm
             || !double.IsFinite(LinearDensity) || LinearDensity <= 0
