@@ -314,9 +314,14 @@ namespace DiscImageStudio.Views
             for (var i = 0; i < drag.Rows.Length; i++)
             {
                 var row = drag.Rows[i];
-                // An unrealized row lies outside the viewport; one above it still counts as passed.
+                // Unrealized rows lie outside the viewport: those above it count as passed, and
+                // those after the realized rows are below it, out of the pointer's reach.
                 if (row == null)
                 {
+                    if (i > 0 && drag.Rows[i - 1] != null)
+                    {
+                        return slot;
+                    }
                     slot = i + 1;
                     continue;
                 }
