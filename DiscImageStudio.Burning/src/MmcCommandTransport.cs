@@ -95,11 +95,11 @@ internal sealed class MmcCommandException : IOException
 internal sealed class BluRayMmcCommands
 {
     internal const int CommandHasSenseData = 0x00AA0200;
-    private IMmcCommandTransport _commands;
+    private IMmcCommandTransport _transport;
 
     public BluRayMmcCommands(IMmcCommandTransport transport)
     {
-        _commands = transport;
+        _transport = transport;
     }
 
     internal BluRaySequentialMediaInfo ReadMedia()
@@ -420,7 +420,7 @@ internal sealed class BluRayMmcCommands
 
     private MmcCommandResult Execute(byte[] cdb, int allocationLength, uint timeoutSeconds)
     {
-        MmcCommandResult result = _commands.Execute(cdb, allocationLength, timeoutSeconds);
+        MmcCommandResult result = _transport.Execute(cdb, allocationLength, timeoutSeconds);
         // IMAPI also reports command-specific sense here. It is attached to
         // the exception so callers can distinguish these not-ready states.
         if (result.HResult < 0 || result.HResult == CommandHasSenseData)
