@@ -115,7 +115,7 @@ internal sealed class BluRayMmcCommands
 
         byte[] discInfo = Read(0x51, 64);
         RequireResponseLength(discInfo, 12, "READ DISC INFORMATION");
-        bool erasable = (discInfo[2] & 0x03) == 0;
+        bool discIsBlank = (discInfo[2] & 0x03) == 0;
         // The last track in the last session is split the same way, into a low byte at offset 6
         // and a high byte at offset 11.
         int trackNumber = discInfo[6] | (discInfo[11] << 8);
@@ -133,14 +133,14 @@ internal sealed class BluRayMmcCommands
             throw new IOException("蓝光格式容量描述符长度无效。");
         }
         uint totalBlocks = BinaryPrimitives.ReadUInt32BigEndian(formats.AsSpan(4, 4));
-        int discStatus = formats[8] & 0x03;
+        int formatStatus = formats[8] & 0x03;
 
         byte[] track = ReadTrack(trackNumber);
         int actualTrackNumber = track[2] | (track[32] << 8);
         return new BluRaySequentialMediaInfo(
             profile,
-            erasable,
-            discStatus,
+            discIsBlank,
+            formatStatus,
             (track[6] & 0x40) != 0,
             (track[7] & 0x01) != 0,
             BinaryPrimitives.ReadUInt32BigEndian(track.AsSpan(8, 4)),
