@@ -490,8 +490,7 @@ internal sealed class ImapiMmcCommandTransport : IMmcCommandTransport
         uint timeoutSeconds)
     {
         ArgumentNullException.ThrowIfNull(cdb);
-        int cdbLength = cdb.Length;
-        if (cdbLength is < 6 or > 16 || buffer == IntPtr.Zero || bufferLength <= 0 || timeoutSeconds == 0)
+        if (cdb.Length is < 6 or > 16 || buffer == IntPtr.Zero || bufferLength <= 0 || timeoutSeconds == 0)
         {
             throw new ArgumentOutOfRangeException(nameof(cdb));
         }
@@ -510,8 +509,7 @@ internal sealed class ImapiMmcCommandTransport : IMmcCommandTransport
     public MmcCommandResult Execute(byte[] cdb, int allocationLength, uint timeoutSeconds)
     {
         ArgumentNullException.ThrowIfNull(cdb);
-        int cdbLength = cdb.Length;
-        if (cdbLength is < 6 or > 16 || allocationLength < 0)
+        if (cdb.Length is < 6 or > 16 || allocationLength < 0)
         {
             throw new ArgumentOutOfRangeException(nameof(cdb));
         }
