@@ -51,7 +51,7 @@ internal sealed class DynamicBluRaySequentialSession : IBluRaySequentialSession
         _commands = new BluRayMmcCommands(_transport);
 
         // Lock and unlock steps are handed to the cleanup helper as callbacks so it can undo only
-        // what succeeded. The transport disposer does nothing, so the recorder object is not
+        // what succeeded. The write-engine release does nothing, so the recorder object is not
         // released here.
         _cleanup = new BluRaySessionCleanup(
             acquireExclusive: () => _recorder.AcquireExclusiveAccess(false, "Disc Image Studio"),
@@ -60,7 +60,7 @@ internal sealed class DynamicBluRaySequentialSession : IBluRaySequentialSession
             allowRemoval: () => _commands.PreventRemoval(false),
             enableMcn: () => _recorder.EnableMcn(),
             releaseExclusive: () => _recorder.ReleaseExclusiveAccess(),
-            disposeTransport: () => { },
+            releaseWriteEngine: () => { },
             reportCleanupWarning);
     }
 
