@@ -11,7 +11,7 @@ internal static class OpticalBurnMedia
     internal static int GetSectorBytes(OpticalBurnMediaKind mediaKind) => mediaKind switch
     {
         OpticalBurnMediaKind.CdAudio => 2352,
-        OpticalBurnMediaKind.CdData or OpticalBurnMediaKind.Dvd or OpticalBurnMediaKind.BluRay => 2048,
+        OpticalBurnMediaKind.CdData or OpticalBurnMediaKind.DvdData or OpticalBurnMediaKind.BluRayData => 2048,
         _ => throw new ArgumentOutOfRangeException(nameof(mediaKind), mediaKind, "Unknown optical media kind."),
     };
 }
