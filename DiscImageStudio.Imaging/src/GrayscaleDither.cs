@@ -98,17 +98,17 @@ public static class GrayscaleDither
                 double lum = 255.0 - (255.0 - luminance) * bgra[p + 3] / 255.0;
 
                 int c = x + 1;
-                // Accumulated error can push val below 0 or above 255; the level search still
+                // Accumulated error can push value below 0 or above 255; the level search still
                 // clamps it to the first or last level.
-                double val = lum + curr[c];
+                double value = lum + curr[c];
 
                 // The threshold midpoint belongs to the upper level (values below the midpoint stay down).
-                int lo = FindNearestLevelIndex(val, levelValues);
-                result[pixel] = levels[lo];
+                int levelIndex = FindNearestLevelIndex(value, levelValues);
+                result[pixel] = levels[levelIndex];
 
                 // The error is measured against the level in the metric's space, so in linear mode
                 // it is diffused as linear error.
-                double err = val - levelValues[lo];
+                double err = value - levelValues[levelIndex];
                 curr[c + dir] += err * 0.4375;            // 7/16 forward
                 next[c - dir] += err * 0.1875;            // 3/16 backward
                 next[c] += err * 0.3125;                  // 5/16 below
