@@ -61,7 +61,7 @@ internal static class BluRaySequentialWriter
         using var buffer = new AlignedMmcWriteBuffer(BytesPerWrite, transport.GetWriteTransferLimits());
         byte[] readBuffer = new byte[BytesPerWrite];
         // Seek 返回 64 位位置、Read 返回 32 位计数，两者共用这块 8 字节内存。
-        IntPtr count = Marshal.AllocHGlobal(sizeof(ulong));
+        IntPtr countPointer = Marshal.AllocHGlobal(sizeof(ulong));
         TimeSpan lastProgress = TimeSpan.Zero;
         var recent = new BluRayWriteTiming[DiagnosticHistoryCapacity];
         int recentNext = 0, recentCount = 0;
@@ -73,8 +73,8 @@ internal static class BluRaySequentialWriter
         {
             // A zero-length seek relative to the current position reports the current position, so
             // the stream is not moved.
-            content.Seek(0, StreamSeekCurrent, count);
-            if (Marshal.ReadInt64(count) != 0)
+            content.Seek(0, StreamSeekCurrent, countPointer);
+            if (Marshal.ReadInt64(countPointer) != 0)
             {
                 throw new ArgumentException("蓝光写入必须从源数据流的起始位置开始。", nameof(content));
             }
@@ -84,7 +84,7 @@ internal static class BluRaySequentialWriter
             {
                 ThrowIfCancelled(isCancellationRequested);
                 TimeSpan sourceReadStarted = elapsed();
-                ReadBlock(content, readBuffer, buffer.Pointer, count, isCancellationRequested);
+                ReadBlock(content, readBuffer, buffer.Pointer, countPointer, isCancellationRequested);
                 TimeSpan sourceReadElapsed = elapsed() - sourceReadStarted;
                 totalSourceRead += sourceReadElapsed;
                 ThrowIfCancelled(isCancellationRequested);
@@ -183,7 +183,7 @@ internal static class BluRaySequentialWriter
         }
         finally
         {
-            Marshal.FreeHGlobal(count);
+            Marshal.FreeHGlobal(countPointer);
         }
     }
 
