@@ -21,7 +21,7 @@ public readonly record struct ToneProfile(
     public static ToneProfile Photo { get; } = new(0.75, TwoLevels, 0.0);
 
     [JsonIgnore]
-    public bool IsLegacyBinary => DitherStrength <= 0.0 && Levels == 2 && Brightness == 0.0 && !SrgbLinearization;
+    public bool IsLegacyBinary => DitherStrength <= 0.0 && Levels == TwoLevels && Brightness == 0.0 && !SrgbLinearization;
     [JsonIgnore]
     public bool IsDvdCompatible => Levels == TwoLevels;
 
