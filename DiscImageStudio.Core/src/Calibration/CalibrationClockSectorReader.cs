@@ -38,8 +38,8 @@ internal static class CalibrationClockSectorReader
         {
             token.ThrowIfCancellationRequested();
             int start = (int)Math.Ceiling((gates[g] - 0.84 - 21.5) / 0.02), end = (int)Math.Floor((gates[g] + 0.84 - 21.5) / 0.02), length = end - start + 1;
-            var basis = new double[length]; var radii = new double[length]; CalibrationClockGates.GateShape(basis, radii, CalibrationClockReader.Radius(start), gates[g], squaredRange, 0.1);
-            for (int i = 0; i < length; i++) basis[i] = .5 * (basis[i] - radii[i]);
+            var basis = new double[length]; var shoulder = new double[length]; CalibrationClockGates.GateShape(basis, shoulder, CalibrationClockReader.Radius(start), gates[g], squaredRange, 0.1);
+            for (int i = 0; i < length; i++) basis[i] = .5 * (basis[i] - shoulder[i]);
             CalibrationClockReader.Detrend(basis, true);
             double basisEnergy = CalibrationClockReader.Dot(basis, basis); var window = new double[length];
             for (int ray = 0; ray < 49; ray++)
@@ -141,7 +141,7 @@ internal static class CalibrationClockSectorReader
         if (peak < 0) return double.NaN;
         var fitRange = Enumerable.Range(Math.Max(0, peak - 11), Math.Min(residual.Length - 1, peak + 11) - Math.Max(0, peak - 11) + 1).Where(i => inside[i]).ToArray();
         if (fitRange.Length < 10) return double.NaN;
-        double center = 0, width = .095, depth = .025, misfit = double.PositiveInfinity, scale = 0; var weights = new double[fitRange.Length];
+        double center = 0, width = .095, step = .025, misfit = double.PositiveInfinity, scale = 0; var weights = new double[fitRange.Length];
         // Coarse-to-fine search over the 3x3 neighbours of the best center and width. The step
         // shrinks by 0.6 each pass, from 0.025 to about 0.0012.
         for (int pass = 0; pass < 7; pass++)
@@ -150,7 +150,7 @@ internal static class CalibrationClockSectorReader
             for (int a = -1; a <= 1; a++)
                 for (int b = -1; b <= 1; b++)
                 {
-                    double candidateCenter = oldCenter + a * depth, candidateWidth = oldWidth + b * depth; if (candidateWidth is < .035 or > .19) continue;
+                    double candidateCenter = oldCenter + a * step, candidateWidth = oldWidth + b * step; if (candidateWidth is < .035 or > .19) continue;
                     double weightSum = 0, responseSum = 0, weightSquared = 0, responseResidualSum = 0;
                     for (int j = 0; j < fitRange.Length; j++)
                     {
@@ -167,7 +167,7 @@ internal static class CalibrationClockSectorReader
                     for (int j = 0; j < fitRange.Length; j++) localMisfit += Math.Pow(localOffset + localScale * weights[j] - residual[fitRange[j]], 2);
                     if (localMisfit < misfit) { misfit = localMisfit; center = candidateCenter; width = candidateWidth; scale = localScale; }
                 }
-            depth *= .6;
+            step *= .6;
         }
         // Width must stay off the 0.19 bound, and the RMS misfit must be below half the fitted
         // amplitude.
@@ -208,7 +208,7 @@ internal static class CalibrationClockSectorReader
         double[] truth = CalibrationClockGates.Addresses;
         // Three Gauss-Newton steps on r = sqrt((1 - t)·inner² + t·outer²), starting from the
         // squared-line estimate.
-        for (int order = 0; order < 3; order++)
+        for (int iteration = 0; iteration < 3; iteration++)
         {
             double uBasis = 0, uBasisSquared = 0, vBasisSquared = 0, uError = 0, vError = 0;
             for (int i = 0; i < truth.Length; i++)
