@@ -228,8 +228,8 @@ public static class CalibrationRingFitter
                 .ToArray();
         }
 
-        var smallest = Residuals(parameters);
-        var totalCost = smallest.Sum(r => r * r);
+        var residuals = Residuals(parameters);
+        var totalCost = residuals.Sum(r => r * r);
         // The loop runs at most 30 iterations, and reaching the limit returns the current
         // parameters as a success.
         for (var iteration = 0; iteration < 30; iteration++)
@@ -241,13 +241,13 @@ public static class CalibrationRingFitter
             var radiusStep = Math.Min(
                 0.0001,
                 Math.Min(length, parameters.TrackLengthMm - length) / 4);
-            var wideBandExactDisc =
+            var atBluRayLimit =
                 parameters.Kind == CalibrationDiscKind.BluRay &&
                 parameters.OuterRadiusMm + radiusStep > 60.0;
             // Near the 60 mm Blu-ray limit the outer probe steps inward, so the finite difference
             // never evaluates geometry that candidates are forbidden to reach; dividing by the
             // signed step keeps the derivative correct.
-            var outwardStep = wideBandExactDisc ? -radiusStep : radiusStep;
+            var outwardStep = atBluRayLimit ? -radiusStep : radiusStep;
 
             var innerPerturbation = Residuals(parameters with
             {
@@ -262,15 +262,15 @@ public static class CalibrationRingFitter
             var c = 0.0;
             var rhsInner = 0.0;
             var rhsOuter = 0.0;
-            for (var index = 0; index < smallest.Length; index++)
+            for (var index = 0; index < residuals.Length; index++)
             {
-                var innerJ = (innerPerturbation[index] - smallest[index]) / radiusStep;
-                var outerJ = (outerPerturbation[index] - smallest[index]) / outwardStep;
+                var innerJ = (innerPerturbation[index] - residuals[index]) / radiusStep;
+                var outerJ = (outerPerturbation[index] - residuals[index]) / outwardStep;
                 a += innerJ * innerJ;
                 b += innerJ * outerJ;
                 c += outerJ * outerJ;
-                rhsInner += innerJ * smallest[index];
-                rhsOuter += outerJ * smallest[index];
+                rhsInner += innerJ * residuals[index];
+                rhsOuter += outerJ * residuals[index];
             }
 
             // These are the 2x2 Gauss-Newton normal equations. A determinant that is tiny relative
@@ -323,7 +323,7 @@ public static class CalibrationRingFitter
                 }
 
                 parameters = candidate;
-                smallest = candidateResiduals;
+                residuals = candidateResiduals;
                 totalCost = candidateCost;
                 accepted = true;
                 break;
@@ -343,7 +343,7 @@ public static class CalibrationRingFitter
         }
 
         cost = totalCost;
-        rms = Math.Sqrt(cost / smallest.Length);
+        rms = Math.Sqrt(cost / residuals.Length);
         // The small margin above 60 mm absorbs rounding, since candidates above 60 are already
         // refused on Blu-ray.
         if (target.HasWideAddressBands && (parameters.InnerRadiusMm < 7.5
@@ -358,7 +358,7 @@ public static class CalibrationRingFitter
                 0,
                 rms,
                 cost,
-                smallest.Max(Math.Abs),
+                residuals.Max(Math.Abs),
                 0)
         };
         return new CalibrationFitResult(true, parameters, 0, rms, candidates, Array.Empty<string>());
