@@ -29,7 +29,7 @@ public static partial class CalibrationAngleSweepReader
         CalibrationPoint? datum=observations.SelectMany(o=>o.Points??Array.Empty<CalibrationPoint>()).FirstOrDefault();
         double firstAngle=preferredAngleDegrees??(datum is null?0:Math.Atan2(datum.Y,datum.X)*180/Math.PI);
         if(!double.IsFinite(firstAngle))firstAngle=0;
-        int bestCoverage=0;bool conflictingDocumented=false;
+        int bestCoverage=0;bool conflicting=false;
         var readings=new List<Reading>();
         var nominal=new CalibrationGeometry(target.ParametersForGeometry(target.Parameters));
         double span=groove.BestParameters.OuterRadiusMm*groove.BestParameters.OuterRadiusMm-groove.BestParameters.InnerRadiusMm*groove.BestParameters.InnerRadiusMm;
@@ -63,19 +63,19 @@ public static partial class CalibrationAngleSweepReader
             // Left 20 mm at 0 and right 40 mm at 1 predict sqrt(1000)≈31.62 mm at 0.5. A miss
             // beyond Step marks the station as conflicting, not merely unreadable.
             double profileEstimate=Math.Sqrt(left.Radius*left.Radius+(points[1].Progress-left.Progress)/(right.Progress-left.Progress)*(right.Radius*right.Radius-left.Radius*left.Radius));
-            if(!double.IsFinite(profileEstimate)||Math.Abs(profileEstimate-points[1].Radius)>Step){conflictingDocumented=true;continue;}
+            if(!double.IsFinite(profileEstimate)||Math.Abs(profileEstimate-points[1].Radius)>Step){conflicting=true;continue;}
             double meanProgress=points.Average(a=>a.Progress),meanSquare=points.Average(a=>Square(a.Radius));
             double fitSlope=points.Sum(a=>(a.Progress-meanProgress)*(Square(a.Radius)-meanSquare))/points.Sum(a=>Square(a.Progress-meanProgress));
             // Least-squares line of squared radius against progress, read at progress 0 for the
             // inner radius and at progress 1 for the outer one.
-            double fitInner=Math.Sqrt(meanSquare-meanProgress*fitSlope),max=Math.Sqrt(meanSquare+(1-meanProgress)*fitSlope);
-            if(!double.IsFinite(fitInner)||!double.IsFinite(max)||fitInner<7.5||max<=fitInner||max>canvasRadiusMm||max>60)continue;
+            double fitInner=Math.Sqrt(meanSquare-meanProgress*fitSlope),fitOuter=Math.Sqrt(meanSquare+(1-meanProgress)*fitSlope);
+            if(!double.IsFinite(fitInner)||!double.IsFinite(fitOuter)||fitInner<7.5||fitOuter<=fitInner||fitOuter>canvasRadiusMm||fitOuter>60)continue;
             // Offset as a fraction of a turn: a first AtProgress value of 30.3 against a measured
             // 30 gives 360*0.01 = 3.6°.
             double[] degrees=points.Select(point=>360*(nominal.AtProgress(point.Progress).Item1/point.Radius-1)).ToArray();
-            readings.Add(new Reading(fitInner,max,station,degrees));
+            readings.Add(new Reading(fitInner,fitOuter,station,degrees));
         }
-        if(readings.Count==0)return new CalibrationAngleSweepResult(conflictingDocumented?CalibrationAngleSweepStatus.ConflictingStations:CalibrationAngleSweepStatus.InsufficientEvidence,null,bestCoverage,0);
+        if(readings.Count==0)return new CalibrationAngleSweepResult(conflicting?CalibrationAngleSweepStatus.ConflictingStations:CalibrationAngleSweepStatus.InsufficientEvidence,null,bestCoverage,0);
         // All stations must agree on both radii within 0.12 mm.
         if(readings.Max(p=>p.Inner)-readings.Min(p=>p.Inner)>.12||readings.Max(p=>p.Outer)-readings.Min(p=>p.Outer)>.12)
             return new CalibrationAngleSweepResult(CalibrationAngleSweepStatus.ConflictingStations,null,bestCoverage,0);
