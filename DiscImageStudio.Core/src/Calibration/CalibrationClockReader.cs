@@ -33,8 +33,8 @@ public static class CalibrationClockReader
         {
             token.ThrowIfCancellationRequested();
             double center = (first + sector * 22.5) % 360;
-            var rays = new Vector3[ 49][];
-            for ( int r = 0; r < 49; r++)
+            var rays = new Vector3[ Rays][];
+            for ( int r = 0; r < Rays; r++)
             {
                 token.ThrowIfCancellationRequested();
                 // The 49 rays fan from center − 22° to center + 22° in steps of 44/48 ≈ 0.917°.
