@@ -405,9 +405,9 @@ public static class CalibrationRingFitter
     /// band's end of the spiral, inner edges at the start.</summary>
     private static double WideEdgeProgress(CalibrationTarget target, int id)
     {
-        var addressBand = target.WideAddressBands.Count;
+        var addressBands = target.WideAddressBands.Count;
         // Ids from the band count upward are outer edges of band id minus the band count.
-        return id >= addressBand ? target.WideBandProgress(id - addressBand).Outer : target.WideBandProgress(id).Inner;
+        return id >= addressBands ? target.WideBandProgress(id - addressBands).Outer : target.WideBandProgress(id).Inner;
     }
 
     /// <summary>Radius along the spiral for normalised progress in one disc edge segment.</summary>
