@@ -45,18 +45,18 @@ internal static class FileRegionPreviewOverlay
     {
         actual.Validate();
         ValidateRange(actual.TotalSectors, drawingStartLba, drawingEndLbaExclusive);
-        var channelBytes = actual.TotalSectors * 38_688d * actual.ChannelBitLengthNm * 1e-6;
+        var trackLengthMm = actual.TotalSectors * 38_688d * actual.ChannelBitLengthNm * 1e-6;
         var geometry = DvdTrackGeometry.Create(
             actual.InnerRadiusMm,
             actual.OuterRadiusMm,
-            channelBytes,
+            trackLengthMm,
             actual.PitchLinear,
             actual.PitchQuadratic,
             actual.PitchCubic);
         // Arc length is taken in proportion to the LBA, so LBA TotalSectors/2 maps to
-        // channelBytes/2.
+        // trackLengthMm/2.
         double RadiusAt(uint lba) => geometry.RadiusAtArcLength(
-            channelBytes * ((double)lba / actual.TotalSectors));
+            trackLengthMm * ((double)lba / actual.TotalSectors));
 
         Apply(path,
               actual.InnerRadiusMm,
