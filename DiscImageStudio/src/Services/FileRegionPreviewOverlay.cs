@@ -29,8 +29,8 @@ internal static class FileRegionPreviewOverlay
         Apply(path,
               actual.InnerRadiusMm,
               actual.OuterRadiusMm,
-              actual.RadiusFromByte(drawingStartLba * 2352L),
-              actual.RadiusFromByte(drawingEndLbaExclusive * 2352L),
+              actual.RadiusFromByte(drawingStartLba * (long)CdDiscParameters.RawSectorBytes),
+              actual.RadiusFromByte(drawingEndLbaExclusive * (long)CdDiscParameters.RawSectorBytes),
               dvdPixelCoordinates: false,
               token,
               cdImageOuterRadius: actual.ImageOuterRadiusMm);
