@@ -159,10 +159,10 @@ internal static class FileRegionPreviewOverlay
         // This is the last check before the input file is replaced, so cancelling leaves it
         // unchanged.
         token.ThrowIfCancellationRequested();
-        var output = System.Windows.Media.Imaging.BitmapSource.Create(
+        var output = BitmapSource.Create(
             size, size, source.DpiX, source.DpiY, PixelFormats.Bgra32, null, pixels, stride);
         var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(output));
+        encoder.Frames.Add(BitmapFrame.Create(output));
         using var stream = File.Create(path);
         encoder.Save(stream);
     }
