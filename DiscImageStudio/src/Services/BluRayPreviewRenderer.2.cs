@@ -166,13 +166,13 @@ public static void RenderCalibration(string sourcePath, string outputPath, BluRa
                 }
                 // Splits the sector into a cluster index and a fraction along that cluster's
                 // channel bits. Example: sector 64.5 gives cluster 2 at channel bit 15033.375.
-                double workSector = sector / SectorsPerCluster;
-                uint blockSector = (uint)workSector;
-                double channel = (workSector - blockSector) * ChannelBitsPerCluster;
+                double clusterPosition = sector / SectorsPerCluster;
+                uint cluster = (uint)clusterPosition;
+                double channel = (clusterPosition - cluster) * ChannelBitsPerCluster;
                 var cell = FindNearestCell(cells, channel);
                 // PayloadOffset already includes the sector within the cluster, so the byte read
                 // may lie in a different sector than floor(sector).
-                long offset = blockSector * (long)ClusterBytes + cell.PayloadOffset;
+                long offset = cluster * (long)ClusterBytes + cell.PayloadOffset;
                 samples.Add(new ReadSample(offset, py * outputSize + px));
                 if (samples.Count == MaxReadSamplesPerBatch) ReadBatch();
             }
@@ -310,8 +310,8 @@ public static void RenderCalibration(string sourcePath, string outputPath, BluRa
             if (radius < _disc.InnerRadiusMm || radius >= _disc.OuterRadiusMm) return false;
             // Finds the spiral turn nearest this pixel: IEEERemainder wraps the angle gap into
             // [-π, π], and baseRadius is where the track crosses this pixel's angle on that turn.
-            double base0 = _angleOffset - (radius - _disc.InnerRadiusMm) / _growth;
-            double wrapped = IEEERemainder(Atan2(y, x) - base0, 2 * PI);
+            double turnPhase = _angleOffset - (radius - _disc.InnerRadiusMm) / _growth;
+            double wrapped = IEEERemainder(Atan2(y, x) - turnPhase, 2 * PI);
             double baseRadius = radius - wrapped * _growth;
             if (baseRadius < _disc.InnerRadiusMm || baseRadius >= _disc.OuterRadiusMm) return false;
             // BitDecrement keeps the result strictly below TotalSectors, so exclusive-end range

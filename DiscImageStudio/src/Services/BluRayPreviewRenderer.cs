@@ -218,10 +218,10 @@ public static class BluRayPreviewRenderer
                 // A group is 32 sectors, or 65,536 ISO bytes. For example, sector 100.5 gives
                 // group 3 and channel position 0.140625 × 962,136 = 135,300.375, and its offset is
                 // 196,608 plus the nearest cell's payload offset.
-                var threadGroup = sector / 32d;
-                var group = (uint)threadGroup;
-                var positionWithinTGROU = (threadGroup - group) * 962_136;
-                var cell = FindNearestCell(cells, positionWithinTGROU);
+                var groupPosition = sector / 32d;
+                var group = (uint)groupPosition;
+                var channelPosition = (groupPosition - group) * 962_136;
+                var cell = FindNearestCell(cells, channelPosition);
                 var isoOffset = (group * 65_536L) + cell.PayloadOffset;
                 samples.Add(new ReadSample(isoOffset, (y * outputSize) + x));
                 // Flushing at a fixed count bounds the memory used by the sample list on large
