@@ -137,7 +137,7 @@ public static class BluRayPreviewRenderer
             for (var x = 0; x < outputSize; x++)
             {
                 if (!projection.TryGetSector(x, y, out var sector)) continue;
-                var level = (byte)UnknownLevel;
+                var level = UnknownLevel;
                 if (sector >= drawingStartSector && sector < drawingEndSectorExclusive)
                 {
                     var point = geometry.AtSector(sector);
