@@ -172,7 +172,7 @@ public static class BluRayPreviewRenderer
         var pixels = new byte[checked(outputSize * outputSize * 4)];
         var samples = new List<ReadSample>(Math.Min(outputSize * outputSize, MaxReadSamplesPerBatch));
         var cells = PayloadCells.Value;
-        var sectorBuffer = new byte[2048];
+        var sectorBuffer = new byte[BluRayDiscParameters.BytesPerSector];
         // -1 forces a read for the first sample; the loaded sector carries over between batches.
         var loadedSector = -1L;
         var basis = ScramblerBasis.Value;
@@ -185,16 +185,16 @@ public static class BluRayPreviewRenderer
             foreach (var (offset, pixel) in samples)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var sector = offset / 2048;
+                var sector = offset / BluRayDiscParameters.BytesPerSector;
                 if (sector != loadedSector)
                 {
-                    source.Position = sector * 2048L;
+                    source.Position = sector * BluRayDiscParameters.BytesPerSector;
                     source.ReadExactly(sectorBuffer);
                     loadedSector = sector;
                 }
-                var sampleOffset = (int)(offset % 2048);
+                var sampleOffset = (int)(offset % BluRayDiscParameters.BytesPerSector);
                 // The scrambler is keyed by the ISO sector plus 0x100000.
-                var physicalSector = 0x100000u + (uint)sector;
+                var physicalSector = BluRayDiscParameters.FirstLayer0PhysicalSector + (uint)sector;
                 var value = (byte)(sectorBuffer[sampleOffset]
                     ^ ScramblerByte(basis, physicalSector, sampleOffset));
                 // Only the two descrambled marker values map to white or black; any other byte
@@ -218,11 +218,11 @@ public static class BluRayPreviewRenderer
                 // A group is 32 sectors, or 65,536 ISO bytes. For example, sector 100.5 gives
                 // group 3 and channel position 0.140625 × 962,136 = 135,300.375, and its offset is
                 // 196,608 plus the nearest cell's payload offset.
-                var groupPosition = sector / 32d;
+                var groupPosition = sector / BluRayDiscParameters.SectorsPerCluster;
                 var group = (uint)groupPosition;
-                var channelPosition = (groupPosition - group) * 962_136;
+                var channelPosition = (groupPosition - group) * BluRayDiscParameters.ChannelBitsPerRecordingUnit;
                 var cell = FindNearestCell(cells, channelPosition);
-                var isoOffset = (group * 65_536L) + cell.PayloadOffset;
+                var isoOffset = (group * (long)BluRayDiscParameters.PayloadBytesPerCluster) + cell.PayloadOffset;
                 samples.Add(new ReadSample(isoOffset, (y * outputSize) + x));
                 // Flushing at a fixed count bounds the memory used by the sample list on large
                 // outputs.
@@ -267,14 +267,14 @@ public static class BluRayPreviewRenderer
     /// </summary>
     private static PayloadCell[] CreatePayloadCells()
     {
-        var mapping = new BluRayImagePayloadMapping(new BluRayDiscParameters(12_219_392,
+        var mapping = new BluRayImagePayloadMapping(new BluRayDiscParameters(BluRayDiscParameters.SectorsPerLayer,
             1, 24, 58, 0, 0, 0, 0), static (_, _) => 0, new BluRayRunLengthMapping(false), false);
-        var cells = new PayloadCell[65_536];
-        for (uint sector = 0; sector < 32; sector++)
+        var cells = new PayloadCell[BluRayDiscParameters.PayloadBytesPerCluster];
+        for (uint sector = 0; sector < BluRayDiscParameters.SectorsPerCluster; sector++)
         {
-            for (var offset = 0; offset < 2048; offset++)
+            for (var offset = 0; offset < BluRayDiscParameters.BytesPerSector; offset++)
             {
-                var index = (int)sector * 2048 + offset;
+                var index = (int)sector * BluRayDiscParameters.BytesPerSector + offset;
                 cells[index] = new(mapping.GetPosition(sector, offset).NominalChannelBitPosition,
                     index);
             }
@@ -309,10 +309,10 @@ public static class BluRayPreviewRenderer
     private static byte[][] CreateScramblerBasis()
     {
         var basis = new byte[16][];
-        basis[15] = BluRayScrambler.CreateMask(0, 2048);
+        basis[15] = BluRayScrambler.CreateMask(0, BluRayDiscParameters.BytesPerSector);
         for (var bit = 0; bit < 15; bit++)
         {
-            basis[bit] = BluRayScrambler.CreateMask(1u << (bit + 5), 2048);
+            basis[bit] = BluRayScrambler.CreateMask(1u << (bit + 5), BluRayDiscParameters.BytesPerSector);
             for (var offset = 0; offset < basis[bit].Length; offset++)
                 basis[bit][offset] ^= basis[15][offset];
         }
