@@ -37,7 +37,7 @@ internal static class CalibrationClockPhotoReader
         var scale = size / (2 * canvasRadiusMm);
 
         // Reads one stored BGRA pixel as an (R, G, B) vector in 0..255.
-        Vector3 Bilinear(int offset) => new(pixels[offset + 2], pixels[offset + 1], pixels[offset]);
+        Vector3 Rgb(int offset) => new(pixels[offset + 2], pixels[offset + 1], pixels[offset]);
         return (xMm, yMm) =>
         {
             var px = center + xMm * scale;
@@ -51,8 +51,8 @@ internal static class CalibrationClockPhotoReader
             var b = a + 4 * size;
             var fraction = (float)(px - left);
             var verticalFraction = (float)(py - top);
-            var color = Vector3.Lerp(Vector3.Lerp(Bilinear(a), Bilinear(a + 4), fraction),
-                Vector3.Lerp(Bilinear(b), Bilinear(b + 4), fraction),
+            var color = Vector3.Lerp(Vector3.Lerp(Rgb(a), Rgb(a + 4), fraction),
+                Vector3.Lerp(Rgb(b), Rgb(b + 4), fraction),
                 verticalFraction) * (1f / 255);
             return color;
         };
