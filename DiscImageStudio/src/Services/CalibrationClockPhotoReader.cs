@@ -51,10 +51,9 @@ internal static class CalibrationClockPhotoReader
             var b = a + 4 * size;
             var fraction = (float)(px - left);
             var verticalFraction = (float)(py - top);
-            var color = Vector3.Lerp(Vector3.Lerp(Rgb(a), Rgb(a + 4), fraction),
+            return Vector3.Lerp(Vector3.Lerp(Rgb(a), Rgb(a + 4), fraction),
                 Vector3.Lerp(Rgb(b), Rgb(b + 4), fraction),
                 verticalFraction) * (1f / 255);
-            return color;
         };
     }
 }
