@@ -108,7 +108,7 @@ internal static class CalibrationSectorPhotoReader
                 }
                 Vector3 ink = Vector3.Lerp(lowInk, highInk, t);
                 // Near 1 the sample looks like ink, near 0 like paper. The +16 damps faint ink.
-                double preference = Math.Clamp((double)(Vector3.Dot(Sample(radius, angle) - Vector3.Lerp(low.White[angle], high.White[angle], t), ink) / (ink.LengthSquared() + 16)), -.4, 1.4);
+                double preference = Math.Clamp(Vector3.Dot(Sample(radius, angle) - Vector3.Lerp(low.White[angle], high.White[angle], t), ink) / (ink.LengthSquared() + 16), -.4, 1.4);
                 sum += direction[angle] * Math.Clamp(gate * (preference - .5), -.5, .5);
                 weight += gate;
             }
@@ -137,7 +137,7 @@ internal static class CalibrationSectorPhotoReader
                 Vector3.Lerp(At(index0), At(index0 + 4), fx),
                 Vector3.Lerp(At(index1), At(index1 + 4), fx), fy);
         }
-        Vector3 At(int p) => new((float)pixels[p + 2], pixels[p + 1], pixels[p]);
+        Vector3 At(int p) => new(pixels[p + 2], pixels[p + 1], pixels[p]);
     }
 
     private static Vector3[] Smooth(Vector3[] values)
