@@ -133,13 +133,13 @@ internal static class CalibrationPatternRenderer
         double innerSquared = target.DrawingInnerRadiusMm * target.DrawingInnerRadiusMm, outerSquared = target.DrawingOuterRadiusMm * target.DrawingOuterRadiusMm;
         System.Threading.Tasks.Parallel.For(0, size, new System.Threading.Tasks.ParallelOptions { CancellationToken = cancellationToken }, y =>
         {
-            double ySign = (y - center) * scale;
+            double yMm = (y - center) * scale;
             for (int x = 0; x < size; x++)
             {
-                double xSign = (x - center) * scale;
-                double squaredRadius = xSign * xSign + ySign * ySign;
+                double xMm = (x - center) * scale;
+                double squaredRadius = xMm * xMm + yMm * yMm;
                 if (!originalPng)
-                    pixels[y * size + x] = target.Sample(xSign, ySign);
+                    pixels[y * size + x] = target.Sample(xMm, yMm);
                 else if (squaredRadius < innerSquared - 1e-10 || squaredRadius > outerSquared + 1e-10)
                     pixels[y * size + x] = 255;
             }
