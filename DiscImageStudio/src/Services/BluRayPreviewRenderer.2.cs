@@ -221,12 +221,12 @@ public static void RenderCalibration(string sourcePath, string outputPath, BluRa
         var layout = new BluRayImagePayloadMapping(new BluRayDiscParameters(12219392, 1, 24, 58, 0), (_, _) => 0,
             new BluRayRunLengthMapping(false), bitReversed: false);
         var cells = new PayloadCell[ClusterBytes];
-        for (uint seedIndex = 0; seedIndex < SectorsPerCluster; seedIndex++)
+        for (uint sector = 0; sector < SectorsPerCluster; sector++)
         {
             for (int offset = 0; offset < SectorBytes; offset++)
             {
-                int payloadOffset = (int)seedIndex * SectorBytes + offset;
-                cells[payloadOffset] = new PayloadCell(layout.GetPosition(seedIndex, offset).NominalChannelBitPosition, payloadOffset);
+                int payloadOffset = (int)sector * SectorBytes + offset;
+                cells[payloadOffset] = new PayloadCell(layout.GetPosition(sector, offset).NominalChannelBitPosition, payloadOffset);
             }
         }
         Array.Sort(cells, (left, right) => left.ChannelPosition.CompareTo(right.ChannelPosition));
