@@ -29,8 +29,8 @@ internal static class FileRegionPreviewOverlay
         Apply(path,
               actual.InnerRadiusMm,
               actual.OuterRadiusMm,
-              actual.RadiusFromByte(drawingStartLba * 2352L),
-              actual.RadiusFromByte(drawingEndLbaExclusive * 2352L),
+              actual.RadiusFromByte(drawingStartLba * (long)CdDiscParameters.RawSectorBytes),
+              actual.RadiusFromByte(drawingEndLbaExclusive * (long)CdDiscParameters.RawSectorBytes),
               dvdPixelCoordinates: false,
               token,
               cdImageOuterRadius: actual.ImageOuterRadiusMm);
@@ -45,18 +45,18 @@ internal static class FileRegionPreviewOverlay
     {
         actual.Validate();
         ValidateRange(actual.TotalSectors, drawingStartLba, drawingEndLbaExclusive);
-        var channelBytes = actual.TotalSectors * 38_688d * actual.ChannelBitLengthNm * 1e-6;
+        var trackLengthMm = actual.TotalSectors * 38_688d * actual.ChannelBitLengthNm * 1e-6;
         var geometry = DvdTrackGeometry.Create(
             actual.InnerRadiusMm,
             actual.OuterRadiusMm,
-            channelBytes,
+            trackLengthMm,
             actual.PitchLinear,
             actual.PitchQuadratic,
             actual.PitchCubic);
         // Arc length is taken in proportion to the LBA, so LBA TotalSectors/2 maps to
-        // channelBytes/2.
+        // trackLengthMm/2.
         double RadiusAt(uint lba) => geometry.RadiusAtArcLength(
-            channelBytes * ((double)lba / actual.TotalSectors));
+            trackLengthMm * ((double)lba / actual.TotalSectors));
 
         Apply(path,
               actual.InnerRadiusMm,
@@ -159,10 +159,10 @@ internal static class FileRegionPreviewOverlay
         // This is the last check before the input file is replaced, so cancelling leaves it
         // unchanged.
         token.ThrowIfCancellationRequested();
-        var output = System.Windows.Media.Imaging.BitmapSource.Create(
+        var output = BitmapSource.Create(
             size, size, source.DpiX, source.DpiY, PixelFormats.Bgra32, null, pixels, stride);
         var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(output));
+        encoder.Frames.Add(BitmapFrame.Create(output));
         using var stream = File.Create(path);
         encoder.Save(stream);
     }
