@@ -66,8 +66,7 @@ public partial class DesignLayerViewModel : ObservableObject
         (BitmapSource? Image, BitmapSource? Thumbnail)? preloaded = null)
     {
         // If the preloaded tuple has a null image, the file at ImagePath is decoded instead.
-        BitmapSource? img = preloaded?.Image ?? DesignComposer.DecodeFrozenImage(ImagePath);
-        Image = img;
+        Image = preloaded?.Image ?? DesignComposer.DecodeFrozenImage(ImagePath);
         if (Image is null)
             return false;
 
