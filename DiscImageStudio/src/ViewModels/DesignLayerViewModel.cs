@@ -57,7 +57,7 @@ public partial class DesignLayerViewModel : ObservableObject
     /// Decodes the image and seeds rendered width/height from the content
     /// area's outer radius (100% should roughly fill the printable area).
     /// When <paramref name="preloaded"/> supplies a decoded image and
-    /// thumbnail from <see cref="DesignComposer.DecodeLayerBitmapsAsync"/>
+    /// thumbnail from <see cref="DesignViewModel.PreloadLayerImagesAsync"/>
     /// (decoded off the UI thread), the synchronous decodes are skipped.
     /// Returns false if the file can't be decoded.
     /// </summary>
