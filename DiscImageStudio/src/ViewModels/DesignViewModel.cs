@@ -354,7 +354,7 @@ public partial class DesignViewModel : ObservableObject
     /// Decodes every layer's image off the UI thread (both resolution tiers), so
     /// <see cref="LoadLayers"/> never blocks the dispatcher on decode.
     /// </summary>
-    public async System.Threading.Tasks.Task<Dictionary<string, (System.Windows.Media.Imaging.BitmapSource Fast, System.Windows.Media.Imaging.BitmapSource? Full)>> PreloadLayerImagesAsync(
+    public async System.Threading.Tasks.Task<Dictionary<string, (System.Windows.Media.Imaging.BitmapSource Image, System.Windows.Media.Imaging.BitmapSource? Thumbnail)>> PreloadLayerImagesAsync(
         IReadOnlyList<ProjectLayer> layers)
     {
         // Paths are de-duplicated case-insensitively, and the result dictionary uses the same
@@ -370,7 +370,7 @@ public partial class DesignViewModel : ObservableObject
         }
         return await System.Threading.Tasks.Task.Run(() =>
         {
-            var results = new Dictionary<string, (System.Windows.Media.Imaging.BitmapSource Fast, System.Windows.Media.Imaging.BitmapSource? Full)>(StringComparer.OrdinalIgnoreCase);
+            var results = new Dictionary<string, (System.Windows.Media.Imaging.BitmapSource Image, System.Windows.Media.Imaging.BitmapSource? Thumbnail)>(StringComparer.OrdinalIgnoreCase);
             var gate = new object();
             // Decoding runs on at most four workers.
             System.Threading.Tasks.Parallel.ForEach(paths, new ParallelOptions { MaxDegreeOfParallelism = Math.Min(4, Environment.ProcessorCount) }, path =>
@@ -386,7 +386,7 @@ public partial class DesignViewModel : ObservableObject
         });
     }
 
-    public void LoadLayers(IReadOnlyList<ProjectLayer> layers, IReadOnlyDictionary<string, (System.Windows.Media.Imaging.BitmapSource Fast, System.Windows.Media.Imaging.BitmapSource? Full)>? preloadedImages = null)
+    public void LoadLayers(IReadOnlyList<ProjectLayer> layers, IReadOnlyDictionary<string, (System.Windows.Media.Imaging.BitmapSource Image, System.Windows.Media.Imaging.BitmapSource? Thumbnail)>? preloadedImages = null)
     {
         // Suppression stops the Clear, the Adds and the selection reset from each counting as an
         // edit and scheduling a render. One composite is scheduled after the stack is rebuilt.
@@ -410,7 +410,7 @@ public partial class DesignViewModel : ObservableObject
                     RotationDeg = saved.RotationDeg,
                     Scale = saved.Scale
                 };
-                (System.Windows.Media.Imaging.BitmapSource Fast, System.Windows.Media.Imaging.BitmapSource? Full)? preloaded = null;
+                (System.Windows.Media.Imaging.BitmapSource Image, System.Windows.Media.Imaging.BitmapSource? Thumbnail)? preloaded = null;
                 // Layers without a preloaded hit still load through LoadImage on this thread.
                 if (!string.IsNullOrEmpty(saved.ImagePath) && preloadedImages is not null && preloadedImages.TryGetValue(saved.ImagePath, out var hit))
                 {
