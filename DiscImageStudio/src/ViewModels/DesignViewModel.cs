@@ -199,7 +199,7 @@ public partial class DesignViewModel : ObservableObject
         {
             return;
         }
-        DesignLayerViewModel? lastAdded = null;
+        DesignLayerViewModel? firstAdded = null;
         var unreadable = new List<string>();
         foreach (var path in paths)
         {
@@ -211,14 +211,14 @@ public partial class DesignViewModel : ObservableObject
                 continue;
             }
             SubscribeLayer(layer);
-            // Each import goes on top. Picking A, B, C gives [C, B, A], and lastAdded (the first
+            // Each import goes on top. Picking A, B, C gives [C, B, A], and firstAdded (the first
             // readable pick, A) is selected.
             Layers.Insert(0, layer);
-            lastAdded ??= layer;
+            firstAdded ??= layer;
         }
-        if (lastAdded is not null)
+        if (firstAdded is not null)
         {
-            SelectedLayer = lastAdded;
+            SelectedLayer = firstAdded;
         }
         if (unreadable.Count > 0)
         {
