@@ -182,7 +182,7 @@ public class HomeViewModel : ObservableObject
     {
         // Strip the contributor qualifier from the display name so the card
         // reads cleanly.
-        var family_ = family switch
+        var familyLabel = family switch
         {
             OpticalDiscFamily.Dvd => "DVD",
             OpticalDiscFamily.BluRay => T("蓝光"),
@@ -190,7 +190,7 @@ public class HomeViewModel : ObservableObject
         };
         // The qualifier is dropped from the label only. The contributor travels separately on the
         // tile.
-        return new HomeTemplateTile(presetId, StripQualifier(displayName), family_, icon, family, IsBlank: false, contributor);
+        return new HomeTemplateTile(presetId, StripQualifier(displayName), familyLabel, icon, family, IsBlank: false, contributor);
     }
 
     private void State_PropertyChanged(object? sender, PropertyChangedEventArgs e)
