@@ -779,7 +779,7 @@ public partial class ProjectDialogViewModel : ObservableObject
         var appliedId = _appliedTemplate?.PresetId;
         // True only when the applied tile is a blank/default tile (non-null with no preset id);
         // after the rebuild it is matched again by family instead of by id.
-        var wasApplied = _appliedTemplate?.PresetId is null && _appliedTemplate is not null;
+        var appliedIsBlank = _appliedTemplate?.PresetId is null && _appliedTemplate is not null;
         var appliedIsDeleted = string.Equals(appliedId, presetId, StringComparison.Ordinal);
         try
         {
@@ -801,7 +801,7 @@ public partial class ProjectDialogViewModel : ObservableObject
                     // 编辑模式允许删掉正在应用的预设：参数不动，只是不再选中任何模板。
                     _appliedTemplate = appliedIsDeleted
                         ? null
-                        : (wasApplied
+                        : (appliedIsBlank
                             ? AllTemplates.FirstOrDefault(t => t.Family == Family && t.PresetId is null)
                             : appliedId is null ? null : AllTemplates.FirstOrDefault(t => t.Family == Family && t.PresetId == appliedId));
                     SelectedTemplate = _appliedTemplate;
