@@ -237,7 +237,7 @@ public partial class ExportViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The bd-generate options from the state (bluray.md §4), all but the input. The text fields
+    /// The bd-generate options from the state, all but the input. The text fields
     /// are parsed as the project saves them and passed in the invariant form the module reads;
     /// a blank data directory or label is left out, so the module writes no files or its default label.
     /// </summary>

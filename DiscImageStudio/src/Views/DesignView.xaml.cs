@@ -43,7 +43,7 @@ namespace DiscImageStudio.Views
 
         private readonly DesignViewModel _viewModel;
 
-        // The "press" of a layer-row press-and-slide drag (Design Standard §10).
+        // The "press" of a layer-row press-and-slide drag.
         private DesignLayerViewModel? _pressLayer;
         private Point _pressPoint;
         private LayerDragSession? _layerDrag;
@@ -114,7 +114,7 @@ namespace DiscImageStudio.Views
             }
         }
 
-        // ---- Layer row press & slide (Design Standard §10). The whole row is the drag
+        // ---- Layer row press & slide. The whole row is the drag
         // handle. While the drag is in flight a snapshot ghost follows the pointer and the
         // other rows shift to preview the drop slot; the layer is moved on release.
         // Escape or a lost capture cancels with no slot change at all.
