@@ -23,7 +23,7 @@ public sealed class ProjectSaveTrail : FrameworkElement
 	private const double LapDurationMs = 1150;
 	private const double FadeInFraction = 0.07;
 	private const double FadeOutFraction = 0.18;
-	private const double SegmentCount = 30;
+	private const int SegmentCount = 30;
 	private const double PathSampleStep = 1.5;
 	private const double EaseX1 = 0.55;
 	private const double EaseY1 = 0.00;
@@ -363,7 +363,7 @@ public sealed class ProjectSaveTrail : FrameworkElement
 	{
 		// Pens are rebuilt only when the color or thickness changes. Thickness is compared with a
 		// tolerance to absorb floating-point noise.
-		if (_corePens.Length == (int)SegmentCount &&
+		if (_corePens.Length == SegmentCount &&
 			_penCore == core &&
 			Math.Abs(_penThickness - thickness) < 0.001)
 		{
@@ -373,7 +373,7 @@ public sealed class ProjectSaveTrail : FrameworkElement
 		_penCore = core;
 		_penThickness = thickness;
 
-		int segments = (int)SegmentCount;
+		int segments = SegmentCount;
 		_corePens = new Pen[segments];
 		_haloPens = new Pen[segments];
 
