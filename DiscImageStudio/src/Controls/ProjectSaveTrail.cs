@@ -404,7 +404,7 @@ public sealed class ProjectSaveTrail : FrameworkElement
 		};
 
 		glow.GradientStops.Add(new GradientStop(Color.FromArgb(120, core.R, core.G, core.B), 0));
-		glow.GradientStops.Add(new GradientStop(Color.FromArgb(42, core.R, core.G, core.B), EaseX1));
+		glow.GradientStops.Add(new GradientStop(Color.FromArgb(42, core.R, core.G, core.B), 0.55));
 		glow.GradientStops.Add(new GradientStop(Color.FromArgb(0, core.R, core.G, core.B), 1));
 		// Frozen brushes and pens are cached across frames without change tracking.
 		glow.Freeze();
