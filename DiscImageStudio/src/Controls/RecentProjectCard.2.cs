@@ -153,7 +153,7 @@ public class RecentProjectCard : Button
         // guards against measurements that are not ready yet.
         double overflow = _locationText.DesiredSize.Width - _locationViewport.ActualWidth;
 
-        if (!double.IsFinite(overflow) || overflow <= 1)
+        if (!double.IsFinite(overflow) || overflow <= Marquee.OverflowTolerance)
         {
             return;
         }

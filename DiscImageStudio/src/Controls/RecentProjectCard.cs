@@ -215,7 +215,7 @@ public class RecentProjectCard : Button
 
 		// Example: a 260 px line in a 200 px viewport scrolls 60 px.
 		var distance = _locationText.DesiredSize.Width - _locationViewport.ActualWidth;
-		if (!double.IsFinite(distance) || distance <= 1)
+		if (!double.IsFinite(distance) || distance <= Marquee.OverflowTolerance)
 		{
 			return;
 		}
