@@ -16,10 +16,10 @@ public static class BluRayEdc
     public static uint Compute(ReadOnlySpan<byte> data)
     {
         // MSB-first register starting at 0 with no final XOR, so empty input gives 0.
-        uint d = 0;
+        uint register = 0;
         foreach (byte currentByte in data)
-            d = (d << 8) ^ Table[(int)(d >> 24) ^ currentByte];
-        return d;
+            register = (register << 8) ^ Table[(int)(register >> 24) ^ currentByte];
+        return register;
     }
 
     /// <summary>Copies the user data into a data frame and appends its big-endian EDC.</summary>
@@ -30,9 +30,9 @@ public static class BluRayEdc
         if (destination.Length != DataFrameBytes)
             throw new ArgumentException("A BD data frame contains exactly 2052 bytes.", nameof(destination));
         // The EDC covers only the 2048 user bytes and is stored big-endian in bytes 2048..2051.
-        uint d = Compute(userData);
+        uint edc = Compute(userData);
         userData.CopyTo(destination);
-        BinaryPrimitives.WriteUInt32BigEndian(destination[UserDataBytes..], d);
+        BinaryPrimitives.WriteUInt32BigEndian(destination[UserDataBytes..], edc);
     }
 
     private static uint[] BuildTable()
