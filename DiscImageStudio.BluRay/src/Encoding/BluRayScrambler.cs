@@ -26,16 +26,16 @@ public static class BluRayScrambler
 
         // The seed uses sector bits 5 through 19 with the top bit forced to one, so the register
         // is never all zero.
-        ushort cell = unchecked((ushort)(0x8000 | ((physicalSectorNumber >> 5) & 0x7FFF)));
-        for (int cellIndex = 0; cellIndex < destination.Length; cellIndex++)
+        ushort register = unchecked((ushort)(0x8000 | ((physicalSectorNumber >> 5) & 0x7FFF)));
+        for (int index = 0; index < destination.Length; index++)
         {
             // Each output byte is the low byte of the register, which is then clocked eight times.
-            destination[cellIndex] = unchecked((byte)cell);
+            destination[index] = unchecked((byte)register);
             for (int bit = 0; bit < 8; bit++)
             {
                 // Feedback taps follow the polynomial x^16+x^15+x^13+x^4+1.
-                int next = ((cell >> 15) ^ (cell >> 14) ^ (cell >> 12) ^ (cell >> 3)) & 1;
-                cell = unchecked((ushort)((cell << 1) | next));
+                int next = ((register >> 15) ^ (register >> 14) ^ (register >> 12) ^ (register >> 3)) & 1;
+                register = unchecked((ushort)((register << 1) | next));
             }
         }
     }
