@@ -136,7 +136,7 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
         // takes.
         double blockChannelBits = (long)(firstSector / 32) * 962136L;
         double margin = _geometry.PixelReuseSafetyMarginMm;
-        double source = _geometry.MillimetresPerChannelBit;
+        double millimetresPerChannelBit = _geometry.MillimetresPerChannelBit;
         double curvatureBound = _geometry.PixelReuseCurvatureBound;
         double tangentMargin = _geometry.PixelReuseTangentMargin
             + 4 * margin / _disc.InnerRadiusMm
@@ -147,8 +147,8 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
         double boundedSpiralChannelGap = double.NegativeInfinity;
         // This equals a whole cluster's channel bits, so a gap capped here means no further
         // sampling for the rest of the cluster.
-        const double ChannelBitsPerRasterCell = 962136;
-        byte run = 255;
+        const double ChannelBitsPerCluster = 962136;
+        byte luminance = 255;
 
         int[] byteOrder = PayloadLayout.PhysicalOrder;
         double[] channelOffsets = PayloadLayout.ChannelOffsets;
@@ -173,12 +173,12 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
                     && (radiusSquared < _minimumRadiusSquared || radiusSquared > _maximumRadiusSquared);
                 if (clippedToRasterAnnulus)
                 {
-                    run = 255;
+                    luminance = 255;
                     rasterTravel = double.PositiveInfinity;
                 }
                 else
                 {
-                    run = _raster.SampleWithTravelMargin(
+                    luminance = _raster.SampleWithTravelMargin(
                         x,
                         y,
                         _rasterScale,
@@ -206,11 +206,11 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
 
                 // Travel in millimetres divided by millimetres per channel bit gives the channel
                 // offset up to which the sampled value is reused.
-                boundedSpiralChannelGap = Math.Min(ChannelBitsPerRasterCell, indexInCluster + rasterTravel / source);
+                boundedSpiralChannelGap = Math.Min(ChannelBitsPerCluster, indexInCluster + rasterTravel / millimetresPerChannelBit);
             }
 
             // Bytes are filled in physical order but stored at their logical index.
-            destination[payloadByte] = run;
+            destination[payloadByte] = luminance;
         }
 
         // Luminances become channel patterns in place, and only after the whole cluster has been
@@ -264,9 +264,9 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
 
     private BluRayPayloadBytePosition GetPositionCore(uint sector, int byteOffset, uint physicalSector)
     {
-        const int ChannelBitsPerSector = 2052;
+        const int DataFrameBytes = 2052;
         int sectorInBlock = (int)(sector % 32);
-        int indexInSector = sectorInBlock * ChannelBitsPerSector + byteOffset;
+        int indexInSector = sectorInBlock * DataFrameBytes + byteOffset;
         int indexInFrame = indexInSector / 216;
         int indexInCodeWord = indexInSector % 216;
 
