@@ -206,8 +206,8 @@ public sealed class BluRayDiscModule(Func<string, CancellationToken, BluRayGray8
         // checking the count against the remaining sectors is left to Validate.
         var start = UInt(options.GetValueOrDefault("start-sector", "0"), "start-sector");
         if (start >= disc.TotalSectors) throw new ArgumentOutOfRangeException("start-sector", "First sector must be inside the disc.");
-        var count = (uint)(options.TryGetValue("sectors", out var sectorsText) ? UInt(sectorsText, "sectors") : 32);
-        var options2 = new BluRayStreamingOptions(disc, start, count); options2.Validate();
+        var count = options.TryGetValue("sectors", out var sectorsText) ? UInt(sectorsText, "sectors") : 32;
+        var streamingOptions = new BluRayStreamingOptions(disc, start, count); streamingOptions.Validate();
         // The probe byte accepts decimal or 0x hex, for example "255" or "0xFF", and anything
         // above 255 is rejected.
         var probe = UInt(options["byte"], "byte"); if (probe > 0xFF) throw new ArgumentOutOfRangeException("byte", "Probe byte must be 0..255 or 0x00..0xFF.");
@@ -224,7 +224,7 @@ public sealed class BluRayDiscModule(Func<string, CancellationToken, BluRayGray8
             nextProgressReport = p.Elapsed + TimeSpan.FromMilliseconds(250);
             progress?.Report(new DiscJobProgress(Descriptor.Id, "payload", $"BD {p.CompletedBytes}/{p.TotalBytes} bytes", p.Fraction, p.CompletedBytes, p.TotalBytes, p.Elapsed));
         });
-        var summary = BluRayStreamingGenerator.GenerateFile(output!, options2, mapping, progressSink, token);
+        var summary = BluRayStreamingGenerator.GenerateFile(output!, streamingOptions, mapping, progressSink, token);
         return new DiscJobResult(Descriptor.Id, command.Name, 0, $"BD probe: {summary.BytesWritten} raw payload bytes, sectors {start}..{start + count - 1}; {probeLabel}. No filesystem.", Path.GetFullPath(output!));
     }
 
