@@ -100,7 +100,7 @@ public sealed class BluRayDiscModule(Func<string, CancellationToken, BluRayGray8
             // 0x100000..0xCA73E0. Both ends are aligned: 0x100000 is 1048576, which is 32768 × 32.
             if (psn is < 0x0010_0000 or > 0x00CA_73E0 || psn % 32 != 0)
                 throw new ArgumentOutOfRangeException("psn", "PSN must start a complete, aligned BD-R data-zone cluster.");
-            var payload = new byte[65536];
+            var payload = new byte[BluRayDiscParameters.PayloadBytesPerCluster];
             // The length is checked before reading, so a short or long file gives a clear error
             // instead of a partial read. 65536 bytes is 32 sectors of 2048 bytes.
             using (var stream = File.OpenRead(input)) { if (stream.Length != payload.Length) throw new ArgumentException("bd-encode input must contain exactly 65536 bytes (32 user sectors)."); stream.ReadExactly(payload); }
@@ -145,20 +145,20 @@ public sealed class BluRayDiscModule(Func<string, CancellationToken, BluRayGray8
                 {
                     synthesis = "3T/6T run-count bias",
                     meanItu = 128,
-                    binaryThreeTSymbol = new { run = invert ? "6T" : "3T", scrambledByte = $"0x{(invert ? (byte)0x44 : (byte)0xAA):X2}" },
-                    binarySixTSymbol = new { run = invert ? "3T" : "6T", scrambledByte = $"0x{(invert ? (byte)0xAA : (byte)0x44):X2}" },
+                    binaryThreeTSymbol = new { run = invert ? "6T" : "3T", scrambledByte = $"0x{(invert ? BluRayRunLengthMapping.SixTByte : BluRayRunLengthMapping.ThreeTByte):X2}" },
+                    binarySixTSymbol = new { run = invert ? "3T" : "6T", scrambledByte = $"0x{(invert ? BluRayRunLengthMapping.ThreeTByte : BluRayRunLengthMapping.SixTByte):X2}" },
                     invert,
                     synthesisOnly = true,
                     note = "Run-count bias is not an optical-reflectance calibration."
                 },
-                userSectorBytes = 2048,
-                encodingClusterSectors = 32,
-                channelBitsPerCluster = 962136,
-                channelBitLengthNanometers = 74.5,
-                nominalTrackPitchMicrometers = 0.32,
+                userSectorBytes = BluRayDiscParameters.BytesPerSector,
+                encodingClusterSectors = BluRayDiscParameters.SectorsPerCluster,
+                channelBitsPerCluster = BluRayDiscParameters.ChannelBitsPerRecordingUnit,
+                channelBitLengthNanometers = BluRayDiscParameters.ChannelBitLengthNm,
+                nominalTrackPitchMicrometers = BluRayDiscParameters.NominalTrackPitchMicrometers,
                 effectiveTrackPitchMicrometers = new BluRayTrackGeometry(disc).EffectiveTrackPitchMicrometers,
                 limitations = "Nominal data zones; drive spare areas and defect remapping require calibration.",
-                layerBoundaryPhysicalSectors = Enumerable.Range(0, disc.LayerCount).Select(layer => disc.GetPhysicalSectorNumber((uint)(layer * 12219392))).ToArray()
+                layerBoundaryPhysicalSectors = Enumerable.Range(0, disc.LayerCount).Select(layer => disc.GetPhysicalSectorNumber((uint)(layer * BluRayDiscParameters.SectorsPerLayer))).ToArray()
             }, new JsonSerializerOptions { WriteIndented = true });
             // The file is written from the text already built, so the exported JSON and the
             // returned summary carry the same content.
