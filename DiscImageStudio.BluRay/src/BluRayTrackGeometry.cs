@@ -114,8 +114,7 @@ public sealed class BluRayTrackGeometry
     {
         if (layer < 0 || layer >= _disc.LayerCount) throw new ArgumentOutOfRangeException(nameof(layer));
         if (!double.IsFinite(progress) || progress is < 0.0 or > 1.0) throw new ArgumentOutOfRangeException(nameof(progress));
-        double normalized = progress;
-        double arcLength = normalized * TrackLengthPerLayerMm;
+        double arcLength = progress * TrackLengthPerLayerMm;
         if (_variablePitch is not null)
         {
             var point = _variablePitch.AtArcLengthFast(arcLength);
@@ -130,7 +129,7 @@ public sealed class BluRayTrackGeometry
         }
         // Exact endpoints are returned at 0 and 1, so rounding in the Newton steps cannot move the
         // ends of the track.
-        radius = normalized == 0 ? r0 : normalized == 1 ? _disc.OuterRadiusMm : radius;
+        radius = progress == 0 ? r0 : progress == 1 ? _disc.OuterRadiusMm : radius;
         double angle = _angleOffset - (radius - r0) / _growth;
         return new BluRayTrackPoint(layer, radius, angle);
     }
@@ -154,10 +153,10 @@ public sealed class BluRayTrackGeometry
 
         if (_variablePitch is not null)
         {
-            double radial = _variablePitch.AngleAtRadius(radius);
+            double angleAtRadius = _variablePitch.AngleAtRadius(radius);
             // IEEERemainder wraps the angle difference into [−π, π], which picks the nearest turn.
-            double wrapping = Math.IEEERemainder(Math.Atan2(yMm, xMm) - (_angleOffset - radial), Math.Tau);
-            double angularArc = radial - wrapping;
+            double wrappedAngleError = Math.IEEERemainder(Math.Atan2(yMm, xMm) - (_angleOffset - angleAtRadius), Math.Tau);
+            double angularArc = angleAtRadius - wrappedAngleError;
             if (angularArc < 0.0 || angularArc >= _variablePitch.TotalAngleRadians) return false;
             sector = Math.Clamp(_variablePitch.ArcLengthAtAngle(angularArc) *
                 (_disc.TotalSectors / TrackLengthPerLayerMm), 0.0, Math.BitDecrement((double)_disc.TotalSectors));
