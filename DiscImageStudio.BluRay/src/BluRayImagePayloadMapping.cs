@@ -28,17 +28,17 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
                     // Each sector advances 2052 positions in the interleave, and the payload uses
                     // the first 2048 of them.
                     int indexInSector = logicalSector * 2052 + byteOffset;
-                    int pair = indexInSector / 216;
-                    int row = indexInSector % 216;
-                    int ldcColumn = 2 * row + pair % 2;
-                    int syncFromFrame11 = (pair / 2 + 152 - row * 3 % 152) % 152;
-                    int eccColumn = syncFromFrame11 + syncFromFrame11 / 38;
+                    int codeword = indexInSector / 216;
+                    int symbol = indexInSector % 216;
+                    int recordingFrame = 2 * symbol + codeword % 2;
+                    int ldcColumn = (codeword / 2 + 152 - symbol * 3 % 152) % 152;
+                    int eccColumn = ldcColumn + ldcColumn / 38;
                     int rawSymbol = eccColumn * 8 + 4;
                     int syncRows = rawSymbol < 25 ? 0 : 1 + (rawSymbol - 25) / 45;
                     // Channel-bit offset within the 32-sector cluster. Byte 0 of sector 0 lands at
                     // 2760 + 30 + 4 × 1.5 = 2796, while byte 1 lands at 8524.5, so neighbouring
                     // logical bytes are far apart on the track.
-                    offsets[logicalSector * 2048 + byteOffset] = 2760 + ldcColumn * 1932
+                    offsets[logicalSector * 2048 + byteOffset] = 2760 + recordingFrame * 1932
                         + 2 * 15 + (rawSymbol + syncRows) * 1.5;
                 }
             }
@@ -267,19 +267,19 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
         const int DataFrameBytes = 2052;
         int sectorInBlock = (int)(sector % 32);
         int indexInSector = sectorInBlock * DataFrameBytes + byteOffset;
-        int indexInFrame = indexInSector / 216;
+        int codeword = indexInSector / 216;
         int indexInCodeWord = indexInSector % 216;
 
-        int pair = indexInFrame / 2;
-        int ldcColumn = 2 * indexInCodeWord + (indexInFrame % 2);
-        int syncFromFrame11 = (pair + 152 - indexInCodeWord * 3 % 152) % 152;
+        int pair = codeword / 2;
+        int recordingFrame = 2 * indexInCodeWord + (codeword % 2);
+        int ldcColumn = (pair + 152 - indexInCodeWord * 3 % 152) % 152;
 
-        int eccColumn = syncFromFrame11 + syncFromFrame11 / 38;
+        int eccColumn = ldcColumn + ldcColumn / 38;
         int rawSymbol = eccColumn * 8 + 4;
         int syncRows = rawSymbol < 25 ? 0 : 1 + (rawSymbol - 25) / 45;
 
         double channelBit = (long)(sector / 32) * 962136L + 2760
-            + ldcColumn * 1932
+            + recordingFrame * 1932
             + 30
             + (rawSymbol + syncRows) * 1.5;
         BluRayTrackPoint point = _geometry.AtSector(channelBit / 30066.75);
@@ -288,8 +288,8 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
             sector,
             byteOffset,
             physicalSector,
+            recordingFrame,
             ldcColumn,
-            syncFromFrame11,
             eccColumn,
             channelBit,
             point);
