@@ -21,7 +21,7 @@ public static class BluRayGreedyDcControlEncoder
 
         // Each of the 28 control bits is decided once, in order; later bits start at 0 while an
         // earlier one is scored.
-        byte[] controls = new byte[28];
+        byte[] controls = new byte[BluRayRecordingFrameEncoder.DcControlBitsPerFrame];
         BluRayRecordingFrameResult? selected = null;
 
         for (int control = 0; control < controls.Length; ++control)
@@ -68,7 +68,7 @@ public static class BluRayGreedyDcControlEncoder
         // Lookahead needs both the next frame and its 28 controls, or neither.
         if (haveLookahead != !nextDcControlBits.IsEmpty ||
             (haveLookahead && (nextEccFrame.Length != BluRayEccEncoder.EccBytesPerFrame ||
-                               nextDcControlBits.Length != 28)))
+                               nextDcControlBits.Length != BluRayRecordingFrameEncoder.DcControlBitsPerFrame)))
             throw new ArgumentException(
                 "Supply the next frame and all its final control bits together.");
 
@@ -106,7 +106,7 @@ public static class BluRayGreedyDcControlEncoder
     {
         // Counts levels up to the end of the next 69-level block; example: control 0 counts 138,
         // capped at 1932 for the whole frame.
-        int levelsDecided = Math.Min((control + 2) * 69, 1932);
+        int levelsDecided = Math.Min((control + 2) * 69, BluRayRecordingFrameEncoder.ChannelBitsPerFrame);
         long sum = initialDigitalSum;
 
         var decided = frame.ChannelLevels.AsSpan(0, levelsDecided);
@@ -123,7 +123,7 @@ public static class BluRayGreedyDcControlEncoder
             {
                 // Without given next controls, all 28 are taken as 0.
                 ReadOnlySpan<byte> nextControls = nextDcControlBits.IsEmpty
-                    ? new byte[28]
+                    ? new byte[BluRayRecordingFrameEncoder.DcControlBitsPerFrame]
                     : nextDcControlBits;
                 var nextData = BluRayRecordingFrameEncoder.CreateDataBits(nextEccFrame, nextControls);
                 var sync = BluRayRecordingFrameEncoder.CreateFrameSync(
