@@ -52,7 +52,7 @@ public static class BluRayRecordingUnitEncoder
         long initialDigitalSum = 0,
         CancellationToken cancellationToken = default)
     {
-        if (eccCluster.Length != 76_880)
+        if (eccCluster.Length != BluRayEccEncoder.EccClusterBytes)
         {
             throw new ArgumentException("An ECC cluster contains 496 rows of 155 bytes.", nameof(eccCluster));
         }
