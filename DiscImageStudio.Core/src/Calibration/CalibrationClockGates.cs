@@ -23,7 +23,7 @@ internal static class CalibrationClockGates
             double scale = 2788.0 / (2 * CalibrationClockReader.Radius(r));
             // Kernels are cached by ink and white half-widths rounded to whole samples, so nearby
             // radii share one kernel.
-            var key = ((int)Math.Round(Ink * scale / .02), (int)Math.Round(White * scale / .02));
+            var key = ((int)Math.Round(Ink * scale / CalibrationClockReader.StepMm), (int)Math.Round(White * scale / CalibrationClockReader.StepMm));
             if (!shapes.TryGetValue(key, out float[] unit))
             {
                 double[] shape = new double[2 * Half + 1];
@@ -40,7 +40,7 @@ internal static class CalibrationClockGates
                 unit = [.. shape.Select(value => (float)(value / energy))];
                 shapes[key] = unit;
             }
-            for (int j = 0; j < 49; j += 2)
+            for (int j = 0; j < CalibrationClockReader.Rays; j += 2)
             {
                 Vector3 sum = Vector3.Zero;
                 for (int k = 0; k < unit.Length; k++) sum += rays[j][r - Half + k] * unit[k];
@@ -58,7 +58,7 @@ internal static class CalibrationClockGates
         {
             // Strongest peaks are kept first. A peak within 1.1 (55 samples) of one already kept
             // is dropped, and at most 12 are kept.
-            if (peaks.All(k => Math.Abs(k - r) * .02 >= 1.1)) peaks.Add(r);
+            if (peaks.All(k => Math.Abs(k - r) * CalibrationClockReader.StepMm >= 1.1)) peaks.Add(r);
             if (peaks.Count == 12) break;
         }
         if (peaks.Count < Addresses.Length) return null;
@@ -104,7 +104,7 @@ internal static class CalibrationClockGates
         double outer = Math.Sqrt(center2 + Ink * squaredRange), spanOuter = Math.Sqrt(center2 + White * squaredRange);
         for (int i = 0; i < band.Length; i++)
         {
-            double r = startR + i * .02;
+            double r = startR + i * CalibrationClockReader.StepMm;
             band[i] = CalibrationClockReader.Cdf((r - inner) / blur) - CalibrationClockReader.Cdf((r - outer) / blur);
             shoulder[i] = CalibrationClockReader.Cdf((r - span) / blur) - CalibrationClockReader.Cdf((r - spanOuter) / blur) - band[i];
         }
@@ -117,8 +117,8 @@ internal static class CalibrationClockGates
         GateShape(band, shoulder, startR, center, squaredRange, .08);
         CalibrationClockReader.Detrend(band);
         double energy = CalibrationClockReader.Dot(band, band);
-        Vector3[] ray = new Vector3[49]; double scale = 0;
-        for (int j = 0; j < 49; j += 2)
+        Vector3[] ray = new Vector3[CalibrationClockReader.Rays]; double scale = 0;
+        for (int j = 0; j < CalibrationClockReader.Rays; j += 2)
         {
             Vector3 sum = Vector3.Zero;
             for (int k = 0; k < 95; k++) sum += rays[j][peak - 47 + k] * (float)band[k];
@@ -126,7 +126,7 @@ internal static class CalibrationClockGates
             scale = Math.Max(scale, MaxComponent(Vector3.Abs(ray[j])));
         }
         int used = 0;
-        for (int j = 0; j < 49; j += 2)
+        for (int j = 0; j < CalibrationClockReader.Rays; j += 2)
         {
             for (int axis = 0; axis < 3; axis++)
             {

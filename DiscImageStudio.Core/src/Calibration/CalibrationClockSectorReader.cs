@@ -33,16 +33,16 @@ internal static class CalibrationClockSectorReader
     }
     private static double[][] Normalize(Vector3[][] rays, double[] gates, double squaredRange, CancellationToken token)
     {
-        var reference = new Vector3[gates.Length, 49]; var quality = new double[gates.Length, 49];
+        var reference = new Vector3[gates.Length, CalibrationClockReader.Rays]; var quality = new double[gates.Length, CalibrationClockReader.Rays];
         for (int g = 0; g < gates.Length; g++)
         {
             token.ThrowIfCancellationRequested();
-            int start = (int)Math.Ceiling((gates[g] - 0.84 - 21.5) / 0.02), end = (int)Math.Floor((gates[g] + 0.84 - 21.5) / 0.02), length = end - start + 1;
+            int start = (int)Math.Ceiling((gates[g] - 0.84 - CalibrationClockReader.StartMm) / CalibrationClockReader.StepMm), end = (int)Math.Floor((gates[g] + 0.84 - CalibrationClockReader.StartMm) / CalibrationClockReader.StepMm), length = end - start + 1;
             var basis = new double[length]; var shoulder = new double[length]; CalibrationClockGates.GateShape(basis, shoulder, CalibrationClockReader.Radius(start), gates[g], squaredRange, 0.1);
             for (int i = 0; i < length; i++) basis[i] = .5 * (basis[i] - shoulder[i]);
             CalibrationClockReader.Detrend(basis, true);
             double basisEnergy = CalibrationClockReader.Dot(basis, basis); var window = new double[length];
-            for (int ray = 0; ray < 49; ray++)
+            for (int ray = 0; ray < CalibrationClockReader.Rays; ray++)
             {
                 // The floor keeps the quality ratio finite when the fit is exact.
                 double residual = .00012; Vector3 value = default;
@@ -55,8 +55,8 @@ internal static class CalibrationClockSectorReader
                 reference[g, ray] = value; quality[g, ray] = value.Length() / Math.Sqrt(residual);
             }
         }
-        var output = new double[49][];
-        for (int ray = 0; ray < 49; ray++)
+        var output = new double[CalibrationClockReader.Rays][];
+        for (int ray = 0; ray < CalibrationClockReader.Rays; ray++)
         {
             token.ThrowIfCancellationRequested(); var original = rays[ray]; var center = original;
             // Three passes of a 49-sample box mean give the smooth baseline that is subtracted
@@ -96,10 +96,10 @@ internal static class CalibrationClockSectorReader
         int half = 64;
         // Pad by the kernel half-width plus 3, so smoothing near the window edges still uses real
         // samples.
-        int lo = Math.Max(0, (int)((nominal - allowance - 21.5) / .02) - half - 3), hi = Math.Min(signal[0].Length - 1, (int)((nominal + allowance - 21.5) / .02) + half + 3);
+        int lo = Math.Max(0, (int)((nominal - allowance - CalibrationClockReader.StartMm) / CalibrationClockReader.StepMm) - half - 3), hi = Math.Min(signal[0].Length - 1, (int)((nominal + allowance - CalibrationClockReader.StartMm) / CalibrationClockReader.StepMm) + half + 3);
         if (hi <= lo + 2) return double.NaN;
-        var basis = new double[49]; var quadrature = new double[49];
-        for (int i = 0; i < 49; i++)
+        var basis = new double[CalibrationClockReader.Rays]; var quadrature = new double[CalibrationClockReader.Rays];
+        for (int i = 0; i < CalibrationClockReader.Rays; i++)
         {
             // Math.SinCos returns (sin, cos), so quadrature holds the sine.
             double angle = (-22 + 44.0 * i / 48) * Math.PI / 180; (quadrature[i], basis[i]) = Math.SinCos(angle * order);
@@ -111,7 +111,7 @@ internal static class CalibrationClockSectorReader
         // separated.
         if (determinant <= 1e-8) return double.NaN;
         var projected = new Complex[hi - lo + 1];
-        for (int ray = 0; ray < 49; ray++)
+        for (int ray = 0; ray < CalibrationClockReader.Rays; ray++)
         {
             // Rows of the inverse 2x2 Gram matrix, so summing over rays gives the least-squares
             // cosine amplitude (real part) and sine amplitude (imaginary part) at this order.
@@ -125,7 +125,7 @@ internal static class CalibrationClockSectorReader
         {
             double radius = CalibrationClockReader.Radius(lo + i);
             // Skipped samples keep a residual of zero and are never inside.
-            if (Math.Abs(radius - nominal) > allowance + .02 || radius <= innerRadius + .3 || radius >= outerRadius - .3) continue;
+            if (Math.Abs(radius - nominal) > allowance + CalibrationClockReader.StepMm || radius <= innerRadius + .3 || radius >= outerRadius - .3) continue;
             // Subtracting the Gaussian local mean keeps only sharp features. Indices clamp at the
             // ends.
             Complex local = default; for (int k = -half; k <= half; k++) local += HarmonicKernel[k + half] * projected[Math.Clamp(i + k, 0, projected.Length - 1)];
@@ -154,7 +154,7 @@ internal static class CalibrationClockSectorReader
                     double weightSum = 0, responseSum = 0, weightSquared = 0, responseResidualSum = 0;
                     for (int j = 0; j < fitRange.Length; j++)
                     {
-                        double z = ((fitRange[j] - peak) * .02 - candidateCenter) / candidateWidth;
+                        double z = ((fitRange[j] - peak) * CalibrationClockReader.StepMm - candidateCenter) / candidateWidth;
                         double w = weights[j] = Math.Exp(-.5 * z * z), value = residual[fitRange[j]];
                         weightSum += w; weightSquared += w * w; responseSum += value; responseResidualSum += w * value;
                     }
