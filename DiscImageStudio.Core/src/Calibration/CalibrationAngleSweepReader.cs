@@ -172,9 +172,9 @@ public static partial class CalibrationAngleSweepReader
         for(int ray=0;ray<Rays;ray++)
         {(double sin,double cos)=Math.SinCos((ray/16.0-.5)*Math.PI/4);sinWeight+=sin*sin;cosWeight+=cos*cos;
             for(int j=0;j<samples;j++){double value=rays[ray][j][channel];cosine[j]+=value*cos;sine[j]+=value*sin;
-                if(j>=3&&j<samples-3)energy+=value*value;}}
+                if(j>=TrimSamples&&j<samples-TrimSamples)energy+=value*value;}}
         double sineEnergy=0,threshold=(samples-6)*Rays*Square(1e-3);
-        for(int j=3;j<samples-3;j++)sineEnergy+=Square(sine[j]);
+        for(int j=TrimSamples;j<samples-TrimSamples;j++)sineEnergy+=Square(sine[j]);
         // Negated comparisons also reject NaN. Energy skips three samples at each end, where the
         // box filter repeats edge values.
         if(!(energy>threshold)||!(sineEnergy>(samples-6)*Square(.8e-3*sinWeight)))return null;
