@@ -46,7 +46,7 @@ public static class CalibrationWideBandPattern
             || parameters.OuterRadiusMm > 60) return false;
         // Blu-ray ranges are counted in 32-sector units. The DVD sector count must still be a
         // multiple of 16.
-        long unit = parameters.Kind == CalibrationDiscKind.BluRay ? 32 : 1;
+        long unit = parameters.Kind == CalibrationDiscKind.BluRay ? CalibrationParameters.BluRaySectorsPerCluster : 1;
         // An exclusive end of zero means the drawing runs to the last sector.
         long end = parameters.DrawingEndSectorExclusive == 0 ? parameters.Sectors : parameters.DrawingEndSectorExclusive;
         long aperture = end - parameters.DrawingStartSector;
@@ -59,7 +59,7 @@ public static class CalibrationWideBandPattern
     internal static IReadOnlyList<(long Start, long End)> SectorRanges(CalibrationParameters p,
         IReadOnlyList<CalibrationAddressBand> bands)
     {
-        long unit = p.Kind == CalibrationDiscKind.BluRay ? 32 : 1;
+        long unit = p.Kind == CalibrationDiscKind.BluRay ? CalibrationParameters.BluRaySectorsPerCluster : 1;
         long end = p.DrawingEndSectorExclusive == 0 ? p.Sectors : p.DrawingEndSectorExclusive;
         // Integer division drops any partial unit at the end of the window.
         long units = (end - p.DrawingStartSector) / unit;
