@@ -122,14 +122,14 @@ public static class CalibrationBoundaryFitter
         var lastMean = groupMeans[0];
         foreach (var mean in groupMeans.Skip(1))
             if (mean - lastMean >= 0.5) { distinctGroupMeans++; lastMean = mean; }
-        if (continuousIds.Count == 0 && !extendedInput && distinctGroupMeans < 4)
+        if (continuousIds.Count == 0 && !extendedInput && distinctGroupMeans < MinimumSegments)
             return Failed("片段集中在少数相近半径，请选至少 4 个不同半径位置的边界，避免重复描同一小段。");
         // 不同段若覆盖几乎同一半径范围，则它们的支撑会相互夸大；这时若另有一个与照片一致的
         // 对侧双峰，便会形成犬牙式假解。只接受多个不重复半径区间的独立证据。
         data = IndependentWeights(data, out var independentRegions);
         // A continuous segment bypasses this check. Otherwise 2 regions are needed with paired
         // extended segments, or 4 without.
-        if (continuousIds.Count == 0 && independentRegions < (extendedInput ? 2 : 4))
+        if (continuousIds.Count == 0 && independentRegions < (extendedInput ? MinimumExtendedSegments : MinimumSegments))
             return Failed("多段边界覆盖的是相同的半径范围，请在至少 4 处互不重叠的半径位置选段。");
 
         // The pitch terms always come from the target, even when a search centre is supplied.
@@ -385,7 +385,7 @@ public static class CalibrationBoundaryFitter
             // Points are sorted by radius, so the angle is unwrapped along the radius rather than
             // in tracing order.
             var pts = used[seg].Points.Distinct().OrderBy(Radius).ThenBy(p => p.X).ThenBy(p => p.Y).ToArray();
-            if (pts.Length < 3) { failure = "每段至少需要 3 个不同位置的点，请沿同一小段边界分散点选。"; return []; }
+            if (pts.Length < MinimumPointsPerSegment) { failure = "每段至少需要 3 个不同位置的点，请沿同一小段边界分散点选。"; return []; }
             var r = pts.Select(p => Math.Sqrt(p.X * p.X + p.Y * p.Y)).ToArray();
             // 边界是逆时针曲线；每段展开角度，避免把许多圈重新折回到半圆内。
             var u = new double[pts.Length];
