@@ -7,7 +7,7 @@ public static class ThreeLevelGrayscale
     public const byte MiddleLuminance = 0x55;
 
     /// <summary>Allowed lattice luminances, ascending.</summary>
-    public static ReadOnlySpan<byte> Levels => [0x00, 0x55, 0xFF];
+    public static ReadOnlySpan<byte> Levels => [0x00, MiddleLuminance, 0xFF];
 
     /// <summary>0-based index in <see cref="Levels"/> of the level nearest to <paramref name="luminance"/>.</summary>
     public static int GetLevelIndex(byte luminance) =>
