@@ -125,12 +125,12 @@ public static partial class CalibrationAngleSweepReader
         if(!double.IsFinite(from)||!double.IsFinite(to)||samples<38||samples>500)return null;
         var trace=ExtractPhoto(from,samples,directions,sample);if(trace is null)return null;
         var results=new List<(double Radius,Score Score)>();
-        double v01=(Square(station.EndVirtualRadiusMm)-Square(station.StartVirtualRadiusMm))/(station.EndProgress-station.StartProgress);
+        double virtualSlope=(Square(station.EndVirtualRadiusMm)-Square(station.StartVirtualRadiusMm))/(station.EndProgress-station.StartProgress);
         for(double virtualRadius=from+.1;virtualRadius<to-.1;virtualRadius+=.025)
         {
             token.ThrowIfCancellationRequested();
             double progress=(Square(virtualRadius)-intercept)/slope,radius=station.VirtualRadiusAt(progress);
-            double factor=length*(slopeEstimate-v01)/(2*radius*radius*radius);
+            double factor=length*(slopeEstimate-virtualSlope)/(2*radius*radius*radius);
             Score score=BestTemplate(trace,samples,from-virtualRadius,factor*Square(2*virtualRadius/slope));
             results.Add((virtualRadius,score));
         }
