@@ -91,15 +91,15 @@ internal sealed class CalibrationAngularPattern
         var radius = Math.Sqrt(radius2);
         var angle = SectorAngle(radius);
 
-        var rotatedY = x;
+        var rotatedX = x;
         if (angle != 0)
         {
             var (sin, cos) = Math.SinCos(angle);
-            rotatedY = x * cos + y * sin;
+            rotatedX = x * cos + y * sin;
         }
-        // Here rotatedY = r·cos(θ − angle), so black is the 120° wedge within 60° of the swept
+        // Here rotatedX = r·cos(θ − angle), so black is the 120° wedge within 60° of the swept
         // angle, and the cross inverts it.
-        return rotatedY >= 0.5 * radius ^ onCross ? (byte)0 : (byte)255;
+        return rotatedX >= 0.5 * radius ^ onCross ? (byte)0 : (byte)255;
     }
 
     internal static double Square(double r) => r * r;
