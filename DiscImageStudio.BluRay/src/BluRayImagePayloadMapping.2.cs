@@ -140,7 +140,7 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
     public BluRayPayloadBytePosition GetPosition(uint sector, int byteOffset)
     {
         if (sector >= _disc.TotalSectors) throw new ArgumentOutOfRangeException(nameof(sector));
-        if (byteOffset is < 0 or >= 2048)
+        if (byteOffset is < 0 or >= BluRayDiscParameters.BytesPerSector)
         {
             throw new ArgumentOutOfRangeException(nameof(byteOffset));
         }

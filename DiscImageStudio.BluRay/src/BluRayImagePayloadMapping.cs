@@ -1,6 +1,7 @@
 using System.Numerics;
 using System.Runtime.Intrinsics;
 using System.Threading;
+using DiscImageStudio.BluRay.Encoding;
 
 namespace DiscImageStudio.BluRay;
 
@@ -11,7 +12,7 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
     {
         private static int[] CreatePhysicalOrder()
         {
-            int[] order = Enumerable.Range(0, 32 * 2048).ToArray();
+            int[] order = Enumerable.Range(0, BluRayDiscParameters.PayloadBytesPerCluster).ToArray();
             // Orders all 65536 cluster bytes by channel position, so the reuse loop walks them
             // along the track instead of in logical order.
             Array.Sort(order, (left, right) => ChannelOffsets[left].CompareTo(ChannelOffsets[right]));
@@ -20,14 +21,14 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
 
         private static double[] CreateChannelOffsets()
         {
-            double[] offsets = new double[32 * 2048];
-            for (int logicalSector = 0; logicalSector < 32; logicalSector++)
+            double[] offsets = new double[BluRayDiscParameters.PayloadBytesPerCluster];
+            for (int logicalSector = 0; logicalSector < BluRayDiscParameters.SectorsPerCluster; logicalSector++)
             {
-                for (int byteOffset = 0; byteOffset < 2048; byteOffset++)
+                for (int byteOffset = 0; byteOffset < BluRayDiscParameters.BytesPerSector; byteOffset++)
                 {
                     // Each sector advances 2052 positions in the interleave, and the payload uses
                     // the first 2048 of them.
-                    int indexInSector = logicalSector * 2052 + byteOffset;
+                    int indexInSector = logicalSector * BluRayEdc.DataFrameBytes + byteOffset;
                     int codeword = indexInSector / 216;
                     int symbol = indexInSector % 216;
                     int recordingFrame = 2 * symbol + codeword % 2;
@@ -38,7 +39,8 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
                     // Channel-bit offset within the 32-sector cluster. Byte 0 of sector 0 lands at
                     // 2760 + 30 + 4 × 1.5 = 2796, while byte 1 lands at 8524.5, so neighbouring
                     // logical bytes are far apart on the track.
-                    offsets[logicalSector * 2048 + byteOffset] = 2760 + recordingFrame * 1932
+                    offsets[logicalSector * BluRayDiscParameters.BytesPerSector + byteOffset] = BluRayRecordingUnitEncoder.RunInChannelBits
+                        + recordingFrame * BluRayRecordingFrameEncoder.ChannelBitsPerFrame
                         + 2 * 15 + (rawSymbol + syncRows) * 1.5;
                 }
             }
@@ -126,15 +128,15 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
 
         // Reached only when reuse applies. The destination must be a whole cluster starting on a
         // 32-sector boundary.
-        if (firstSector % 32 != 0
+        if (firstSector % BluRayDiscParameters.SectorsPerCluster != 0
             || firstSector >= disc.TotalSectors
-            || destination.Length != 32 * 2048)
+            || destination.Length != BluRayDiscParameters.PayloadBytesPerCluster)
             throw new ArgumentException("A complete aligned image cluster is required.");
 
         // A 32-sector cluster spans 962136 channel bits, and a sector spans 30066.75 (32 ×
         // 30066.75 = 962136). Dividing by the latter gives the fractional sector that AtSector
         // takes.
-        double blockChannelBits = (long)(firstSector / 32) * 962136L;
+        double blockChannelBits = (long)(firstSector / BluRayDiscParameters.SectorsPerCluster) * BluRayDiscParameters.ChannelBitsPerRecordingUnit;
         double margin = _geometry.PixelReuseSafetyMarginMm;
         double millimetresPerChannelBit = _geometry.MillimetresPerChannelBit;
         double curvatureBound = _geometry.PixelReuseCurvatureBound;
@@ -147,7 +149,7 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
         double boundedSpiralChannelGap = double.NegativeInfinity;
         // This equals a whole cluster's channel bits, so a gap capped here means no further
         // sampling for the rest of the cluster.
-        const double ChannelBitsPerCluster = 962136;
+        const double ChannelBitsPerCluster = BluRayDiscParameters.ChannelBitsPerRecordingUnit;
         byte luminance = 255;
 
         int[] byteOrder = PayloadLayout.PhysicalOrder;
@@ -255,7 +257,7 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
     {
         if (sector >= _disc.TotalSectors)
             throw new ArgumentOutOfRangeException(nameof(sector));
-        if (byteOffset is < 0 or >= 2048)
+        if (byteOffset is < 0 or >= BluRayDiscParameters.BytesPerSector)
             throw new ArgumentOutOfRangeException(nameof(byteOffset));
 
         uint physicalSector = _disc.GetPhysicalSectorNumber(sector);
@@ -264,8 +266,8 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
 
     private BluRayPayloadBytePosition GetPositionCore(uint sector, int byteOffset, uint physicalSector)
     {
-        const int DataFrameBytes = 2052;
-        int sectorInBlock = (int)(sector % 32);
+        const int DataFrameBytes = BluRayEdc.DataFrameBytes;
+        int sectorInBlock = (int)(sector % BluRayDiscParameters.SectorsPerCluster);
         int indexInSector = sectorInBlock * DataFrameBytes + byteOffset;
         int codeword = indexInSector / 216;
         int indexInCodeWord = indexInSector % 216;
@@ -278,8 +280,9 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
         int rawSymbol = eccColumn * 8 + 4;
         int syncRows = rawSymbol < 25 ? 0 : 1 + (rawSymbol - 25) / 45;
 
-        double channelBit = (long)(sector / 32) * 962136L + 2760
-            + recordingFrame * 1932
+        double channelBit = (long)(sector / BluRayDiscParameters.SectorsPerCluster) * BluRayDiscParameters.ChannelBitsPerRecordingUnit
+            + BluRayRecordingUnitEncoder.RunInChannelBits
+            + recordingFrame * BluRayRecordingFrameEncoder.ChannelBitsPerFrame
             + 30
             + (rawSymbol + syncRows) * 1.5;
         BluRayTrackPoint point = _geometry.AtSector(channelBit / 30066.75);
@@ -298,7 +301,7 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
     /// <summary>Fills one 2048-byte scrambled payload without per-byte interface allocations or virtual dispatch.</summary>
     public void FillScrambledPayload(BluRaySectorContext context, Span<byte> destination)
     {
-        const int BytesPerPayload = 2048;
+        const int BytesPerPayload = BluRayDiscParameters.BytesPerSector;
 
         if (destination.Length != BytesPerPayload)
             throw new ArgumentException("A Blu-ray payload contains exactly 2048 bytes.", nameof(destination));
@@ -311,7 +314,7 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
         if (_mapping is BluRayRunLengthMapping runLengthMapping)
         {
             ReadOnlySpan<double> offsets = PayloadChannelOffsets(context.Sector, destination.Length);
-            double blockChannelBits = (long)(context.Sector / 32) * 962136L;
+            double blockChannelBits = (long)(context.Sector / BluRayDiscParameters.SectorsPerCluster) * BluRayDiscParameters.ChannelBitsPerRecordingUnit;
             int i = 0;
             // 2048 is a multiple of 4, so the tail loop runs only when four-point sampling is
             // unsupported.
@@ -371,5 +374,5 @@ public sealed class BluRayImagePayloadMapping : IBluRayBatchPayloadMapping
     }
 
     internal static ReadOnlySpan<double> PayloadChannelOffsets(uint sector, int count)
-        => PayloadLayout.ChannelOffsets.AsSpan((int)(sector % 32) * 2048, count);
+        => PayloadLayout.ChannelOffsets.AsSpan((int)(sector % BluRayDiscParameters.SectorsPerCluster) * BluRayDiscParameters.BytesPerSector, count);
 }
