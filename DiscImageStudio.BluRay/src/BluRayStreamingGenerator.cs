@@ -8,12 +8,12 @@ using DiscImageStudio.BluRay.Encoding;
 public sealed record BluRayStreamingOptions(
     BluRayDiscParameters Disc,
     uint StartSector = 0,
-    uint SectorCount = 32)
+    uint SectorCount = BluRayDiscParameters.SectorsPerCluster)
 {
     /// <summary>
     /// Each sector contributes 2048 bytes, so 32 sectors give 65536 bytes, one cluster buffer.
     /// </summary>
-    public long ContentLength => SectorCount * 2048L;
+    public long ContentLength => SectorCount * (long)BluRayDiscParameters.BytesPerSector;
 
     public void Validate()
     {
@@ -21,7 +21,7 @@ public sealed record BluRayStreamingOptions(
         Disc.Validate();
         // The bound is written as a subtraction, so StartSector + SectorCount is never computed
         // and cannot overflow uint.
-        if (StartSector % 32 != 0 || SectorCount == 0 || SectorCount % 32 != 0
+        if (StartSector % BluRayDiscParameters.SectorsPerCluster != 0 || SectorCount == 0 || SectorCount % BluRayDiscParameters.SectorsPerCluster != 0
             || StartSector >= Disc.TotalSectors || SectorCount > Disc.TotalSectors - StartSector)
         {
             throw new ArgumentOutOfRangeException(
@@ -67,11 +67,11 @@ public static class BluRayStreamingGenerator
         // Batch size is workers times two clusters so each parallel round has spare work, and is
         // capped by the cluster count in the range. For example, 8 workers and 64 sectors give
         // min(2, 16) = 2 buffers.
-        int batchCapacity = (int)Math.Min(options.SectorCount / 32, (uint)(workerCount == 1 ? 1 : workerCount * 2));
+        int batchCapacity = (int)Math.Min(options.SectorCount / BluRayDiscParameters.SectorsPerCluster, (uint)(workerCount == 1 ? 1 : workerCount * 2));
         byte[][] clusters = new byte[batchCapacity][];
         for (int index = 0; index < clusters.Length; index++)
         {
-            clusters[index] = new byte[65536];
+            clusters[index] = new byte[BluRayDiscParameters.PayloadBytesPerCluster];
         }
 
         ParallelOptions parallelOptions = new()
@@ -85,7 +85,7 @@ public static class BluRayStreamingGenerator
             cancellationToken.ThrowIfCancellationRequested();
             // Validate guarantees a multiple of 32 sectors, so this is at least 1 and the final
             // round may fill fewer buffers than were allocated.
-            int clusterCount = (int)Math.Min((options.SectorCount - offset) / 32u, (uint)batchCapacity);
+            int clusterCount = (int)Math.Min((options.SectorCount - offset) / BluRayDiscParameters.SectorsPerCluster, (uint)batchCapacity);
             if (workerCount == 1 || clusterCount == 1)
             {
                 FillCluster(clusters[0], options.Disc, options.StartSector + offset, mapping, cancellationToken);
@@ -96,7 +96,7 @@ public static class BluRayStreamingGenerator
                 // are written to the stream in index order afterwards, so output order never
                 // depends on scheduling.
                 Parallel.For(0, clusterCount, parallelOptions, index =>
-                    FillCluster(clusters[index], options.Disc, options.StartSector + offset + (uint)(index * 32), mapping, cancellationToken));
+                    FillCluster(clusters[index], options.Disc, options.StartSector + offset + (uint)(index * BluRayDiscParameters.SectorsPerCluster), mapping, cancellationToken));
             }
 
             for (int index = 0; index < clusterCount; index++)
@@ -106,7 +106,7 @@ public static class BluRayStreamingGenerator
                 written += clusters[index].Length;
                 progress?.Report(new BluRayStreamingProgress(written, options.ContentLength, stopwatch.Elapsed));
             }
-            offset += (uint)(clusterCount * 32);
+            offset += (uint)(clusterCount * BluRayDiscParameters.SectorsPerCluster);
         }
 
         cancellationToken.ThrowIfCancellationRequested();
@@ -123,16 +123,16 @@ public static class BluRayStreamingGenerator
         uint firstPhysical = disc.GetPhysicalSectorNumber(firstSector);
         // The mask is computed once from the cluster's first physical sector and applied to all 32
         // sectors.
-        Span<byte> mask = stackalloc byte[2048];
+        Span<byte> mask = stackalloc byte[BluRayDiscParameters.BytesPerSector];
         BluRayScrambler.FillMask(firstPhysical, mask);
         // A batch mapping may fill all 32 sectors at once; if it declines, each sector is cleared
         // and filled separately below.
         bool filledCluster = mapping is IBluRayBatchPayloadMapping batch
             && batch.TryFillScrambledCluster(disc, firstSector, cluster, cancellationToken);
-        for (int offset = 0; offset < 32; offset++)
+        for (int offset = 0; offset < BluRayDiscParameters.SectorsPerCluster; offset++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            Span<byte> sector = cluster.AsSpan(offset * 2048, 2048);
+            Span<byte> sector = cluster.AsSpan(offset * BluRayDiscParameters.BytesPerSector, BluRayDiscParameters.BytesPerSector);
             if (!filledCluster)
             {
                 sector.Clear();
