@@ -10,7 +10,7 @@ public sealed class BluRayPatternRangeMapping : IBluRayBatchPayloadMapping
     /// Channel bits per 32-sector cluster; sweep switches and payload byte offsets are measured in
     /// these units.
     /// </summary>
-    private const long ClusterChannelBits = 962136L;
+    private const long ClusterChannelBits = BluRayDiscParameters.ChannelBitsPerRecordingUnit;
 
     private readonly BluRayDiscParameters _disc;
     private readonly BluRayImagePayloadMapping _image;
@@ -56,7 +56,7 @@ public sealed class BluRayPatternRangeMapping : IBluRayBatchPayloadMapping
         foreach (var (start, end) in _bands)
         {
             if (start < previous || start >= end || end > endSectorExclusive ||
-                start % 32 != 0 || end % 32 != 0)
+                start % BluRayDiscParameters.SectorsPerCluster != 0 || end % BluRayDiscParameters.SectorsPerCluster != 0)
                 throw new ArgumentException(
                     "Calibration bands must be ordered, cluster-aligned ranges within the drawing area.",
                     nameof(bands));
@@ -73,7 +73,7 @@ public sealed class BluRayPatternRangeMapping : IBluRayBatchPayloadMapping
         _switchTones = new byte?[angleSwitches.Count];
         // Switch positions convert to channel-bit positions over all
         // clusters of the disc.
-        var trackChannels = (double)(disc.TotalSectors / 32 * ClusterChannelBits);
+        var trackChannels = (double)(disc.TotalSectors / BluRayDiscParameters.SectorsPerCluster * ClusterChannelBits);
         var previousSwitch = -1.0;
         for (var i = 0; i < angleSwitches.Count; i++)
         {
@@ -96,7 +96,7 @@ public sealed class BluRayPatternRangeMapping : IBluRayBatchPayloadMapping
         ArgumentNullException.ThrowIfNull(disc);
         disc.Validate();
         if (startSector >= endSectorExclusive || endSectorExclusive > disc.TotalSectors ||
-            startSector % 32 != 0 || endSectorExclusive % 32 != 0)
+            startSector % BluRayDiscParameters.SectorsPerCluster != 0 || endSectorExclusive % BluRayDiscParameters.SectorsPerCluster != 0)
             throw new ArgumentOutOfRangeException(nameof(endSectorExclusive),
                 "The calibration drawing range must be 32-sector aligned and lie inside the disc.");
         _disc = disc;
@@ -140,7 +140,7 @@ public sealed class BluRayPatternRangeMapping : IBluRayBatchPayloadMapping
     // effect at its channel-bit position.
     private void FillSweep(uint sector, Span<byte> destination, byte background)
     {
-        var start = (double)((long)(sector / 32) * ClusterChannelBits);
+        var start = (double)((long)(sector / BluRayDiscParameters.SectorsPerCluster) * ClusterChannelBits);
         var end = start + ClusterChannelBits;
         // Background tone in effect at cluster start: the last switch at
         // or before it (or the background before the first switch).
@@ -172,7 +172,7 @@ public sealed class BluRayPatternRangeMapping : IBluRayBatchPayloadMapping
         CancellationToken cancellationToken)
     {
         // One cluster is 32 sectors times 2048 bytes, which is 65,536.
-        if (disc != _disc || firstSector % 32 != 0 || firstSector >= disc.TotalSectors || destination.Length != 65536)
+        if (disc != _disc || firstSector % BluRayDiscParameters.SectorsPerCluster != 0 || firstSector >= disc.TotalSectors || destination.Length != BluRayDiscParameters.PayloadBytesPerCluster)
             throw new ArgumentException("A complete aligned pattern cluster must match the source disc.");
         cancellationToken.ThrowIfCancellationRequested();
         return TryFillAddressPattern(firstSector, destination) ||
