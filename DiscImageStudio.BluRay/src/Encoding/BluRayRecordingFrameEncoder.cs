@@ -51,7 +51,7 @@ public static class BluRayRecordingFrameEncoder
     /// <summary>Insert one dc-control bit after the first 25 ECC bits and after every following 45 ECC bits.</summary>
     public static byte[] CreateDataBits(ReadOnlySpan<byte> eccFrame, ReadOnlySpan<byte> dcControlBits)
     {
-        if (eccFrame.Length != 155)
+        if (eccFrame.Length != BluRayEccEncoder.EccBytesPerFrame)
         {
             throw new ArgumentException("A recording frame starts with 155 ECC bytes.", nameof(eccFrame));
         }

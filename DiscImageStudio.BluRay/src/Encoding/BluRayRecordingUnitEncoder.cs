@@ -76,7 +76,7 @@ public static class BluRayRecordingUnitEncoder
         // filled them exactly.
         var modulation = new byte[RecordingUnitChannelBits + (appendGuard3 ? Guard3ChannelBits : 0)];
         var levels = new byte[modulation.Length];
-        var dc = new byte[BluRayRecordingFrameEncoder.DcControlBitsPerFrame * 496];
+        var dc = new byte[BluRayRecordingFrameEncoder.DcControlBitsPerFrame * BluRayEccEncoder.RecordingFrames];
         int cursor = 0;
         byte level = initialChannelLevel;
         long sum = initialDigitalSum;
@@ -111,14 +111,14 @@ public static class BluRayRecordingUnitEncoder
         AppendGuard(1);
 
         bool preceding = false;
-        var precedingByFrame = new bool[496];
-        var sumByFrame = new long[496];
-        for (int frame = 0; frame < 496; frame++)
+        var precedingByFrame = new bool[BluRayEccEncoder.RecordingFrames];
+        var sumByFrame = new long[BluRayEccEncoder.RecordingFrames];
+        for (int frame = 0; frame < BluRayEccEncoder.RecordingFrames; frame++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ReadOnlySpan<byte> laterRow = frame == 495
                 ? default
-                : eccCluster.Slice((frame + 1) * 155, 155);
+                : eccCluster.Slice((frame + 1) * BluRayEccEncoder.EccBytesPerFrame, BluRayEccEncoder.EccBytesPerFrame);
             // The sum and termination flag before each frame are saved so the second pass can
             // replay each frame's decision from the same state.
             sumByFrame[frame] = sum;
@@ -127,7 +127,7 @@ public static class BluRayRecordingUnitEncoder
             // Each frame's dc-control choice looks ahead to the next row; the last frame has no
             // later row.
             var frameResult = BluRayGreedyDcControlEncoder.Encode(
-                eccCluster.Slice(frame * 155, 155),
+                eccCluster.Slice(frame * BluRayEccEncoder.EccBytesPerFrame, BluRayEccEncoder.EccBytesPerFrame),
                 frame % 31,
                 laterRow,
                 preceding,
@@ -164,18 +164,18 @@ public static class BluRayRecordingUnitEncoder
         // The second pass only counts decisions that differ from the best choice; it does not
         // change the output.
         int suboptimal = 0;
-        for (int frame = 0; frame < 496; frame++)
+        for (int frame = 0; frame < BluRayEccEncoder.RecordingFrames; frame++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ReadOnlySpan<byte> laterRow = frame == 495
                 ? default
-                : eccCluster.Slice((frame + 1) * 155, 155);
+                : eccCluster.Slice((frame + 1) * BluRayEccEncoder.EccBytesPerFrame, BluRayEccEncoder.EccBytesPerFrame);
             ReadOnlySpan<byte> laterBits = frame == 495
                 ? default
                 : dc.AsSpan((frame + 1) * BluRayRecordingFrameEncoder.DcControlBitsPerFrame,
                     BluRayRecordingFrameEncoder.DcControlBitsPerFrame);
             suboptimal += BluRayGreedyDcControlEncoder.CountSuboptimalDecisions(
-                eccCluster.Slice(frame * 155, 155),
+                eccCluster.Slice(frame * BluRayEccEncoder.EccBytesPerFrame, BluRayEccEncoder.EccBytesPerFrame),
                 frame % 31,
                 dc.AsSpan(frame * BluRayRecordingFrameEncoder.DcControlBitsPerFrame,
                     BluRayRecordingFrameEncoder.DcControlBitsPerFrame),
