@@ -3,9 +3,9 @@ namespace DiscImageStudio.BluRay.Encoding;
 /// <summary>BD scrambler: x^16+x^15+x^13+x^4+1, initialized from physical sector bits 5 through 19.</summary>
 public static class BluRayScrambler
 {
-    public static byte[] CreateMask(uint physicalSectorNumber, int length = 2052)
+    public static byte[] CreateMask(uint physicalSectorNumber, int length = BluRayEdc.DataFrameBytes)
     {
-        if (length is < 0 or > 2052)
+        if (length is < 0 or > BluRayEdc.DataFrameBytes)
         {
             throw new ArgumentOutOfRangeException(nameof(length));
         }
@@ -18,7 +18,7 @@ public static class BluRayScrambler
     /// <summary>Fill any requested byte count; the caller must keep the complete frame within one sector.</summary>
     public static void FillMask(uint physicalSectorNumber, Span<byte> destination)
     {
-        if (destination.Length > 2052)
+        if (destination.Length > BluRayEdc.DataFrameBytes)
         {
             throw new ArgumentException("A scrambling sequence cannot exceed one 2052-byte data frame.",
                 nameof(destination));
@@ -42,13 +42,13 @@ public static class BluRayScrambler
 
     public static void Transform(Span<byte> data, uint physicalSectorNumber)
     {
-        if (data.Length > 2052)
+        if (data.Length > BluRayEdc.DataFrameBytes)
         {
             throw new ArgumentException("Transform one data frame at a time.", nameof(data));
         }
 
         // A full 2,052-byte buffer on the stack; only the slice as long as the data is filled.
-        Span<byte> mask = stackalloc byte[2052];
+        Span<byte> mask = stackalloc byte[BluRayEdc.DataFrameBytes];
         FillMask(physicalSectorNumber, mask[..data.Length]);
         for (int index = 0; index < data.Length; index++)
         {
