@@ -35,7 +35,7 @@ public sealed record BluRayIsoMetadata(
     /// </summary>
     public const string FormatName = "bd-r-image-v1";
 
-    private const uint MaximumSingleLayerSectors = 12219392u;
+    private const uint MaximumSingleLayerSectors = BluRayDiscParameters.SectorsPerLayer;
     private const double MaximumDataRadiusMm = 60.0;
 
     private static readonly JsonSerializerOptions JsonOptions = new()
@@ -50,7 +50,7 @@ public sealed record BluRayIsoMetadata(
     public string Format { get; init; } = FormatName;
 
     [JsonIgnore]
-    public long ContentLength => (long)TotalSectors * 2048L;
+    public long ContentLength => (long)TotalSectors * BluRayDiscParameters.BytesPerSector;
 
     public static BluRayIsoMetadata FromPlan(
         BluRayIsoPlan plan, string sourceImage, string outputIso, bool invertMapping,
@@ -101,7 +101,7 @@ public sealed record BluRayIsoMetadata(
     {
         // 32 sectors of 2048 bytes make one 65,536-byte cluster, so the total must be a whole
         // number of clusters.
-        if (TotalSectors == 0 || TotalSectors > MaximumSingleLayerSectors || TotalSectors % 32u != 0)
+        if (TotalSectors == 0 || TotalSectors > MaximumSingleLayerSectors || TotalSectors % BluRayDiscParameters.SectorsPerCluster != 0)
             throw new InvalidDataException("BD sidecar sectors must be a 32-aligned single-layer size.");
         if (!double.IsFinite(InnerRadiusMm) || !double.IsFinite(OuterRadiusMm) ||
             InnerRadiusMm <= 0.0 || OuterRadiusMm <= InnerRadiusMm || OuterRadiusMm > MaximumDataRadiusMm)
