@@ -26,7 +26,7 @@ public static partial class BluRayEccEncoder
         {
             for (int lane = 0; lane < 4; lane++)
             {
-                ldc.AsSpan(frame * 152 + lane * 38, 38).CopyTo(encoded.AsSpan(frame * EccBytesPerFrame + lane * 39));
+                ldc.AsSpan(frame * LdcColumns + lane * 38, 38).CopyTo(encoded.AsSpan(frame * EccBytesPerFrame + lane * 39));
                 if (lane < 3)
                     encoded[frame * EccBytesPerFrame + lane * 39 + 38] = bis[frame * 3 + lane];
             }
