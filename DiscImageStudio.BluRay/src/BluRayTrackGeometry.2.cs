@@ -21,7 +21,7 @@ public sealed class BluRayTrackGeometry
 
         // The constant chain gives millimetres per cluster of 32 sectors: 962136 channel bits at
         // 74.5 nm each, times 1E-6 to convert to millimetres.
-        TrackLengthPerLayerMm = disc.TotalSectors / 32.0 * 962136.0 * 74.5 * 1E-6;
+        TrackLengthPerLayerMm = disc.TotalSectors / (double)BluRayDiscParameters.SectorsPerCluster * BluRayDiscParameters.ChannelBitsPerRecordingUnit * BluRayDiscParameters.ChannelBitLengthNm * 1E-6;
 
         // Bisection on the spiral growth b: a larger b gives a shorter track between the two
         // radii, so low stays too long and high too short.

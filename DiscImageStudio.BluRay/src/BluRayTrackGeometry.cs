@@ -17,7 +17,7 @@ public sealed class BluRayTrackGeometry
         _disc = disc;
         // The 32-sector factor is 962136 × 74.5e-6 mm. For 32 sectors the track is 71.679132 mm,
         // and MillimetresPerChannelBit then works out to 74.5e-6 mm.
-        TrackLengthPerLayerMm = disc.TotalSectors / 32.0 * 962136.0 * 74.5 * 1.0E-6;
+        TrackLengthPerLayerMm = disc.TotalSectors / (double)BluRayDiscParameters.SectorsPerCluster * BluRayDiscParameters.ChannelBitsPerRecordingUnit * BluRayDiscParameters.ChannelBitLengthNm * 1.0E-6;
         // C# % keeps the sign, so a negative start angle stays negative after reduction. It is
         // then converted to radians.
         _angleOffset = disc.StartAngleDegrees % 360.0 * Math.PI / 180.0;
