@@ -98,7 +98,7 @@ public sealed class BluRayDiscModule(Func<string, CancellationToken, BluRayGray8
             var psn = UInt(options.GetValueOrDefault("psn", "0x100000"), "psn");
             // A cluster is 32 sectors, so the PSN must be a multiple of 32 within
             // 0x100000..0xCA73E0. Both ends are aligned: 0x100000 is 1048576, which is 32768 × 32.
-            if (psn is < 0x0010_0000 or > 0x00CA_73E0 || psn % 32 != 0)
+            if (psn is < 0x0010_0000 or > 0x00CA_73E0 || psn % BluRayDiscParameters.SectorsPerCluster != 0)
                 throw new ArgumentOutOfRangeException("psn", "PSN must start a complete, aligned BD-R data-zone cluster.");
             var payload = new byte[BluRayDiscParameters.PayloadBytesPerCluster];
             // The length is checked before reading, so a short or long file gives a clear error
@@ -206,7 +206,7 @@ public sealed class BluRayDiscModule(Func<string, CancellationToken, BluRayGray8
         // checking the count against the remaining sectors is left to Validate.
         var start = UInt(options.GetValueOrDefault("start-sector", "0"), "start-sector");
         if (start >= disc.TotalSectors) throw new ArgumentOutOfRangeException("start-sector", "First sector must be inside the disc.");
-        var count = options.TryGetValue("sectors", out var sectorsText) ? UInt(sectorsText, "sectors") : 32;
+        var count = options.TryGetValue("sectors", out var sectorsText) ? UInt(sectorsText, "sectors") : BluRayDiscParameters.SectorsPerCluster;
         var streamingOptions = new BluRayStreamingOptions(disc, start, count); streamingOptions.Validate();
         // The probe byte accepts decimal or 0x hex, for example "255" or "0xFF", and anything
         // above 255 is rejected.
